@@ -105,7 +105,7 @@ namespace AmigaWinLauncher
                 p.Disks = c.Disks.Select(d => ShortPath(d, workDir)).ToList();
                 // A blank save disk is created once in the work folder and reused on later
                 // launches. It is added only when no save disk is among the game disks.
-                if (o.SaveDisk == SaveDiskMode.AddEmpty && !p.Disks.Any(d => d.IsSave))
+                if (o.SaveDisk == SaveDisk.Auto && !p.Disks.Any(d => d.IsSave))
                 {
                     var save = Path.Combine(workDir, "Save disk.adf");
                     if (!System.IO.File.Exists(save)) AdfInfo.CreateBlank(save, "Save");
@@ -120,7 +120,7 @@ namespace AmigaWinLauncher
                 var save2 = p.Disks.FirstOrDefault(d => d.IsSave);
                 // The save disk takes the next free drive, and only if one is left after the game
                 // disks.
-                if (save2 != null && used < drives && o.SaveDisk == SaveDiskMode.AddEmpty) p.Drives[used++] = save2;
+                if (save2 != null && used < drives && o.SaveDisk == SaveDisk.Auto) p.Drives[used++] = save2;
                 // At least one drive is always enabled, even with no disks.
                 p.DriveCount = Math.Max(1, used);
                 // Swapping is needed when a game disk has no drive, or when the save disk exists
