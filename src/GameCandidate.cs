@@ -52,5 +52,8 @@ internal sealed class GameCandidate
     public string Display =>
         Variant.Length > 0 ? $"{Title}  —  {Variant}" : Title;
 
+    /// <summary>The version a game's saved options were made for.</summary>
+    public bool SameGame(GameOptions o) => Id == o.CandidateId;
+
     public override string ToString() => $"{Display}  [{KindText}]";
 }

@@ -192,6 +192,11 @@ namespace AmigaWinLauncher {
             Info i = Get(s, title);
             return i != null && i.Tags.Contains("cooperative");
         }
+        /// <summary>Whether the game carries any of these database tags.</summary>
+        public static bool Tagged(AppSettings s, string title, string[] tags) {
+            Info i = Get(s, title);
+            return i != null && i.Tags.Any(tags.Contains);
+        }
         private static readonly Dictionary<string, bool> manuals = new Dictionary<string, bool>();
         /// <summary>Whether the game's document folder holds at least one file; false for a
         /// game not in the cache until the preload has looked.</summary>

@@ -13,20 +13,18 @@ namespace AmigaWinLauncher
 {
     internal sealed partial class MainForm : Form
     {
-        readonly string[] initial;
-
         /// <summary>
         /// Startup order: the saved index is listed first so the window shows games before the
         /// rescan, and the rescan finishes before setup, command-line sources and download pickup
         /// run.
         /// </summary>
-        async void MainForm_Load(object sender, EventArgs e)
+        async void MainFormShown(object sender, EventArgs e)
         {
             library = LibraryIndex.Load(settings);
             FillList(true);
             Log.Write(string.Format("window shown {0:0.0} s after start, {1} games listed", (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds, library.Entries.Count));
             LoadFolderPlaylist();
-            LoadSetupDb();
+            LoadSetupHints();
             StartPadNavigation();
             if (!GameMeta.Ready) PreloadMeta();
 
@@ -132,12 +130,33 @@ namespace AmigaWinLauncher
             RemoveEntry();
         }
 
+        ToolStripMenuItem favouriteToggleItem, topUpdateItem, topImportItem, topPageItem;
+
+        // The right-click menu of the game list; the Top 100 items show only in that view.
+        ContextMenuStrip BuildListMenu()
+        {
+            var menu = new ContextMenuStrip();
+            menu.Items.Add("►  Play", null, StartWhenReadyItem_Click);
+            favouriteToggleItem = new ToolStripMenuItem("☆  Add to favourites", null, FavouriteToggleItem_Click);
+            menu.Items.Add(favouriteToggleItem);
+            menu.Items.Add("My rating and notes…", null, EditNotesItem_Click);
+            menu.Items.Add("Wrong pictures? Find the right game…", null, FixArtMatchItem_Click);
+            menu.Items.Add("Show the file", null, FileLocationItem_Click);
+            menu.Items.Add("Remove from the library", null, RemoveEntryItem_Click);
+            topUpdateItem = new ToolStripMenuItem("Update the Top 100 now", null, TopUpdateItem_Click);
+            topImportItem = new ToolStripMenuItem("Import a saved Top 100 page…", null, TopImportItem_Click);
+            topPageItem = new ToolStripMenuItem("Open its Lemon Amiga page", null, TopPageItem_Click);
+            menu.Items.AddRange(new ToolStripItem[] { topUpdateItem, topImportItem, topPageItem });
+            menu.Opening += GameItemMenu_Opening;
+            return menu;
+        }
+
         /// <summary>
         /// The "new:get" and "lemon:get" keys mark placeholder rows that trigger a refresh instead
         /// of naming a game. A release is checked before the "lemon:get" key, and the web page is
         /// the last fallback.
         /// </summary>
-        async void RunReleaseAsync(LibraryEntry e)
+        async void ActivateMissing(LibraryEntry e)
         {
             if (e.Key == "new:get")
             {
@@ -181,7 +200,7 @@ namespace AmigaWinLauncher
             }
         }
 
-        async void ChooseRootAsync()
+        async void AddFolder()
         {
             using (var dlg = new FolderBrowserDialog { Description = "Choose a folder with Amiga games (sub-folders are included)" })
             {
@@ -200,7 +219,7 @@ namespace AmigaWinLauncher
             await Rescan(false);
         }
 
-        async void ResolveCopyConflictsAsync(bool all)
+        async void AskCopies(bool all)
         {
             // With all false, only unresolved conflicts are offered.
             List<CopyConflict> list = library.Conflicts.Where(c => all || !c.Resolved).ToList();
@@ -215,7 +234,7 @@ namespace AmigaWinLauncher
             }
         }
 
-        async Task CheckUpdate()
+        async Task CheckForUpdate()
         {
             bool newer = await UpdateCheck.RunAsync(settings, false);
             // Settings are saved whether or not a newer version was found.

@@ -102,7 +102,7 @@ namespace AmigaWinLauncher
 		}
 		// Fetch, in the background, the details of the games whose artwork was found but whose details are not known yet.
 		// The views are painted again every ten answers and once at the end.
-		async Task WarmArtCacheAsync()
+		async Task FillCategories()
 		{
 			await GameMeta.WhenReady;   // wait until the details store is ready
 			List<LibraryEntry> todo = library.Entries.Where(e => !GameMeta.Known(settings, e.Title)
@@ -116,7 +116,7 @@ namespace AmigaWinLauncher
 			}
 			if (n > 0) RefreshViews();
 		}
-		async void LoadArt(LibraryEntry le, bool refetch, string slug)
+		async void LoadArt(LibraryEntry le, bool refetch = false, string slug = null)
 		{
 			// Cancels the previous load so a slow fetch for another game can't paint over this
 			// one.
@@ -153,20 +153,20 @@ namespace AmigaWinLauncher
 				// The continuation runs off the UI thread, hence BeginInvoke; it refreshes only if
 				// the review arrived and the game is still selected.
 				Reviews.FetchAsync(settings, le.Title).ContinueWith(t2 =>
-					BeginInvoke((Action)(() => { if (ReferenceEquals(entry, who) && Reviews.Cached(settings, who.Title) != null) RefreshDoc(who); })));
+					BeginInvoke((Action)(() => { if (ReferenceEquals(entry, who) && Reviews.Cached(settings, who.Title) != null) ShowDocs(who, DocService.Cached(settings, who.Title)); })));
 			}
 			if (!settings.DownloadDocs || info?.Found != true || info.Slug.Length == 0) return;
 			if (doc0 != null && doc0.Slug == info.Slug) return;
 			var cts = docCts = new CancellationTokenSource();
 			// Progress from a fetch that docCts no longer points to is ignored.
-			var prog = new Progress<string>(p => { if (ReferenceEquals(docCts, cts)) doc?.SetMessage(p + " …"); });
+			var prog = new Progress<string>(p => { if (ReferenceEquals(docCts, cts)) ShowDocs(le, doc0, p + " …"); });
 			DocInfo d = null;
 			try { d = await DocService.FetchAsync(settings, le.Title, info.Slug, prog, cts.Token); }
 			catch (OperationCanceledException) { return; }
 			catch { }
 			if (ReferenceEquals(entry, le) && !cts.IsCancellationRequested) ShowDocs(le, d, null);
 		}
-		async void OpenEntry(LibraryEntry le, bool thenStart)
+		async void LoadEntry(LibraryEntry le, bool thenStart)
 		{
 			if (session?.Running == true)
 			{

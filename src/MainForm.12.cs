@@ -10,12 +10,12 @@ namespace AmigaWinLauncher
 {
     internal sealed partial class MainForm : Form
     {
-        private async void QuickAdd(string path)
+        private async void LoadSource(string path)
         {
             if (session?.Running == true) { SetStatus("Quit the running game first.", Warn); return; }
             if (!Scanner.IsSupported(path)) { SetStatus("Not an Amiga file: " + Path.GetFileName(path), Warn); return; }
             SetStatus("Reading " + Path.GetFileName(path) + " …", Text2);
-            var found = await TaskEx.Run(() => Scanner.Scan(path));
+            var found = await TaskEx.Run(() => LibraryIndex.EntriesFor(path, settings));
             // Dropping a folder with several games adds that folder as a root.
             if (Directory.Exists(path) && found.Count > 1)
             {
@@ -42,7 +42,7 @@ namespace AmigaWinLauncher
             LoadEntry(entry, false);
         }
 
-        private async void ApplySettings()
+        private async void OpenSettings()
         {
             // Snapshot of the roots as one string. A rescan runs only when the list, including its
             // order, has changed.
@@ -114,7 +114,7 @@ namespace AmigaWinLauncher
             }
         }
 
-        private async Task PreloadGameFacts()
+        private async Task PreloadMeta()
         {
             var sw = Stopwatch.StartNew();
             try
@@ -136,7 +136,7 @@ namespace AmigaWinLauncher
         }
 
         // Waits until a new download has stopped growing, then adds what it holds.
-        private async void WatchDownload(string path, bool quiet)
+        private async void QueueDownload(string path, bool quiet)
         {
             if (Directory.Exists(path) || !Scanner.IsSupported(path) || IsKnown(path)) return;
             lock (pendingDownloads)
@@ -169,7 +169,7 @@ namespace AmigaWinLauncher
                     }
                     catch (IOException) { }
                 }
-                var found = await TaskEx.Run(() => Scanner.Scan(path));
+                var found = await TaskEx.Run(() => LibraryIndex.EntriesFor(path, settings));
                 if (found.Count == 0) return;
                 // WatchDownload may run without the UI context, so the adding is posted to the
                 // form's thread.
@@ -184,8 +184,19 @@ namespace AmigaWinLauncher
             }
         }
 
+        // A finished download joins the library; at start-up (quiet) it is only mentioned.
+        private void AddDownloaded(string path, List<LibraryEntry> found, bool quiet)
+        {
+            var added = MergeIntoLibrary(path, found[0]);
+            FillList(true);
+            if (quiet) { SetStatus("Added from your downloads: " + added.Title, Text2); return; }
+            GoToDownloaded(path, added.Title);
+            toast.Flash("Added to your library: " + added.Title);
+            FlashWindow();
+        }
+
         // ---- loading and launching ----
-        private async void Select(LibraryEntry e, bool resume = false)
+        public async void PlayFromBigPicture(LibraryEntry e, bool resume = false)
         {
             if (e.Missing) { ActivateMissing(e); return; }
             if (session?.Running == true) return;
@@ -218,7 +229,7 @@ namespace AmigaWinLauncher
                 // The setting is read here on the UI thread and only the local value goes to the
                 // background task.
                 var lib = settings.LibraryFolder;
-                r = await TaskEx.Run(() => Importer.Scan(sources, name, lib, fresh));
+                r = await TaskEx.Run(() => Scanner.Import(sources, lib, name, fresh));
             }
             catch (Exception ex)
             {
@@ -261,7 +272,7 @@ namespace AmigaWinLauncher
             StartMusic(current);
             ShowDocs(entry, entry == null ? null : DocService.Cached(settings, entry.Title));
             LoadSetupHints();
-            CheckWhdInstall();
+            ShowWhdUpdateAsync();
             // self-test: fills itself in and starts
             if (QuickTest != null && !quickTestStarted) { quickTestStarted = true; BeginInvoke(new Action(RunQuickTest)); }
             else if (Environment.GetEnvironmentVariable("AWL_TEST_START") == "1" && !quickTestStarted)

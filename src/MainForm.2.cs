@@ -453,7 +453,9 @@ namespace AmigaWinLauncher
             addFolderButton.Dock = DockStyle.Fill;
             addFolderButton.Click += (s, e) => AddFolder();
             Style(rescanButton, "Scan", Edge, 56);
+            rescanButton.Click += async (s, e) => await Rescan(false);
             Style(allArtButton, "Get all art", Edge, 118);
+            allArtButton.Click += async (s, e) => await FetchAllArtAsync();
 
             var tips = new ToolTip();
             tips.SetToolTip(rescanButton, "Look for new games in your folders");
@@ -495,6 +497,7 @@ namespace AmigaWinLauncher
             programsLink.LinkBehavior = LinkBehavior.HoverUnderline;
             programsLink.Text = "Get programs: Workbench, ProTracker, OctaMED, AMOS ...";
             programsLink.Visible = false;
+            programsLink.LinkClicked += ProgramsLinkClicked;
             footer.Controls.Add(programsLink, 0, 3);
             footer.SetColumnSpan(programsLink, 3);
 

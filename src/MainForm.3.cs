@@ -221,6 +221,22 @@ namespace AmigaWinLauncher {
             Application.Restart();
         }
 
+        // The link under the list: check for new releases and my news sites, or the catalogue of
+        // programs, demos or PD games with its extra source.
+        async void ProgramsLinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
+            if (settings.View == "new" || settings.View == "newdemos") {
+                if (e.Link.LinkData as string == "check") await CheckNewReleases(false);
+                else if (e.Link.LinkData as string == "sites") BrowseNewsSitesAsync();
+                return;
+            }
+            CatalogGroup group = settings.View == "cat:demo" ? CatalogGroup.Demos : settings.View == "cat:pd" ? CatalogGroup.PdGames : CatalogGroup.Programs;
+            (string, Func<bool>)? more = group == CatalogGroup.Demos ? ("Every Amiga demo on Pouët…", BrowsePouet)
+                : group == CatalogGroup.PdGames ? ("amigapd.com: the Assassins disks…", BrowseAmigaPd) : null;
+            using (var f = new ProgramsForm(group, library.Entries, OpenUrl, AppSettings.IsWorkbench(settings.WorkbenchFolder), more)) {
+                if (f.ShowDialog(DialogOwner) == DialogResult.OK) await Rescan(true);
+            }
+        }
+
         void ShowStats() {
             using (var form = new StatsForm(settings, library.Entries)) {
                 if (form.ShowDialog(DialogOwner) == DialogResult.OK && form.Chosen != null) ShowGame(form.Chosen);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace AmigaWinLauncher
@@ -327,6 +328,26 @@ namespace AmigaWinLauncher
                 }
             };
             t.Start();
+        }
+
+        private async Task UpdateLemonTop()
+        {
+            SetStatus("Reading the Lemon Amiga Top 100 …", Text2);
+            List<LemonTop.Item> items = await LemonTop.DownloadAsync(settings, System.Threading.CancellationToken.None);
+            if (IsDisposed) return;
+            if (items == null)
+            {
+                // The site can't be read from here: it opens in the browser, and the page saved
+                // from there is taken in.
+                OpenUrl(LemonTop.Url);
+                WatchForLemonPage();
+                SetStatus("Lemon Amiga could not be read from here - save its Top 100 page from the browser (Ctrl+S) and the launcher takes it in.", Text2);
+                return;
+            }
+            SetStatus(string.Format("Lemon Amiga Top 100 updated ({0} games).", items.Count), Go);
+            settings.View = "top100";
+            FillList(true);
+            bigPicture?.Reload();
         }
 
         private void ImportLemonPage()

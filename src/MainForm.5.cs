@@ -108,25 +108,10 @@ internal sealed partial class MainForm : Form
         viewer.ShowDialog(DialogOwner);
     }
 
-    private async void LoadArt(LibraryEntry le, bool refetch = false, string? slug = null)
+    private void ShowDocViewer(string text, string title)
     {
-        var info = refetch ? await ArtService.Refetch(settings, le, slug) : await ArtService.Get(settings, le);
-        // The selection may have moved on while the art was fetched. A result for another game, or
-        // for a closed window, is dropped.
-        if (IsDisposed || entry != le) return;
-
-        ShowArt(info, le);
-        if (refetch) FlashMessage(info != null ? "Fixed" : "No better match found");
-        // The icon is used only when the game has neither a picture nor a cover.
-        if (info is { Icon: { } icon } && (info.Pictures.FirstOrDefault() ?? info.Cover) == null)
-            applyIcon(icon, le.Id);
-    }
-
-    private async void LoadDocs(LibraryEntry le, ArtInfo? info)
-    {
-        var found = await DocService.Get(settings, le);
-        if (IsDisposed || entry != le) return;
-        ShowDocs(le, found, found == null ? "Looking for the manual…" : null);
+        using var viewer = new DocViewer(text, title);
+        viewer.ShowDialog(DialogOwner);
     }
 
     private void ShowDocs(LibraryEntry le, DocInfo? info, string? busy = null)
@@ -164,9 +149,12 @@ internal sealed partial class MainForm : Form
                 {
                     // Disabled while the document loads, so repeated clicks do not open it twice.
                     button.Enabled = false;
-                    var text = await DocService.Open(settings, doc);
+                    // A text file opens in the reader; a scanned manual opens its PDF in the PDF program.
+                    string? text = null;
+                    try { if (doc.FilePath.Length > 0) text = await TaskEx.Run(() => DocService.ReadText(doc.FilePath)); } catch { }
                     button.Enabled = true;
                     if (text != null) ShowDocViewer(text, doc.Title);
+                    else if (doc.Pdf.Length > 0) OpenUrl(doc.Pdf);
                 };
                 docBar.Controls.Add(button);
             }
@@ -188,9 +176,9 @@ internal sealed partial class MainForm : Form
                     button.Enabled = false;
                     // The cached list only gives the count. A click fetches fresh and opens the
                     // first review.
-                    var fresh = await Reviews.Get(settings, le.Title);
+                    var fresh = await Reviews.FetchAsync(settings, le.Title);
                     button.Enabled = true;
-                    if (fresh.Count > 0) OpenReview(fresh[0].Url, fresh[0].OpensAt);
+                    if (fresh.Count > 0) OpenUrl(fresh[0].Url);
                 };
                 docBar.Controls.Add(button);
             }
@@ -494,25 +482,14 @@ internal sealed partial class MainForm : Form
         // Captured so quitting and sending keys stay tied to the session this watcher was made
         // for.
         var s = session;
-        pad = new PadWatcher(() => s?.Hwnd ?? IntPtr.Zero,
+        pad = new PadWatcher(() => s?.Window ?? IntPtr.Zero,
             trick => s?.Send(trick) == true, map, settings.PadShortcuts,
             PadProfiles.Current() is { XInput: false });
         pad.QuitRequested += () => s?.Quit();
         pad.QuickSaveRequested += QuickSave;
         pad.QuickLoadRequested += QuickLoad;
-        pad.ClipRequested += () =>
-        {
-            // the session saves the screen itself and hands back the name
-            var file = session?.RequestShot();
-            Clipboard.SetText((file != null ? Path.GetFileName(file) : "an Amiga screenshot") +
-                              "  - paste into chat or mail for help with this game");
-            toast.Flash("Screenshot + filename copied", file == null ? "no Amiga screen is open" : "paste into chat/mail");
-        };
-        pad.ScreenshotRequested += () =>
-        {
-            var file = session?.RequestShot();
-            toast.Flash(file != null ? "Screenshot saved" : "Screenshot", file != null ? "saved with your other pictures" : "no Amiga screen is open");
-        };
+        pad.ClipRequested += () => BeginInvoke(new Action(RecordClip));
+        pad.ScreenshotRequested += () => BeginInvoke(new Action(TakeScreenshot));
         pad.Begin();
     }
 
@@ -622,15 +599,6 @@ internal sealed partial class MainForm : Form
         rateRow.Controls.Add(whdBadge);
     }
 
-    private async void CheckWhdInstall()
-    {
-        var info = await EmuDeps.WhdInstallUpdate(settings);
-        // With no update the badge stays hidden.
-        if (IsDisposed || info == null) return;
-        whdUpdate = info;
-        whdBadge.Visible = true;
-    }
-
     private async Task UpdateWhdInstall()
     {
         // A click with nothing pending only hides the badge.
@@ -640,7 +608,9 @@ internal sealed partial class MainForm : Form
         whdBadge.Visible = true;
         whdBadge.Enabled = false;
 
-        var failure = await EmuDeps.EnsureWhdInstall(settings, force: true);
+        string failure = null;
+        try { await WhdUpdates.ApplyAsync(settings, whdUpdate, game.Slave, game.Path); }
+        catch (Exception ex) { failure = ex.Message; }
 
         // Re-enabled before the disposed check.
         whdBadge.Enabled = true;
@@ -662,19 +632,13 @@ internal sealed partial class MainForm : Form
 
     private async Task SweepWhdInstalls()
     {
-        var copies = 0;
-        // The sweep runs off the UI thread. The count is read after the await.
-        await Task.Run(() => copies = Unpacker.ConsolidateAllInstalls());
+        // At most once a week; without automatic updates the newer installs are only remembered.
+        if (!settings.CheckWhdUpdates || DateTime.Now - settings.LastWhdSweep < TimeSpan.FromDays(7)) return;
+        settings.LastWhdSweep = DateTime.Now;
+        settings.Save();
+        var found = await WhdUpdates.UpdateAllAsync(settings, library.Entries, settings.AutoUpdateWhd, null);
+        var copies = settings.AutoUpdateWhd ? found.done.Count : 0;
         if (IsDisposed || copies == 0) return;
         SetStatus("Updated WHDLoad in " + copies + " installed game" + (copies == 1 ? "" : "s"), Text2);
-    }
-
-    private async void LoadSetupDb()
-    {
-        var found = await InstallerService.Databank(settings);
-        // The result is dropped once no game is selected.
-        if (IsDisposed || entry == null) return;
-        setupDb = found;
-        RefreshSetupButton();
     }
 }

@@ -11,8 +11,6 @@ namespace AmigaWinLauncher
 {
     sealed partial class MainForm : Form
     {
-        [DllImport("user32.dll")] static extern bool FlashWindow(IntPtr hwnd, bool invert);
-
         // each press moves one step further from the automatic setup, then wraps back to it
         void TryAnotherSetup()
         {
@@ -127,6 +125,24 @@ namespace AmigaWinLauncher
             SetStatus(OpenMptSong.Available
                 ? "None of these tunes could be played."
                 : "These tunes need the music player: Settings -> Download tools... (or \"Get the music player\" under the buttons).", Warn);
+        }
+
+        // This game's music: tunes found in its own files, then tunes in the Music folder named
+        // after it, then the rest of the folder. A scan overtaken by another game is dropped.
+        async void StartMusic(ImportResult imp)
+        {
+            int seq = musicSeq;
+            string key = LibraryEntry.TitleKey(entry?.Title ?? "");
+            var found = await TaskEx.Run(() => { try { return ModFinder.FindCached(imp.WorkDir, imp.FilesDir); } catch { return new List<FoundMod>(); } });
+            if (IsDisposed || seq != musicSeq) return;
+            var folder = MusicFolder.Files(settings).Select(f => new Track { Title = MusicFolder.TitleOf(f), File = f }).ToList();
+            foreach (var t in folder) t.ForGame = key.Length > 0 && LibraryEntry.TitleKey(t.Title).Contains(key);
+            playlist = found.Select(m => new Track { Title = m.Title.Length > 0 ? m.Title : entry?.Title ?? "", Data = m.Data })
+                .Concat(folder.Where(t => t.ForGame)).Concat(folder.Where(t => !t.ForGame)).ToList();
+            trackIndex = playlist.Count > 0 ? 0 : -1;
+            // The user's own music plays on unless the game brought its own.
+            if (settings.MusicOn && !userStopped && playlist.Count > 0 && (playing == null || playlist[0].Game)) PlayTrack(0);
+            else UpdateNowPlaying();
         }
 
         void LoadFolderPlaylist()
@@ -665,6 +681,8 @@ namespace AmigaWinLauncher
         {
             base.Invoke((Delegate)a);
         }
+
+        void FlashMessage(string text) => toast.Flash(text);
 
         void FlashWindow()
         {

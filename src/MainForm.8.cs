@@ -159,6 +159,8 @@ namespace AmigaWinLauncher
 
         // While WinUAE is in front: shows the controls card once, feeds the automatic screenshots
         // and keeps a small picture of the game for the save question at the end.
+        private void ShotTimerTick(object sender, EventArgs e) => CaptureGame();
+
         private void CaptureGame(bool now = false)
         {
             if (session == null || !session.Running) return;

@@ -6,10 +6,8 @@ namespace AmigaWinLauncher
 {
     internal sealed partial class MainForm : Form
     {
-        public MainForm()
+        void SystemLookChanged(object sender, UserPreferenceChangedEventArgs e)
         {
-            SystemEvents.UserPreferenceChanged += delegate(object sender, UserPreferenceChangedEventArgs e)
-            {
                 bool look = e.Category == UserPreferenceCategory.Color
                             || e.Category == UserPreferenceCategory.General
                             || e.Category == UserPreferenceCategory.VisualStyle;
@@ -17,9 +15,10 @@ namespace AmigaWinLauncher
                 // Posting the status update runs it on the form's own thread.
                 if (look && Ui.DesktopChanged() && IsHandleCreated)
                     BeginInvoke(new Action(() => SetStatus("Windows' colours changed - the launcher uses them from its next start (Look -> the same look again restarts it now).", Text2)));
-            };
-            FormClosing += delegate(object sender, FormClosingEventArgs e)
-            {
+        }
+
+        void MainFormClosing(object sender, FormClosingEventArgs e)
+        {
                 if (session != null && session.Running)
                 {
                     DialogResult r = MessageBox.Show(DialogOwner, "A game is still running. Close it and quit?",
@@ -30,9 +29,10 @@ namespace AmigaWinLauncher
                 }
                 if (session != null) session.Quit();
                 ModPlayer.Stop(); nav.Dispose(); RememberWindow(); GameMeta.SaveCache(settings);
-            };
-            KeyDown += delegate(object sender, KeyEventArgs e)
-            {
+        }
+
+        void MainFormKeyDown(object sender, KeyEventArgs e)
+        {
                 if (e.KeyCode == Keys.F11) { OpenBigPicture(); e.Handled = true; return; }
                 if (e.KeyCode == Keys.F1) { ShowAbout(0); e.Handled = true; return; }
                 if (e.Control && e.KeyCode == Keys.R) { PlayRandom(null); e.SuppressKeyPress = true; return; }
@@ -45,7 +45,6 @@ namespace AmigaWinLauncher
                 if (!searchBox.Focused && !e.Control && !e.Alt && e.KeyCode >= Keys.A && e.KeyCode <= Keys.Z
                     && !(ActiveControl is ComboBox))
                 { searchBox.Focus(); searchBox.Text += e.Shift ? e.KeyCode.ToString() : e.KeyCode.ToString().ToLowerInvariant(); searchBox.SelectionStart = searchBox.Text.Length; e.SuppressKeyPress = true; }
-            };
         }
     }
 }

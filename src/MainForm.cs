@@ -92,7 +92,7 @@ namespace AmigaWinLauncher
         readonly Label nowPlaying = new Label();
         readonly LinkLabel musicHint = new LinkLabel();
         readonly Button backButton = new Button(), playButton = new Button(), pauseButton = new Button(), forwardButton = new Button(), stopButton = new Button();
-        (Button, int)[] headerButtons = new (Button, int)[0];
+        (Button Button, int Width)[] headerButtons = new (Button, int)[0];
         HashSet<string> favSet = new HashSet<string>();
         int favCount = -1;
         string playKey = "";
@@ -108,7 +108,7 @@ namespace AmigaWinLauncher
         string padAnnounced = "";
         PadWatcher pad;
         AutoSwap autoSwap;
-        enum QuickAction { None, WaitHandle, RestoreDisks, Copies, Update, EndConfirm, Returned, NewWhd, ImproveWhd }
+        enum QuickAction { None, WaitHandle, RestoreDisks, Copies, Update, EndConfirm, Returned, NewWhd, ImproveWhd, Save, Load }
         QuickAction quickAction = QuickAction.None;
         bool quickTestStarted;
         WhdUpdates.Update whdUpdate; GameCandidate whdFor;
@@ -169,6 +169,9 @@ namespace AmigaWinLauncher
         /// message.
         /// </summary>
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, string l);
+
+        [StructLayout(LayoutKind.Sequential)] struct RECT { public int L, T, R, B; }
+        delegate IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll")] static extern bool GetClientRect(IntPtr h, out RECT r);

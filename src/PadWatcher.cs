@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using AmigaShell;
 
 namespace AmigaWinLauncher {
     /// <summary>Reads a gamepad through the classic winmm joystick API and

@@ -180,13 +180,13 @@ namespace AmigaWinLauncher
             return InsertIntoDf0((n + dir + plan.Disks.Count) % plan.Disks.Count);
         }
 
-        public DateTime QuitAt { get; private set; }   // when the quit was first asked for
+        public DateTime? QuitAt { get; private set; }   // when the quit was first asked for
 
         public void Quit()
         {
             if (proc.HasExited) return;
             // Only the first call sets QuitAt; later calls still resend IPC_QUIT.
-            if (QuitAt == default(DateTime)) QuitAt = DateTime.Now;
+            if (QuitAt == null) QuitAt = DateTime.Now;
             var sw = System.Diagnostics.Stopwatch.StartNew();
             bool sent = Send("IPC_QUIT");
             AmigaWinLauncher.Log.Write($"quit: IPC_QUIT {(sent ? "sent" : "not sent")} in {sw.ElapsedMilliseconds} ms ({Log})" + (sent ? "" : " - closing the window instead"));

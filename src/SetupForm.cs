@@ -283,7 +283,7 @@ sealed class SetupForm : Form
             "   -> press \"I have skick346.lha...\"",
             "",
             "4) Optional - music player: " + ToolSetup.MusicPlayerFile(Win.Ver),
-            "   Direct: " + ToolSetup.MusicPlayerUrl(Win.Ver, preferDebug: false),
+            "   Direct: " + ToolSetup.MusicPlayerUrl(Win.Ver, secure: false),
             "   Page:   https://lib.openmpt.org/libopenmpt/download/",
             "   -> press \"I have libopenmpt...\" and pick the .zip",
             "",

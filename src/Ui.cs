@@ -20,7 +20,7 @@ namespace AmigaWinLauncher
         public const string Desktop = "desktop";
 
         /// <summary>The options, in the order the Theme menu lists them.</summary>
-        public static readonly (string Value, string Label)[] All =
+        public static readonly (string Key, string Name)[] All =
         {
             (Wb13,    "Workbench 1.3 (blue)"),
             (Wb31,    "Workbench 2.0 / 3.1 (grey)"),
