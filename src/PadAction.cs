@@ -34,7 +34,7 @@ namespace AmigaWinLauncher
             { "Cursor Up", ScanCode(72, true) }, { "Cursor Down", ScanCode(80, true) },
             { "Cursor Left", ScanCode(75, true) }, { "Cursor Right", ScanCode(77, true) },
             { "Left Shift", ScanCode(42, false) }, { "Right Shift", ScanCode(54, false) },
-            { "CTRL", ScanCode(29, false) }, { "Ctrl", ScanCode(29, false) },
+            { "CTRL", ScanCode(29, false) },
             { "Left Alt", ScanCode(56, false) }, { "Right Alt", ScanCode(56, true) },
             { "Caps Lock", ScanCode(58, false) },
             { "Numpad Minus", ScanCode(74, false) }, { "Numpad Plus", ScanCode(78, false) },
