@@ -81,25 +81,8 @@ namespace AmigaWinLauncher
             return o;
         }
 
-        static ushort[] table;
-        /// <summary>CRC-16 (reflected, polynomial 0xA001, start 0) as LHA stores it.</summary>
-        public static ushort Crc16(byte[] d)
-        {
-            if (table == null)
-            {
-                var t = new ushort[256];
-                for (int i = 0; i < 256; i++)
-                {
-                    uint v = (uint)i;
-                    for (int k = 0; k < 8; k++) v = (v & 1) != 0 ? (v >> 1) ^ 0xa001 : v >> 1;
-                    t[i] = (ushort)v;
-                }
-                table = t;
-            }
-            uint crc = 0;
-            foreach (byte b in d) crc = table[(crc ^ b) & 0xff] ^ (crc >> 8);
-            return (ushort)crc;
-        }
+        /// <summary>CRC-16 (reflected, polynomial 0xA001, start 0) as LHA stores it: RNC's own.</summary>
+        public static ushort Crc16(byte[] d) => Rnc.Crc(d, 0, d.Length);
 
         public static void Extract(string file, string dest) => Extract(file, dest, _ => true);
 

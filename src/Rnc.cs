@@ -81,7 +81,7 @@ namespace AmigaWinLauncher
         }
 
         static ushort[] crcTable;
-        static ushort Crc(byte[] d, int at, int len)
+        internal static ushort Crc(byte[] d, int at, int len)
         {
             if (crcTable == null)
             {
