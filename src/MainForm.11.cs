@@ -159,7 +159,7 @@ namespace AmigaWinLauncher
 			if (doc0 != null && doc0.Slug == info.Slug) return;
 			var cts = docCts = new CancellationTokenSource();
 			// Progress from a fetch that docCts no longer points to is ignored.
-			var prog = new Progress<string>(p => { if (ReferenceEquals(docCts, cts)) ShowDocs(le, doc0, p + " …"); });
+			var prog = new Progress<string>(p => { if (ReferenceEquals(docCts, cts) && ReferenceEquals(entry, le)) ShowDocs(le, doc0, p + " …"); });
 			DocInfo d = null;
 			try { d = await DocService.FetchAsync(settings, le.Title, info.Slug, prog, cts.Token); }
 			catch (OperationCanceledException) { return; }
