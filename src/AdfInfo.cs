@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 
 namespace AmigaWinLauncher
 {
@@ -25,13 +24,9 @@ namespace AmigaWinLauncher
                 var ext = Path.GetExtension(path).ToLowerInvariant();
                 byte[] d;
                 if (ext == ".adf") d = File.ReadAllBytes(path);
-                else if (ext == ".adz" || ext == ".gz")
-                {
-                    using var z = new GZipStream(File.OpenRead(path), CompressionMode.Decompress);
-                    using var m = new MemoryStream();
-                    z.CopyTo(m); d = m.ToArray();
-                }
+                else if (ext == ".adz" || ext == ".gz") d = ModFinder.Gunzip(File.ReadAllBytes(path));
                 else return a;
+                if (d == null) return a;
                 if (d.Length != DD && d.Length != HD) return a;
                 a.HighDensity = d.Length == HD;
                 if (d[0] != 'D' || d[1] != 'O' || d[2] != 'S') return a;

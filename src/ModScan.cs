@@ -264,7 +264,7 @@ namespace AmigaWinLauncher
             return m;
         }
 
-        static byte[] Gunzip(byte[] d)
+        internal static byte[] Gunzip(byte[] d)
         {
             try {
                 using (var gz = new System.IO.Compression.GZipStream(new MemoryStream(d), System.IO.Compression.CompressionMode.Decompress)) {
