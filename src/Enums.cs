@@ -6,7 +6,7 @@ namespace AmigaWinLauncher
     internal enum Machine { Auto, A500, A500Plus, A600, A1200, A1200Fast, CD32, CDTV }
 
     /// <summary>How a launch candidate is started. Lha is the WHDLoad archive, Hard the hard-disk image.</summary>
-    internal enum GameKind { Floppy, WhdLoad, WhdLoadArchive, Folder, HardFile, CD, Lha = WhdLoadArchive, Hard = HardFile }
+    internal enum GameKind { Floppy, WhdLoad, WhdLoadArchive, Folder, HardFile, CD, Lha = WhdLoadArchive }
 
     /// <summary>What a library entry is; the names are saved in library.json and the archive-peek cache.</summary>
     internal enum EntryKind { Floppy, WhdLoad, Archive, HardDisk, CD }

@@ -191,6 +191,7 @@ namespace AmigaWinLauncher
                     StartGame(0, QuickFile);
             };
             new ToolTip().SetToolTip(quickLink, "Carry on from your last quick save (Ctrl+Shift+F5 or Back+LB while playing)");
+            continueRow.Controls.Add(quickLink);
 
             for (int i = 0; i < 5; i++)
             {

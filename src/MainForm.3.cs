@@ -36,6 +36,8 @@ namespace AmigaWinLauncher {
                 selectDelay.Stop();
                 gameList.SelectedItem = again;
                 selectDelay.Stop();
+                // A Scan makes new entry objects; the open game follows its new one.
+                if (entry?.Key == again.Key) { if (ReferenceEquals(currentFor, entry)) currentFor = again; entry = again; }
             }
             gameList.EndUpdate();
             libEmpty.Visible = library.Entries.Count == 0;

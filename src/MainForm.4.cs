@@ -174,10 +174,10 @@ namespace AmigaWinLauncher
 
         private static bool InFolder(LibraryEntry e, string folder)
         {
-            // The folder name must sit between two backslashes, so it only matches a whole
+            // The folder name must sit between two separators (\ or /), so it only matches a whole
             // directory in the path. "\Demos\" matches "C:\Games\Demos\x.adf" but not
             // "C:\MyDemos\x.adf".
-            return e.Sources.Any(s => s.IndexOf("\\" + folder + "\\", StringComparison.OrdinalIgnoreCase) >= 0);
+            return e.Sources.Any(s => s.Replace('/', '\\').IndexOf("\\" + folder + "\\", StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         public string GenreLine(LibraryEntry e)

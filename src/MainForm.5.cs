@@ -77,7 +77,7 @@ internal sealed partial class MainForm : Form
         {
             // Only a non-empty URL in the tag opens the browser.
             if (artSource.Tag is string url && url.Length > 0)
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                OpenUrl(url);
         };
         artFix.Text = "Wrong pictures? Find the right game…";
         artFix.LinkClicked += (_, _) => FixArtMatch();
@@ -228,7 +228,7 @@ internal sealed partial class MainForm : Form
           search.Start();
 
         nav.Allowed = () => PadNavigator.OursInFront();
-        nav.Command += OnPad;
+        nav.Command += cmd => BeginInvoke(new Action(() => OnPad(cmd)));
         nav.Begin();
 
         // Automation: AWL_TEST_PAD=Down,Down,Accept presses buttons through the same
@@ -486,8 +486,8 @@ internal sealed partial class MainForm : Form
             trick => s?.Send(trick) == true, map, settings.PadShortcuts,
             PadProfiles.Current() is { XInput: false });
         pad.QuitRequested += () => s?.Quit();
-        pad.QuickSaveRequested += QuickSave;
-        pad.QuickLoadRequested += QuickLoad;
+        pad.QuickSaveRequested += () => BeginInvoke(new Action(QuickSave));
+        pad.QuickLoadRequested += () => BeginInvoke(new Action(QuickLoad));
         pad.ClipRequested += () => BeginInvoke(new Action(RecordClip));
         pad.ScreenshotRequested += () => BeginInvoke(new Action(TakeScreenshot));
         pad.Begin();
@@ -624,9 +624,11 @@ internal sealed partial class MainForm : Form
                 "WHDLoad update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        // Cleared only on success. After a failure the pending update is kept for the menu and for
-        // the next try.
+        // Cleared only on success, with the remembered one that puts the list's badge up. After a
+        // failure the pending update is kept for the menu and for the next try.
         whdUpdate = null;
+        if (currentFor != null) WhdUpdates.Remember(settings, currentFor, null);
+        gameList.Invalidate();
         FlashMessage("WHDLoad updated");
     }
 

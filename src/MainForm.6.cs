@@ -540,10 +540,10 @@ namespace AmigaWinLauncher
         // a file outside the library folders is remembered; an entry already known gains the new source
         LibraryEntry MergeIntoLibrary(string path, LibraryEntry le)
         {
-            // The trailing backslash keeps a sibling folder from counting as inside a root.
+            // The trailing separator keeps a sibling folder from counting as inside a root.
             // "C:\Games2\x.adf" does not start with "C:\Games\", and a root given as "C:\Games\"
             // is trimmed first.
-            if (!settings.LibraryRoots.Any(r => path.StartsWith(r.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!settings.LibraryRoots.Any(r => path.StartsWith(r.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 && !settings.Recent.Contains(path, StringComparer.OrdinalIgnoreCase))
             {
                 settings.Recent.Add(path);

@@ -203,7 +203,7 @@ namespace AmigaWinLauncher
             if (plan.Disks.Count == 0) {
                 diskList.Items.Add(game.Kind == GameKind.CD
                     ? new ListViewItem(new[] { "", Path.GetFileName(game.Path), "CD", "the disc in the CD drive" })
-                    : new ListViewItem(new[] { "", game.Kind is GameKind.Hard or GameKind.HardFile ? "none needed" : "—",
+                    : new ListViewItem(new[] { "", game.Kind is GameKind.WhdLoad or GameKind.WhdLoadArchive or GameKind.HardFile ? "none needed" : "—",
                                                "", "runs from hard drive" }));
             }
             diskList.EndUpdate();
@@ -237,7 +237,7 @@ namespace AmigaWinLauncher
                 if (plan.Disks.Any(d => d.IsSave))
                     notes.Add("► Save disk ready. If the game asks you to insert it, press its Ctrl+Shift key.");
             }
-            else if (game.Kind is GameKind.Hard or GameKind.HardFile) {
+            else if (game.Kind is GameKind.WhdLoad or GameKind.WhdLoadArchive or GameKind.HardFile) {
                 notes.Add("► WHDLoad: the whole game runs from hard drive — no disk swapping, saves are kept.");
                 if (opts.Look == Look.Crt1084)
                     notes.Add($"► {Crt1084.For(settings, opts, plan?.Ntsc == true).Text}.");
@@ -461,7 +461,7 @@ namespace AmigaWinLauncher
             // Folder names match only as whole path segments between backslashes, in any case.
             // "C:\Games\demos\x.adf" matches, but "C:\Games\Demos.adf" does not.
             static bool InCatalog(string path) => System.Text.RegularExpressions.Regex.IsMatch(
-                path ?? "", @"\\(New Games|PD Games|Demos|Programs)\\", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                path ?? "", @"[\\/](New Games|PD Games|Demos|Programs)[\\/]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             // && binds tighter than ||, so this is true when the import source is in a catalog
             // folder, or when an entry exists and any of its sources is.
             if (InCatalog(imp.Source) || e != null && e.Sources.Any(InCatalog)) return true;

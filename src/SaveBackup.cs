@@ -35,10 +35,10 @@ namespace AmigaWinLauncher
                     // At most 5000 files are looked at per tree; the rest of a larger folder is
                     // passed over.
                     if (++found > 5000) break;
-                    var rel = f.Substring(tree.From.Length).TrimStart('\\');
-                    // rel has no leading backslash, so these tests see the first folder or file
+                    var rel = f.Substring(tree.From.Length).TrimStart('\\', '/');
+                    // rel has no leading separator, so these tests see the first folder or file
                     // name. Dot-names and the music folder are never copied.
-                    if (rel.StartsWith(".") || rel.StartsWith(@"music\", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (rel.StartsWith(".") || rel.StartsWith("music" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                     if (rel.EndsWith(".uae", StringComparison.OrdinalIgnoreCase)) continue; // the generated settings, not the game's
                     // Files written from two seconds before the start onwards count as written
                     // during the run.
@@ -94,7 +94,7 @@ namespace AmigaWinLauncher
             try
             {
                 // The path relative to fromDir is kept, so file has to lie inside fromDir.
-                var dest = Path.Combine(toDir, file.Substring(fromDir.Length).TrimStart('\\'));
+                var dest = Path.Combine(toDir, file.Substring(fromDir.Length).TrimStart('\\', '/'));
                 var src = new FileInfo(file); var dst = new FileInfo(dest);
                 if (dst.Exists && dst.Length == src.Length && dst.LastWriteTimeUtc == src.LastWriteTimeUtc) return 0;
                 Directory.CreateDirectory(Path.GetDirectoryName(dest));

@@ -32,15 +32,15 @@ static class Scanner
     {
         try
         {
-            // The trailing backslash keeps "C:\Lib" from matching "C:\Lib2\...". After it, parts
+            // The trailing separator keeps "C:\Lib" from matching "C:\Lib2\...". After it, parts
             // must be at least game folder, "files" and a file name.
-            string lib = Path.GetFullPath(library).TrimEnd('\\') + "\\";
+            string lib = Path.GetFullPath(library).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string? found = null;
             foreach (string s in sources)
             {
                 string full = Path.GetFullPath(s);
                 if (!full.StartsWith(lib, StringComparison.OrdinalIgnoreCase)) return null;
-                string[] parts = full.Substring(lib.Length).Split('\\');
+                string[] parts = full.Substring(lib.Length).Split(Path.DirectorySeparatorChar);
                 if (parts.Length < 3 || !LibraryIndex.IsWorkDir(parts[0])
                     || !parts[1].Equals("files", StringComparison.OrdinalIgnoreCase)) return null;
                 string wd = lib + parts[0];

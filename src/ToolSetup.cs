@@ -176,6 +176,9 @@ namespace AmigaWinLauncher {
         // Accept the libopenmpt zip ("dev" package) or libopenmpt.dll itself.
         public static void InstallMusicPlayer(string file) {
             Directory.CreateDirectory(MusicDir);
+            // A library the player has loaded is removed before the new one is written, so on Linux the loaded
+            // copy stays intact; on Windows the delete reports the lock, as the overwrite did.
+            string Fresh(string to) { File.Delete(to); return to; }
             if (file.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) {
                 if (!Path.GetFileName(file).Equals("libopenmpt.dll", StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("Please pick libopenmpt.dll (32-bit) or the libopenmpt .zip file.");
@@ -183,7 +186,7 @@ namespace AmigaWinLauncher {
                 foreach (var d in Directory.GetFiles(Path.GetDirectoryName(file), "*.dll"))
                     if (Path.GetFileName(d).StartsWith("libopenmpt", StringComparison.OrdinalIgnoreCase) ||
                         Path.GetFileName(d).StartsWith("openmpt-", StringComparison.OrdinalIgnoreCase))
-                        File.Copy(d, Path.Combine(MusicDir, Path.GetFileName(d)), true);
+                        File.Copy(d, Fresh(Path.Combine(MusicDir, Path.GetFileName(d))), true);
                 return;
             }
             if (!file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
@@ -197,7 +200,7 @@ namespace AmigaWinLauncher {
                 var dir = dll.FullName.Substring(0, dll.FullName.LastIndexOf('/') + 1);
                 foreach (var e in zip.Entries) {
                     if (e.FullName.StartsWith(dir, StringComparison.OrdinalIgnoreCase) && e.FullName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) && e.FullName.IndexOf('/', dir.Length) < 0)
-                        e.ExtractToFile(Path.Combine(MusicDir, e.Name), true);
+                        e.ExtractToFile(Fresh(Path.Combine(MusicDir, e.Name)), true);
                     else if (e.FullName.Equals("LICENSE.txt", StringComparison.OrdinalIgnoreCase))
                         e.ExtractToFile(Path.Combine(MusicDir, "LICENSE.txt"), true);
                 }

@@ -196,7 +196,7 @@ namespace AmigaWinLauncher
                 {
                     string name = Path.GetFileName(f), ext = Path.GetExtension(f).ToLowerInvariant();
                     if (ext == ".info" || name.StartsWith("_") ||
-                        f.Contains("\\states\\") || f.Contains("\\_boot\\")) continue;
+                        Regex.IsMatch(f, @"[\\/](states|_boot)[\\/]")) continue;
                     // A file without an extension counts only when its name looks like a readme or
                     // manual.
                     bool textExt = DocExt.Contains(ext) || (ext.Length == 0 && DocName.IsMatch(name));

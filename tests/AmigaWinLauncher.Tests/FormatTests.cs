@@ -34,7 +34,7 @@ namespace AmigaWinLauncher.Tests
         }
 
         // A level-0 header with a stored (-lh0-) file, then the end mark.
-        static byte[] Stored(string name, byte[] data)
+        internal static byte[] Stored(string name, byte[] data)
         {
             var n = Latin1.GetBytes(name);
             var h = new List<byte> { 0, 0 };
@@ -98,7 +98,7 @@ namespace AmigaWinLauncher.Tests
         }
 
         // A hunk executable whose code hunk holds a v17 slave header and its strings.
-        static byte[] Slave()
+        internal static byte[] Slave()
         {
             var h = new List<byte>();
             void W(int v) { h.Add((byte)(v >> 8)); h.Add((byte)v); }

@@ -46,6 +46,23 @@ namespace AmigaWinLauncher.Tests
             return true;
         }
 
+        // Writes the settings for a library of dir/games, opens the main window and waits until its
+        // first game is loaded.
+        MainForm Open(string winuae = "", string view = "all")
+        {
+            var s = new AppSettings
+            {
+                WinUaePath = winuae, LibraryFolder = Path.Combine(dir, "lib"), LibraryInitialized = true, SetupDismissed = true, View = view,
+                DownloadArt = false, DownloadDocs = false, CheckUpdates = false, CheckWhdUpdates = false, WatchDownloads = false, MusicOn = false,
+            };
+            s.LibraryRoots.Add(Path.Combine(dir, "games"));
+            File.WriteAllText(SettingsFile, MiniJson.Serialize(s));
+            var form = new MainForm(null);
+            form.Show();
+            Assert.True(Pump(() => Field<ImportResult>(form, "current") != null && Field<Label>(form, "notesLabel").Text.Length > 0));
+            return form;
+        }
+
         [Fact]
         public void StartUpListsTheLibrarySelectsTheGameAndStartHandsWinUaeItsConfig()
         {
@@ -55,18 +72,10 @@ namespace AmigaWinLauncher.Tests
             string seen = Path.Combine(dir, "seen.uae"), winuae = Path.Combine(dir, "winuae");
             File.WriteAllText(winuae, "#!/bin/sh\ncp \"$2\" '" + seen + "'\n");
             Process.Start("chmod", "+x \"" + winuae + "\"").WaitForExit();
-            var s = new AppSettings
-            {
-                WinUaePath = winuae, LibraryFolder = Path.Combine(dir, "lib"), LibraryInitialized = true, SetupDismissed = true,
-                DownloadArt = false, DownloadDocs = false, CheckUpdates = false, CheckWhdUpdates = false, WatchDownloads = false, MusicOn = false,
-            };
-            s.LibraryRoots.Add(Path.Combine(dir, "games"));
-            File.WriteAllText(SettingsFile, MiniJson.Serialize(s));
 
-            using (var form = new MainForm(null))
+            using (var form = Open(winuae))
             {
-                form.Show();
-                Assert.True(Pump(() => Field<ImportResult>(form, "current") != null && Field<Button>(form, "startButton").Enabled));
+                Assert.True(Pump(() => Field<Button>(form, "startButton").Enabled));
                 Assert.Equal(new[] { "Moon Miner" }, Field<GameList>(form, "gameList").Items.Cast<LibraryEntry>().Select(e => e.Title));
                 Assert.Equal(2, Field<LaunchPlan>(form, "plan").Disks.Count(d => !d.IsSave));
 
@@ -76,6 +85,61 @@ namespace AmigaWinLauncher.Tests
                 Assert.Contains("(Disk 1 of 2).adf", cfg);
                 Assert.Contains("(Disk 2 of 2).adf", cfg);
             }
+        }
+
+        [Fact]
+        public void PadCommandFromThePollingThreadMovesTheListAndLoadsThatGame()
+        {
+            AdfInfo.CreateBlank(Path.Combine(dir, "games", "Alpha Run (1990)(Stand-in).adf"), "Alpha");
+            AdfInfo.CreateBlank(Path.Combine(dir, "games", "Beta Run (1990)(Stand-in).adf"), "Beta");
+            using (var form = Open())
+            {
+                // A pad's press comes from PadNavigator's polling thread.
+                var nav = Field<PadNavigator>(form, "nav");
+                var raise = (Action<PadCommand>)typeof(PadNavigator).GetField("Command", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nav);
+                var t = new Thread(() => raise(PadCommand.Down));
+                t.Start(); t.Join();
+                // currentFor is set once the game panel has loaded the game.
+                Assert.True(Pump(() => Field<LibraryEntry>(form, "currentFor")?.Title == "Beta Run"));
+            }
+        }
+
+        [Fact]
+        public void WhdLoadArchiveGetsTheHardDriveNotesAndNoDiskRow()
+        {
+            File.WriteAllBytes(Path.Combine(dir, "games", "Lotus.lha"), FormatTests.Stored("Lotus/Lotus.slave", FormatTests.Slave()));
+            using (var form = Open())
+            {
+                var notes = Field<Label>(form, "notesLabel").Text;
+                Assert.Contains("WHDLoad: the whole game runs from hard drive", notes);
+                Assert.Contains("Press F10 in game to quit back here", notes);
+                Assert.Equal("none needed", Field<ListView>(form, "diskList").Items[0].SubItems[1].Text);
+            }
+        }
+
+        [Fact]
+        public void GamesUnderADemosFolderAreInTheDemosView()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "games", "Demos"));
+            AdfInfo.CreateBlank(Path.Combine(dir, "games", "Demos", "Copper Waves (1991)(Stand-in).adf"), "Waves");
+            AdfInfo.CreateBlank(Path.Combine(dir, "games", "Moon Miner (1990)(Stand-in).adf"), "Moon");
+            using (var form = Open(view: "cat:demo"))
+                Assert.Equal(new[] { "Copper Waves" }, Field<GameList>(form, "gameList").Items.Cast<LibraryEntry>().Select(e => e.Title));
+        }
+
+        [Fact]
+        public void BackupAfterAGameCopiesIntoTheBackupFolder()
+        {
+            string work = Path.Combine(dir, "lib", "Moon Miner"), backup = Path.Combine(dir, "backup");
+            Directory.CreateDirectory(Path.Combine(work, "states"));
+            Directory.CreateDirectory(backup);
+            File.WriteAllText(Path.Combine(work, "options.json"), "{}");
+            File.WriteAllText(Path.Combine(work, "states", "quick.uss"), "state");
+            var s = new AppSettings { BackupFolder = backup };
+            Assert.Equal(2, SaveBackup.AfterGame(s, work, "", DateTime.Now.AddHours(1)));
+            string saved = Path.Combine(backup, SaveBackup.Root, "Moon Miner");
+            Assert.True(File.Exists(Path.Combine(saved, "options.json")));
+            Assert.Equal("state", File.ReadAllText(Path.Combine(saved, "states", "quick.uss")));
         }
     }
 }
