@@ -2,7 +2,8 @@
 // project. Started as the launcher starts WinUAE (winuae.exe -f <config>), it emulates nothing:
 // it reads the config and shows in a window titled "WinUAE" what the config sets up. When the
 // window closes (by hand, or by the launcher's CloseMainWindow, which Mono sends as SIGTERM) it
-// writes the exit state file named by statefile_quit and ends; a kill just ends it.
+// writes the exit state file named by statefile_quit (the config and the zero-filled chip memory it
+// names) and ends; a kill just ends it.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -64,7 +65,16 @@ internal static class Program
         form.FormClosed += delegate
         {
             var quit = V("statefile_quit");
-            if (quit.Length > 0) File.WriteAllText(quit, "WinUAE stand-in state for " + V("config_description") + ", saved " + DateTime.Now.ToString("s") + "\n");
+            if (quit.Length == 0) return;
+            // A state holds the machine: here the config it was started with, then the chip
+            // memory it names (chipmem_size counts 512 KB), zero-filled.
+            int.TryParse(V("chipmem_size"), out int chip);
+            using (var st = File.Create(quit))
+            {
+                var text = File.ReadAllBytes(args[f + 1]);
+                st.Write(text, 0, text.Length);
+                st.Write(new byte[chip * 512 * 1024], 0, chip * 512 * 1024);
+            }
         };
         // CloseMainWindow arrives as SIGTERM under Mono: close the window as a click on its X would.
         var term = new UnixSignal(Signum.SIGTERM);
