@@ -15,6 +15,7 @@ namespace AmigaWinLauncher
     internal sealed class BigPictureForm : Form
     {
         const int Cols = 5;
+        const string Letters = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789 ";   // the search's letter board, 13 a row
         readonly MainForm main;
         readonly AppSettings settings;
         readonly Timer timer = new Timer { Interval = 50 };
@@ -22,7 +23,9 @@ namespace AmigaWinLauncher
         readonly List<(Rectangle Box, int Index)> hits = new List<(Rectangle, int)>();
         List<ViewItem> views = new List<ViewItem>();
         List<LibraryEntry> games = new List<LibraryEntry>();
-        int sel, firstRow, frame, picIndex, picEvery = 60;
+        int sel, firstRow, frame, picIndex, picEvery = 60, letter;
+        string search = "";
+        bool picking;
         LibraryEntry picsOf;
         BpTheme theme;
         Image titleArt, shot;
@@ -71,7 +74,7 @@ namespace AmigaWinLauncher
             LibraryEntry was = Selected;
             views = Lists();
             if (!views.Any(v => v.Key == settings.View)) settings.View = "all";
-            games = main.ViewEntries(settings.View);
+            games = GameSearch.Filter(main.ViewEntries(settings.View), search, main.GenreLine);
             DropImages();
             picsOf = null;   // pictures taken in a game show on the way back
             firstRow = 0;
@@ -98,7 +101,10 @@ namespace AmigaWinLauncher
 
         public void Pad(PadCommand cmd)
         {
+            // The pad's commands come on PadNavigator's polling thread.
+            if (InvokeRequired) { BeginInvoke(new Action<PadCommand>(Pad), cmd); return; }
             Touch();
+            if (picking) { PadSearch(cmd); return; }
             LibraryEntry e = Selected;
             switch (cmd)
             {
@@ -119,14 +125,33 @@ namespace AmigaWinLauncher
                 case PadCommand.Pictures: if (e != null) { main.ToggleFavourite(e); Invalidate(); } break;
                 case PadCommand.Random: main.PlayRandom(games); break;
                 case PadCommand.BigPicture: StartAttract(); break;
-                case PadCommand.Music: main.MusicButton(); break;
-                case PadCommand.Back: Close(); break;
+                case PadCommand.Music: picking = true; Invalidate(); break;   // the pad's Back / Select button
+                case PadCommand.Back: if (search.Length > 0) Search(""); else Close(); break;
             }
         }
+
+        // The letter board: the d-pad moves, A picks, B deletes (and leaves on empty), X is done.
+        void PadSearch(PadCommand cmd)
+        {
+            int step = cmd == PadCommand.Left ? -1 : cmd == PadCommand.Right ? 1 : cmd == PadCommand.Up ? -13 : cmd == PadCommand.Down ? 13 : 0;
+            if (letter + step >= 0 && letter + step < Letters.Length) letter += step;
+            if (cmd == PadCommand.Accept) Search(search + Letters[letter]);
+            else if (cmd == PadCommand.Back && search.Length > 0) Search(search.Substring(0, search.Length - 1));
+            else if (cmd == PadCommand.Back || cmd == PadCommand.Continue) picking = false;
+            Invalidate();
+        }
+
+        void Search(string text) { search = text; Reload(); }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             PadCommand cmd;
+            if (picking && (keyData >= Keys.A && keyData <= Keys.Z || keyData >= Keys.D0 && keyData <= Keys.D9 || keyData == Keys.Space))
+            {
+                Touch();
+                Search(search + (char)keyData);
+                return true;
+            }
             switch (keyData)
             {
                 case Keys.Left: cmd = PadCommand.Left; break;
@@ -137,12 +162,13 @@ namespace AmigaWinLauncher
                 case Keys.PageDown: cmd = PadCommand.PageDown; break;
                 case Keys.Tab | Keys.Shift: cmd = PadCommand.PrevList; break;
                 case Keys.Tab: cmd = PadCommand.NextList; break;
-                case Keys.Enter: cmd = PadCommand.Accept; break;
+                case Keys.Enter: cmd = picking ? PadCommand.Continue : PadCommand.Accept; break;
                 case Keys.C: cmd = PadCommand.Continue; break;
                 case Keys.F: cmd = PadCommand.Pictures; break;
                 case Keys.R: cmd = PadCommand.Random; break;
                 case Keys.D: cmd = PadCommand.BigPicture; break;
-                case Keys.M: cmd = PadCommand.Music; break;
+                case Keys.S: cmd = PadCommand.Music; break;
+                case Keys.M: Touch(); main.MusicButton(); return true;
                 case Keys.Escape: case Keys.Back: case Keys.F11: cmd = PadCommand.Back; break;
                 case Keys.T:
                     Touch();
@@ -265,7 +291,7 @@ namespace AmigaWinLauncher
             {
                 // The list's name, with the buttons that change it.
                 ViewItem view = views.FirstOrDefault(v => v.Key == settings.View);
-                g.DrawString("◄ LB    " + (view?.ToString() ?? "") + "    RB ►", big, accent, Grid.X, h / 40);
+                g.DrawString("◄ LB    " + (view?.ToString() ?? "") + "    RB ►" + (search.Length > 0 ? "    Search: " + search : ""), big, accent, Grid.X, h / 40);
 
                 // The pane behind the posters, then the posters of the visible rows.
                 Rectangle grid = Grid;
@@ -299,12 +325,29 @@ namespace AmigaWinLauncher
                     if (pic != null) g.DrawImage(pic, Theme.Fit(pic.Size, new Rectangle(info.X, y, info.Width, info.Bottom - y)));
                 }
 
+                // The search's letter board over the bottom of the posters, the chosen letter lit.
+                if (picking)
+                {
+                    int cell = grid.Width / 13, scale = Math.Max(1, cell / 16), top = grid.Bottom - 4 * cell;
+                    using (var pane = new SolidBrush(Color.FromArgb(255, theme.Inside))) g.FillRectangle(pane, grid.X, top, grid.Width, 4 * cell);
+                    AmigaFont.Draw(g, "SEARCH: " + search + "_", grid.X + cell / 4, top + cell / 4, theme.Accent2, scale);
+                    for (int i = 0; i < Letters.Length; i++)
+                    {
+                        int x = grid.X + i % 13 * cell, y = top + (i / 13 + 1) * cell;
+                        if (i == letter) g.FillRectangle(accent, x + 2, y + 2, cell - 4, cell - 4);
+                        AmigaFont.Draw(g, Letters[i].ToString(), x + (cell - 8 * scale) / 2, y + (cell - 8 * scale) / 2, Color.White, scale);
+                    }
+                }
+
                 // The bottom line: the buttons, then the launcher's last message.
-                string keys = "A / Enter play   X / C continue   Y / F favourite   B / Esc back   LB RB / Tab lists   R random   D attract   T theme: " + theme.Name;
-                g.DrawString(keys, text, ink, Grid.X, h - h / 12);
+                g.DrawString(KeyLine, text, ink, Grid.X, h - h / 12);
                 g.DrawString(status, text, white, Grid.X, h - h / 12 + text.Height + 4);
             }
         }
+
+        string KeyLine => picking
+            ? "d-pad + A / type: letter   B / Backspace delete   X / Enter done   B on empty: leave the search"
+            : "A / Enter play   X / C continue   Y / F favourite   B / Esc back   LB RB / Tab lists   Back / S search   R random   D attract   T theme: " + theme.Name;
 
         void PaintBackdrop(Graphics g, int w, int h)
         {
