@@ -19,6 +19,7 @@ namespace AmigaWinLauncher
         readonly MainForm main;
         readonly AppSettings settings;
         readonly Timer timer = new Timer { Interval = 50 };
+        readonly Bitmap ball = new Bitmap(64, 64);
         readonly Dictionary<LibraryEntry, Image> covers = new Dictionary<LibraryEntry, Image>();
         readonly List<(Rectangle Box, int Index)> hits = new List<(Rectangle, int)>();
         List<ViewItem> views = new List<ViewItem>();
@@ -53,6 +54,7 @@ namespace AmigaWinLauncher
             {
                 main.StatusShown -= OnStatus;
                 timer.Dispose();
+                ball.Dispose();
                 attract?.Close();
                 DropImages();
                 titleArt?.Dispose();
@@ -369,8 +371,7 @@ namespace AmigaWinLauncher
                 int x = (rnd.Next(w) - frame * speed * 2) % w;
                 g.FillRectangle(speed == 3 ? Brushes.White : Brushes.Gray, x < 0 ? x + w : x, rnd.Next(h), speed, speed);
             }
-            if (theme.Copper == null) return;
-            for (int i = 0; i < theme.Copper.Length; i++)
+            for (int i = 0; i < (theme.Copper?.Length ?? 0); i++)
             {
                 int y = (int)(h / 2 + Math.Sin(frame / 20.0 + i * 0.8) * h / 3);
                 var bar = new Rectangle(0, y, w, h / 40);
@@ -379,6 +380,29 @@ namespace AmigaWinLauncher
                     b.SetBlendTriangularShape(0.5f);
                     g.FillRectangle(b, bar);
                 }
+            }
+            // The Boing Ball bounces across the screen, its red and white checks rolling with it.
+            if (theme.Boing)
+            {
+                int r = h / 10, span = Math.Max(1, w - 2 * r), bx = Math.Abs(frame * 6 % (2 * span) - span), by = h * 3 / 4 - r - (int)(Math.Abs(Math.Sin(frame / 10.0)) * h / 2);
+                for (int y = 0; y < 64; y++)
+                    for (int x = 0; x < 64; x++)
+                    {
+                        double nx = (x - 31.5) / 32, ny = (y - 31.5) / 32, nz = 1 - nx * nx - ny * ny;
+                        if (nz <= 0) continue;
+                        int check = (int)Math.Floor((Math.Atan2(nx, Math.Sqrt(nz)) + (double)bx / r) * 8 / Math.PI) + (int)Math.Floor(Math.Asin(ny) * 8 / Math.PI);
+                        ball.SetPixel(x, y, (check & 1) == 0 ? Color.Red : Color.White);
+                    }
+                using (var shade = new SolidBrush(Color.FromArgb(90, 0, 0, 0))) g.FillEllipse(shade, bx + r / 3, by + r / 3, 2 * r, 2 * r);
+                g.DrawImage(ball, bx, by, 2 * r, 2 * r);
+            }
+            // The scroller: the selected game and the keys, waving along the bottom in the Amiga font.
+            string msg = (Selected == null ? "" : Selected.Title + " - " + Selected.SubLine.Replace('·', '-') + "   ***   ") + KeyLine + "   ***   ";
+            int scale = Math.Max(1, h / 400), left = w - frame * 4 * scale % (AmigaFont.Measure(msg, scale).Width + w);
+            for (int i = 0; i < msg.Length; i++)
+            {
+                int x = left + i * 8 * scale;
+                if (x > -8 * scale && x < w) AmigaFont.Draw(g, msg[i].ToString(), x, h - h / 9 + (int)(Math.Sin(x * 6.0 / w + frame / 5.0) * h / 80) - 4 * scale, Color.FromArgb(200, theme.Accent2), scale);
             }
         }
 
