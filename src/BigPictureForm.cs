@@ -15,14 +15,18 @@ namespace AmigaWinLauncher
     internal sealed class BigPictureForm : Form
     {
         const int Cols = 5;
+        const string Letters = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789 ";   // the search's letter board, 13 a row
         readonly MainForm main;
         readonly AppSettings settings;
         readonly Timer timer = new Timer { Interval = 50 };
+        readonly Bitmap ball = new Bitmap(64, 64);
         readonly Dictionary<LibraryEntry, Image> covers = new Dictionary<LibraryEntry, Image>();
         readonly List<(Rectangle Box, int Index)> hits = new List<(Rectangle, int)>();
         List<ViewItem> views = new List<ViewItem>();
         List<LibraryEntry> games = new List<LibraryEntry>();
-        int sel, firstRow, frame, picIndex, picEvery = 60;
+        int sel, firstRow, frame, picIndex, picEvery = 60, letter;
+        string search = "";
+        bool picking;
         LibraryEntry picsOf;
         BpTheme theme;
         Image titleArt, shot;
@@ -50,6 +54,7 @@ namespace AmigaWinLauncher
             {
                 main.StatusShown -= OnStatus;
                 timer.Dispose();
+                ball.Dispose();
                 attract?.Close();
                 DropImages();
                 titleArt?.Dispose();
@@ -71,7 +76,7 @@ namespace AmigaWinLauncher
             LibraryEntry was = Selected;
             views = Lists();
             if (!views.Any(v => v.Key == settings.View)) settings.View = "all";
-            games = main.ViewEntries(settings.View);
+            games = GameSearch.Filter(main.ViewEntries(settings.View), search, main.GenreLine);
             DropImages();
             picsOf = null;   // pictures taken in a game show on the way back
             firstRow = 0;
@@ -98,7 +103,10 @@ namespace AmigaWinLauncher
 
         public void Pad(PadCommand cmd)
         {
+            // The pad's commands come on PadNavigator's polling thread.
+            if (InvokeRequired) { BeginInvoke(new Action<PadCommand>(Pad), cmd); return; }
             Touch();
+            if (picking) { PadSearch(cmd); return; }
             LibraryEntry e = Selected;
             switch (cmd)
             {
@@ -119,14 +127,33 @@ namespace AmigaWinLauncher
                 case PadCommand.Pictures: if (e != null) { main.ToggleFavourite(e); Invalidate(); } break;
                 case PadCommand.Random: main.PlayRandom(games); break;
                 case PadCommand.BigPicture: StartAttract(); break;
-                case PadCommand.Music: main.MusicButton(); break;
-                case PadCommand.Back: Close(); break;
+                case PadCommand.Music: picking = true; Invalidate(); break;   // the pad's Back / Select button
+                case PadCommand.Back: if (search.Length > 0) Search(""); else Close(); break;
             }
         }
+
+        // The letter board: the d-pad moves, A picks, B deletes (and leaves on empty), X is done.
+        void PadSearch(PadCommand cmd)
+        {
+            int step = cmd == PadCommand.Left ? -1 : cmd == PadCommand.Right ? 1 : cmd == PadCommand.Up ? -13 : cmd == PadCommand.Down ? 13 : 0;
+            if (letter + step >= 0 && letter + step < Letters.Length) letter += step;
+            if (cmd == PadCommand.Accept) Search(search + Letters[letter]);
+            else if (cmd == PadCommand.Back && search.Length > 0) Search(search.Substring(0, search.Length - 1));
+            else if (cmd == PadCommand.Back || cmd == PadCommand.Continue) picking = false;
+            Invalidate();
+        }
+
+        void Search(string text) { search = text; Reload(); }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             PadCommand cmd;
+            if (picking && (keyData >= Keys.A && keyData <= Keys.Z || keyData >= Keys.D0 && keyData <= Keys.D9 || keyData == Keys.Space))
+            {
+                Touch();
+                Search(search + (char)keyData);
+                return true;
+            }
             switch (keyData)
             {
                 case Keys.Left: cmd = PadCommand.Left; break;
@@ -137,12 +164,13 @@ namespace AmigaWinLauncher
                 case Keys.PageDown: cmd = PadCommand.PageDown; break;
                 case Keys.Tab | Keys.Shift: cmd = PadCommand.PrevList; break;
                 case Keys.Tab: cmd = PadCommand.NextList; break;
-                case Keys.Enter: cmd = PadCommand.Accept; break;
+                case Keys.Enter: cmd = picking ? PadCommand.Continue : PadCommand.Accept; break;
                 case Keys.C: cmd = PadCommand.Continue; break;
                 case Keys.F: cmd = PadCommand.Pictures; break;
                 case Keys.R: cmd = PadCommand.Random; break;
                 case Keys.D: cmd = PadCommand.BigPicture; break;
-                case Keys.M: cmd = PadCommand.Music; break;
+                case Keys.S: cmd = PadCommand.Music; break;
+                case Keys.M: Touch(); main.MusicButton(); return true;
                 case Keys.Escape: case Keys.Back: case Keys.F11: cmd = PadCommand.Back; break;
                 case Keys.T:
                     Touch();
@@ -265,7 +293,7 @@ namespace AmigaWinLauncher
             {
                 // The list's name, with the buttons that change it.
                 ViewItem view = views.FirstOrDefault(v => v.Key == settings.View);
-                g.DrawString("◄ LB    " + (view?.ToString() ?? "") + "    RB ►", big, accent, Grid.X, h / 40);
+                g.DrawString("◄ LB    " + (view?.ToString() ?? "") + "    RB ►" + (search.Length > 0 ? "    Search: " + search : ""), big, accent, Grid.X, h / 40);
 
                 // The pane behind the posters, then the posters of the visible rows.
                 Rectangle grid = Grid;
@@ -299,12 +327,29 @@ namespace AmigaWinLauncher
                     if (pic != null) g.DrawImage(pic, Theme.Fit(pic.Size, new Rectangle(info.X, y, info.Width, info.Bottom - y)));
                 }
 
+                // The search's letter board over the bottom of the posters, the chosen letter lit.
+                if (picking)
+                {
+                    int cell = grid.Width / 13, scale = Math.Max(1, cell / 16), top = grid.Bottom - 4 * cell;
+                    using (var pane = new SolidBrush(Color.FromArgb(255, theme.Inside))) g.FillRectangle(pane, grid.X, top, grid.Width, 4 * cell);
+                    AmigaFont.Draw(g, "SEARCH: " + search + "_", grid.X + cell / 4, top + cell / 4, theme.Accent2, scale);
+                    for (int i = 0; i < Letters.Length; i++)
+                    {
+                        int x = grid.X + i % 13 * cell, y = top + (i / 13 + 1) * cell;
+                        if (i == letter) g.FillRectangle(accent, x + 2, y + 2, cell - 4, cell - 4);
+                        AmigaFont.Draw(g, Letters[i].ToString(), x + (cell - 8 * scale) / 2, y + (cell - 8 * scale) / 2, Color.White, scale);
+                    }
+                }
+
                 // The bottom line: the buttons, then the launcher's last message.
-                string keys = "A / Enter play   X / C continue   Y / F favourite   B / Esc back   LB RB / Tab lists   R random   D attract   T theme: " + theme.Name;
-                g.DrawString(keys, text, ink, Grid.X, h - h / 12);
+                g.DrawString(KeyLine, text, ink, Grid.X, h - h / 12);
                 g.DrawString(status, text, white, Grid.X, h - h / 12 + text.Height + 4);
             }
         }
+
+        string KeyLine => picking
+            ? "d-pad + A / type: letter   B / Backspace delete   X / Enter done   B on empty: leave the search"
+            : "A / Enter play   X / C continue   Y / F favourite   B / Esc back   LB RB / Tab lists   Back / S search   R random   D attract   T theme: " + theme.Name;
 
         void PaintBackdrop(Graphics g, int w, int h)
         {
@@ -326,8 +371,7 @@ namespace AmigaWinLauncher
                 int x = (rnd.Next(w) - frame * speed * 2) % w;
                 g.FillRectangle(speed == 3 ? Brushes.White : Brushes.Gray, x < 0 ? x + w : x, rnd.Next(h), speed, speed);
             }
-            if (theme.Copper == null) return;
-            for (int i = 0; i < theme.Copper.Length; i++)
+            for (int i = 0; i < (theme.Copper?.Length ?? 0); i++)
             {
                 int y = (int)(h / 2 + Math.Sin(frame / 20.0 + i * 0.8) * h / 3);
                 var bar = new Rectangle(0, y, w, h / 40);
@@ -336,6 +380,29 @@ namespace AmigaWinLauncher
                     b.SetBlendTriangularShape(0.5f);
                     g.FillRectangle(b, bar);
                 }
+            }
+            // The Boing Ball bounces across the screen, its red and white checks rolling with it.
+            if (theme.Boing)
+            {
+                int r = h / 10, span = Math.Max(1, w - 2 * r), bx = Math.Abs(frame * 6 % (2 * span) - span), by = h * 3 / 4 - r - (int)(Math.Abs(Math.Sin(frame / 10.0)) * h / 2);
+                for (int y = 0; y < 64; y++)
+                    for (int x = 0; x < 64; x++)
+                    {
+                        double nx = (x - 31.5) / 32, ny = (y - 31.5) / 32, nz = 1 - nx * nx - ny * ny;
+                        if (nz <= 0) continue;
+                        int check = (int)Math.Floor((Math.Atan2(nx, Math.Sqrt(nz)) + (double)bx / r) * 8 / Math.PI) + (int)Math.Floor(Math.Asin(ny) * 8 / Math.PI);
+                        ball.SetPixel(x, y, (check & 1) == 0 ? Color.Red : Color.White);
+                    }
+                using (var shade = new SolidBrush(Color.FromArgb(90, 0, 0, 0))) g.FillEllipse(shade, bx + r / 3, by + r / 3, 2 * r, 2 * r);
+                g.DrawImage(ball, bx, by, 2 * r, 2 * r);
+            }
+            // The scroller: the selected game and the keys, waving along the bottom in the Amiga font.
+            string msg = (Selected == null ? "" : Selected.Title + " - " + Selected.SubLine.Replace('·', '-') + "   ***   ") + KeyLine + "   ***   ";
+            int scale = Math.Max(1, h / 400), left = w - frame * 4 * scale % (AmigaFont.Measure(msg, scale).Width + w);
+            for (int i = 0; i < msg.Length; i++)
+            {
+                int x = left + i * 8 * scale;
+                if (x > -8 * scale && x < w) AmigaFont.Draw(g, msg[i].ToString(), x, h - h / 9 + (int)(Math.Sin(x * 6.0 / w + frame / 5.0) * h / 80) - 4 * scale, Color.FromArgb(200, theme.Accent2), scale);
             }
         }
 
