@@ -103,8 +103,6 @@ namespace AmigaWinLauncher
 
         public void Pad(PadCommand cmd)
         {
-            // The pad's commands come on PadNavigator's polling thread.
-            if (InvokeRequired) { BeginInvoke(new Action<PadCommand>(Pad), cmd); return; }
             Touch();
             if (picking) { PadSearch(cmd); return; }
             LibraryEntry e = Selected;

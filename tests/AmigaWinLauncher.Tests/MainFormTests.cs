@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -31,8 +32,16 @@ namespace AmigaWinLauncher.Tests
             try { Directory.Delete(dir, true); } catch { }
         }
 
-        static T Field<T>(MainForm form, string name) =>
-            (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        static T Field<T>(object o, string name) =>
+            (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        // Presses pad buttons as a pad does: PadNavigator raises them on its polling thread.
+        static void Press(MainForm form, params PadCommand[] cmds)
+        {
+            var raise = Field<Action<PadCommand>>(Field<PadNavigator>(form, "nav"), "Command");
+            var t = new Thread(() => { foreach (var c in cmds) raise(c); });
+            t.Start(); t.Join();
+        }
 
         static bool Pump(Func<bool> done)
         {
@@ -94,13 +103,26 @@ namespace AmigaWinLauncher.Tests
             AdfInfo.CreateBlank(Path.Combine(dir, "games", "Beta Run (1990)(Stand-in).adf"), "Beta");
             using (var form = Open())
             {
-                // A pad's press comes from PadNavigator's polling thread.
-                var nav = Field<PadNavigator>(form, "nav");
-                var raise = (Action<PadCommand>)typeof(PadNavigator).GetField("Command", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nav);
-                var t = new Thread(() => raise(PadCommand.Down));
-                t.Start(); t.Join();
+                Press(form, PadCommand.Down);
                 // currentFor is set once the game panel has loaded the game.
                 Assert.True(Pump(() => Field<LibraryEntry>(form, "currentFor")?.Title == "Beta Run"));
+            }
+        }
+
+        [Fact]
+        public void BigPictureSearchFromThePadNarrowsTheGrid()
+        {
+            foreach (string t in new[] { "Lemmings", "Lotus", "Zool" }) AdfInfo.CreateBlank(Path.Combine(dir, "games", t + " (1991)(Stand-in).adf"), t);
+            using (var form = Open())
+            {
+                form.OpenBigPicture();
+                var big = Field<BigPictureForm>(form, "bigPicture");
+                Assert.True(Pump(() => Form.ActiveForm == big));
+                // Back / Select opens the search; down, down, left to Z, A picks it, X is done.
+                Press(form, PadCommand.Music, PadCommand.Down, PadCommand.Down, PadCommand.Left, PadCommand.Accept, PadCommand.Continue);
+                Assert.True(Pump(() => !Field<bool>(big, "picking") && Field<List<LibraryEntry>>(big, "games").Count < 3));
+                Assert.Equal(new[] { "Zool" }, Field<List<LibraryEntry>>(big, "games").Select(e => e.Title));
+                big.Close();
             }
         }
 
