@@ -94,15 +94,17 @@ namespace AmigaWinLauncher
                 // batch.
                 get.Enabled = false;
                 int ok = 0;
+                var failed = new List<string>();
                 foreach (var d in picked)
                 {
-                    status.Text = string.Format("Downloading {0} ({1} of {2})...", d.Name, ok + 1, picked.Count);
-                    // A failure shows its message and the loop goes on to the next pick; ok counts
-                    // only successes.
+                    status.Text = string.Format("Downloading {0} ({1} of {2})...", d.Name, ok + failed.Count + 1, picked.Count);
+                    // A failure is kept for the summary and the loop goes on to the next pick; ok
+                    // counts only successes.
                     try { await AmigaPd.DownloadAsync(d); ok++; Downloaded = true; }
-                    catch (Exception e) { status.Text = d.Name + ": " + e.Message; }
+                    catch (Exception e) { failed.Add(d.Name + ": " + e.Message); }
                 }
-                status.Text = string.Format("{0} downloaded into Games\\PD Games - they are in the \"PD games\" list.", ok);
+                status.Text = string.Format("{0} downloaded into Games\\PD Games - they are in the \"PD games\" list.", ok)
+                    + (failed.Count > 0 ? " Failed: " + string.Join("; ", failed.ToArray()) : "");
                 // Refilled so the downloaded column shows the new files.
                 get.Enabled = true; Fill();
             };
@@ -115,7 +117,8 @@ namespace AmigaWinLauncher
                     if (d != null) openUrl(d.Page);
                 }
             };
-            status.AutoSize = true; status.ForeColor = Ui.Grey;
+            // Wraps within the row, so a long summary (failures included) stays in sight.
+            status.AutoSize = true; status.ForeColor = Ui.Grey; status.MaximumSize = new Size(400, 0);
             status.Margin = new Padding(0, 10, 20, 0);
             // With RightToLeft flow the first control added lands rightmost: Close at the right
             // edge, the status text leftmost.

@@ -73,8 +73,9 @@ namespace AmigaWinLauncher
                     ii.fIcon = false; ii.xHotspot = 0; ii.yHotspot = 0;
                     IntPtr cur = CreateIconIndirect(ref ii);
                     // The temporary icon is freed once CreateIconIndirect has built the cursor
-                    // from its bitmaps.
+                    // from its bitmaps, and so are the copies of them GetIconInfo handed out.
                     DestroyIcon(hicon);
+                    DeleteObject(ii.hbmMask); DeleteObject(ii.hbmColor);
                     // A failed cursor, like any exception below, leaves the system arrow instead.
                     return cur != IntPtr.Zero ? new Cursor(cur) : Cursors.Default;
                 }
@@ -94,6 +95,7 @@ namespace AmigaWinLauncher
         [DllImport("user32.dll")] private static extern bool GetIconInfo(IntPtr icon, out ICONINFO info);
         [DllImport("user32.dll")] private static extern IntPtr CreateIconIndirect(ref ICONINFO info);
         [DllImport("user32.dll")] private static extern bool DestroyIcon(IntPtr icon);
+        [DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr obj);
 
         // A gadget with the Workbench look, and pressable
         public static void StyleButton(Button b, bool primary = false)

@@ -263,12 +263,15 @@ namespace AmigaWinLauncher {
             Shown += async (_, __) => await Search();
         }
 
+        int searches;
         async System.Threading.Tasks.Task Search() {
             info.Text = "Searching…";
             // Old results are cleared before the await, so the list stays empty until the new hits
-            // arrive.
+            // arrive; hits of a search that a newer one has replaced are dropped.
             results.Items.Clear();
+            int mine = ++searches;
             var hits = await ArtService.SearchAsync(query.Text.Trim());
+            if (mine != searches) return;
             foreach (var h in hits) results.Items.Add(h);
             results.DisplayMember = "Title";
             // Selecting the first hit lets "Use this" work without a click.

@@ -121,14 +121,18 @@ internal sealed class AutoSwap : IDisposable
 				// This returns only text added since the last read, because the stream keeps its
 				// place.
 				var chunk = reader.ReadToEnd();
-				if (chunk.Length == 0) { Decide(); continue; }
+				if (chunk.Length == 0) { lock (reads) Decide(); continue; }
 				chunk = carry + chunk;
 				var cut = chunk.LastIndexOf('\n');
 				// A partial last line waits in carry until the rest arrives. For example, "a\nb"
 				// parses "a" and keeps "b".
 				carry = cut < 0 ? chunk : chunk[(cut + 1)..];
-				if (cut < 0) { Decide(); continue; }
+				if (cut < 0) { lock (reads) Decide(); continue; }
 
+				// Held while the reads and the state change, since ForceSearch changes them from the
+				// launcher's thread.
+				lock (reads)
+				{
 				foreach (Match m in ReadLine.Matches(chunk[..cut]))
 				{
 					var frame = int.Parse(m.Groups[1].Value);
@@ -145,6 +149,7 @@ internal sealed class AutoSwap : IDisposable
 				// Dropping the oldest half keeps the list bounded.
 				if (reads.Count > 4000) reads.RemoveRange(0, 2000);
 				Decide();
+				}
 			}
 		}
 		catch { /* the launcher goes on without automatic disk handling */ }
@@ -377,6 +382,8 @@ internal sealed class AutoSwap : IDisposable
 	/// </summary>
 	public void ForceSearch()
 	{
+		lock (reads)
+		{
 		// The tracks of the last twelve reads from DF0 stand in for the loop.
 		loopTracks = new HashSet<int>(reads.Skip(Math.Max(0, reads.Count - 12)).Select(r => r.track));
 		originalDisk = plan.Disks.IndexOf(plan.Drives[0]);
@@ -384,6 +391,7 @@ internal sealed class AutoSwap : IDisposable
 		// Unlike the automatic search, only game disks are tried here, not save disks.
 		candidates.AddRange(GameDisks().Where(i => i != originalDisk));
 		if (candidates.Count > 0) TryNext();
+		}
 	}
 
 	private enum State { Watching, Probing, Settled, Cooldown }

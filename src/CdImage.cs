@@ -67,9 +67,12 @@ namespace AmigaWinLauncher {
                 else if (ext == ".chd" || ext == ".nrg") return ByName(path);
                 if (!System.IO.File.Exists(image)) return ByName(path);
                 using (var f = new FileStream(image, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
-                    // An image whose length fits raw 2352-byte sectors but not 2048-byte ones
-                    // carries a 16-byte sync and header before the data of each sector.
-                    if ((ext == ".ccd" || ext == ".mds") && f.Length % 2352 == 0 && f.Length % 2048 != 0) { sector = 2352; skip = 16; }
+                    // An image whose length fits raw 2352-byte sectors but not 2048-byte ones, or
+                    // fits both and starts with the raw sync (00, ten FFs, 00), carries a 16-byte
+                    // sync and header before the data of each sector.
+                    byte[] head = ReadSectors(0, 1, f, 2048, 0);
+                    bool sync = head[0] == 0 && head[11] == 0 && head.Skip(1).Take(10).All(x => x == 0xFF);
+                    if ((ext == ".ccd" || ext == ".mds") && f.Length % 2352 == 0 && (f.Length % 2048 != 0 || sync)) { sector = 2352; skip = 16; }
                     // Sector 16 holds the primary volume descriptor.
                     byte[] b = ReadSectors(16, 1, f, sector, skip);
                     if (b[0] != 1 || Encoding.ASCII.GetString(b, 1, 5) != "CD001") return ByName(path);

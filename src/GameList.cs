@@ -41,7 +41,8 @@ namespace AmigaWinLauncher
         public void ForgetThumb(string key)
         {
             // Removing the key, not storing null, marks it as never looked up, so the cover path
-            // is resolved again.
+            // is resolved again. The dropped bitmap is disposed.
+            if (thumbs.TryGetValue(key, out Image old)) old?.Dispose();
             thumbs.Remove(key);
             Invalidate();
         }

@@ -79,8 +79,9 @@ namespace AmigaWinLauncher {
                         var t = line.Split('\t');
                         // A row has four tab-separated fields: key, tags, players, manual.
                         if (t.Length < 4) continue;
-                        // A "-" in the tags field restores a game that has no meta as null.
-                        Cache[t[0]] = t[1] == "-" ? null : new Info {
+                        // A "-" in the tags field restores a game that has no meta as null; a
+                        // "?" (meta never looked for) leaves it out, so its meta.txt is still read.
+                        if (t[1] != "?") Cache[t[0]] = t[1] == "-" ? null : new Info {
                             Tags = t[1].Split(',').Where(x => x.Length > 0).ToArray(),
                             Players = int.TryParse(t[2], out int p) ? p : 0
                         };
@@ -103,10 +104,10 @@ namespace AmigaWinLauncher {
                 Dictionary<string, bool> m;
                 lock (manuals) m = new Dictionary<string, bool>(manuals);
                 // A key can come from either map; a tags 2, manual true row is written as
-                // "key\tplatform,arcade\t2\t1".
+                // "key\tplatform,arcade\t2\t1", and a key with no meta entry gets "?" for its tags.
                 lines = Cache.Keys.Concat(m.Keys).Distinct().Select(k => {
-                    Info i; Cache.TryGetValue(k, out i);
-                    return k + "\t" + (i == null ? "-" : string.Join(",", i.Tags)) + "\t" + (i != null ? i.Players : 0) + "\t" + (m.TryGetValue(k, out bool man) ? (man ? "1" : "0") : "?");
+                    Info i; bool seen = Cache.TryGetValue(k, out i);
+                    return k + "\t" + (!seen ? "?" : i == null ? "-" : string.Join(",", i.Tags)) + "\t" + (i != null ? i.Players : 0) + "\t" + (m.TryGetValue(k, out bool man) ? (man ? "1" : "0") : "?");
                 }).ToArray();
             }
             // The lines are built under the locks but written outside them; write errors are

@@ -180,7 +180,7 @@ sealed class LibraryIndex
                 if (title.Length == 0) title = Compat.Contains(parsed.Title, ' ') ? parsed.Title : System.Text.RegularExpressions.Regex.Replace(parsed.Title, @"(?<=[a-z])(?=[A-Z0-9])|(?<=[A-Z])(?=[A-Z][a-z])|(?<=[A-Za-z])(?=\d)", " ");
                 var year = w != null ? System.Text.RegularExpressions.Regex.Match(w.Copy, @"(19|20)\d\d").Value : "";
                 var e = Get(map, "whd", title, EntryKind.WhdLoad);
-                e.Sources.Add(slave);
+                if (!e.Sources.Contains(slave, StringComparer.OrdinalIgnoreCase)) e.Sources.Add(slave);
                 if (e.Year == "") e.Year = year;
                 e.Aga |= w?.ReqAga == true || parsed.Aga;
             }

@@ -24,15 +24,15 @@ namespace AmigaWinLauncher
 			// started can be told apart and dropped.
 			whdFor = g;
 			// Taken before the await, so the verdict is stored for the entry that was open when
-			// the check was asked for.
-			var asked = entry;
+			// the check was asked for (and whose sources the game came from).
+			var asked = ReferenceEquals(currentFor, entry) ? entry : null;
 
 			WhdUpdates.Update u;
 			try { u = await WhdUpdates.CheckAsync(settings, sl, g.Path, false); }
 			catch (Exception ex) { Log.Write("whdload.de check: " + ex.Message); return; }
 
 			// The verdict is worth keeping whatever happened since - even if the user has moved to another game.
-			if (asked != null && ReferenceEquals(currentFor, asked))
+			if (asked != null)
 			{
 				WhdUpdates.Remember(settings, asked, u);
 				gameList.Invalidate();

@@ -233,13 +233,16 @@ namespace AmigaWinLauncher
             }
             catch (Exception ex)
             {
-                UseWaitCursor = false;
+                // The wait cursor belongs to the newest load, which may still be running.
                 if (seq == loadSeq)
+                {
+                    UseWaitCursor = false;
                     SetStatus("Could not read that game: " + ex.Message, Warn);
+                }
                 return false;
             }
-            UseWaitCursor = false;
             if (seq != loadSeq) return false;   // a different game took over in the meantime
+            UseWaitCursor = false;
 
             current = r;
             currentFor = entry;

@@ -206,6 +206,8 @@ namespace AmigaWinLauncher {
                 item.Click += (_, __) => SwitchLook(key);
                 menu.Items.Add(item);
             }
+            // Disposed once closed, after a clicked item has run.
+            menu.Closed += (_, __) => BeginInvoke((Action)menu.Dispose);
             menu.Show(lookButton, new Point(0, lookButton.Height));
         }
 

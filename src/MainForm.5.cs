@@ -170,7 +170,9 @@ internal sealed partial class MainForm : Form
                 button.Padding = new Padding(6, 0, 6, 0);
                 button.Height = 28;
                 button.Margin = new Padding(2, 3, 2, 3);
-                new ToolTip().SetToolTip(button, "The game's reviews in the Amiga magazines - each opens its article (with the scanned pages) in the Amiga Magazine Rack");
+                var tip = new ToolTip();
+                tip.SetToolTip(button, "The game's reviews in the Amiga magazines - each opens its article (with the scanned pages) in the Amiga Magazine Rack");
+                button.Disposed += (_, _) => tip.Dispose();
                 button.Click += async (_, _) =>
                 {
                     button.Enabled = false;

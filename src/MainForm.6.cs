@@ -584,6 +584,8 @@ namespace AmigaWinLauncher
                 ? "► New downloads in \"" + Path.GetFileName(settings.WatchFolder) + "\" are added automatically"
                 : "► Download watching is off (Settings)";
             menu.Items.Add(watching).Enabled = false;
+            // Disposed once closed, after a clicked item has run.
+            menu.Closed += (s, e) => BeginInvoke((Action)menu.Dispose);
             menu.Show(getButton, new Point(0, getButton.Height));
         }
 

@@ -17,7 +17,9 @@ namespace AmigaWinLauncher
             loadingUi = true;
             optionGrid.SuspendLayout();
             // Styles and the row count are reset too, so the new rows are appended from row zero
-            // and no empty rows are left from the previous game.
+            // and no empty rows are left from the previous game. Clear does not dispose the
+            // removed rows, so they are disposed here first.
+            foreach (var old in optionGrid.Controls.Cast<Control>().ToList()) old.Dispose();
             optionGrid.Controls.Clear();
             optionGrid.RowStyles.Clear();
             optionGrid.RowCount = 0;

@@ -95,7 +95,7 @@ namespace AmigaWinLauncher
             IntPtr h;
             // uint.MaxValue is WAVE_MAPPER, the default output device. No callback is given, so a
             // returned buffer is found by polling the WHDR_DONE flag of each header.
-            if (waveOutOpen(out h, uint.MaxValue, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0) return;
+            if (waveOutOpen(out h, uint.MaxValue, ref fmt, IntPtr.Zero, IntPtr.Zero, 0) != 0) { (v.Song as IDisposable)?.Dispose(); return; }
 
             int hdrSize = Marshal.SizeOf(typeof(WAVEHDR));
             // Two channels of two bytes: 4096 frames make 16384 bytes per buffer.
@@ -151,7 +151,7 @@ namespace AmigaWinLauncher
                         Marshal.WriteInt32(hdrs[i], flagsOff,
                             Marshal.ReadInt32(hdrs[i], flagsOff) & ~(int)WHDR_DONE);
                         waveOutWrite(h, hdrs[i], hdrSize);
-                        BuffersPlayed++;
+                        Interlocked.Increment(ref BuffersPlayed);
                         any = true;
 
                         if (v.Song.Ended && !announced && !v.Stopping)
@@ -167,7 +167,8 @@ namespace AmigaWinLauncher
                     if (!any) Thread.Sleep(15);
                 }
             }
-            catch { }
+            // A song that fails to render ends its thread; it then no longer counts as playing.
+            catch { lock (gate) if (current == v) current = null; }
             finally
             {
                 // Reset hands every queued buffer back, which has to happen before the headers are
@@ -191,6 +192,7 @@ namespace AmigaWinLauncher
         {
             var song = Open(module, "") ?? throw new System.IO.InvalidDataException("not a playable module");
             var chunk = new short[Frames * 2];
+            using (song as IDisposable)
             using (var w = new System.IO.BinaryWriter(System.IO.File.Create(path)))
             {
                 // total counts frames of 4 bytes: 60 seconds is 2,646,000 frames and 10,584,000
@@ -214,7 +216,6 @@ namespace AmigaWinLauncher
                     song.Render(chunk, n, 0.6f);
                     for (int i = 0; i < n * 2; i++) w.Write(chunk[i]);
                 }
-                (song as IDisposable)?.Dispose();
             }
         }
 

@@ -107,13 +107,15 @@ namespace AmigaWinLauncher {
             // The "d:"/"g:" prefix keeps a demo and a game with the same title key apart.
             foreach (var g in all.GroupBy(i => (i.Demo ? "d:" : "g:") + LibraryEntry.TitleKey(i.Title))) {
                 // OrderBy is stable, so on a tie the item from "found" beats a kept one. The
-                // chosen item is changed in place, taking the first picture and price any other
-                // item of its group has.
+                // chosen item is changed in place, taking the first picture, price and download
+                // path any other item of its group has.
                 var best = g.OrderByDescending(i => i.Download.Length > 0).ThenByDescending(i => i.Source == "itch.io").First();
                 if (best.Image.Length == 0)
                     best.Image = g.Select(i => i.Image).FirstOrDefault(x => x.Length > 0) ?? "";
                 if (best.Price.Length == 0)
                     best.Price = g.Select(i => i.Price).FirstOrDefault(x => x.Length > 0) ?? "";
+                if (best.Local.Length == 0)
+                    best.Local = g.Select(i => i.Local).FirstOrDefault(x => x.Length > 0) ?? "";
                 seen.Add(best);
             }
             // Dates are "yyyy-MM-dd" text, so an ordinal sort is date order. Items whose date

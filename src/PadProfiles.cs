@@ -347,7 +347,7 @@ namespace AmigaWinLauncher
         }
 
         // Asked again when the pad is next read.
-        public static void Refresh() { current = null; currentId = -1; currentAt = DateTime.MinValue; profiles.Clear(); }
+        public static void Refresh() { current = null; currentId = -1; currentAt = DateTime.MinValue; lock (profiles) profiles.Clear(); }
 
         // The pad profile for one device index, kept until it is forgotten.
         public static PadProfile Cached(int id)

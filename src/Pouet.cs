@@ -182,12 +182,12 @@ namespace AmigaWinLauncher
         public static bool Have(Prod p)
         {
             // The year is left out of the prefix, so a file matches whether or not a year was
-            // saved in its name.
+            // saved in its name. The prefix is made safe and capped as SaveName does.
+            string prefix = Regex.Replace(p.Name
+                        + (p.Group.Length > 0 ? " (" + p.Group + ")" : ""), @"[\\/:*?""<>|]", " ");
+            if (prefix.Length > 120) prefix = prefix.Substring(0, 120).Trim();
             return Directory.Exists(Folder) && Directory.GetFiles(Folder)
-                .Any(f => Path.GetFileName(f).StartsWith(
-                    Regex.Replace(p.Name, @"[\\/:*?""<>|]", " ")
-                        + (p.Group.Length > 0 ? " (" + p.Group + ")" : ""),
-                    StringComparison.OrdinalIgnoreCase));
+                .Any(f => Path.GetFileName(f).StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
         }
 
         /// Downloads the production's file into <see cref="Folder"/> under <see cref="SaveName"/>.

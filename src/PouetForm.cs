@@ -83,16 +83,19 @@ namespace AmigaWinLauncher
                 get.Enabled = false;
                 int done = 0;
                 var none = new List<Pouet.Prod>();
+                var failed = new List<string>();
                 foreach (var p in chosen)
                 {
-                    // For example, after 2 downloads and 1 prod with no file, this reads "4 of N".
-                    status.Text = $"Downloading {p.Name} ({done + none.Count + 1} of {chosen.Count})...";
-                    // A null result means Pouët has no file for that prod; an exception only shows
-                    // its message, and the loop goes on to the next prod.
+                    // For example, after 2 downloads, 1 prod with no file and 1 failure, this reads
+                    // "5 of N".
+                    status.Text = $"Downloading {p.Name} ({done + none.Count + failed.Count + 1} of {chosen.Count})...";
+                    // A null result means Pouët has no file for that prod; an exception is kept for
+                    // the summary, and the loop goes on to the next prod.
                     try { if (await Pouet.DownloadAsync(p) != null) { done++; Downloaded = true; } else none.Add(p); }
-                    catch (Exception ex) { status.Text = p.Name + ": " + ex.Message; }
+                    catch (Exception ex) { failed.Add(p.Name + ": " + ex.Message); }
                 }
-                status.Text = done + " downloaded into Games\\Demos" + (none.Count > 0 ? "; no file on Pouët for " + string.Join(", ", none.Select(p => p.Name).ToArray()) + " - their pages have the links." : ".");
+                status.Text = done + " downloaded into Games\\Demos" + (none.Count > 0 ? "; no file on Pouët for " + string.Join(", ", none.Select(p => p.Name).ToArray()) + " - their pages have the links." : ".")
+                    + (failed.Count > 0 ? " Failed: " + string.Join("; ", failed.ToArray()) : "");
                 get.Enabled = true;
                 // Rebuilt so the last column shows the new downloads.
                 Refill();
@@ -122,7 +125,8 @@ namespace AmigaWinLauncher
 
         private async Task Load(bool reset)
         {
-            var q = query.Text.Trim();
+            // "Next 25" (no reset) pages the best-rated list, whatever the search box holds.
+            var q = reset ? query.Text.Trim() : "";
             // A reset starts over from page 1 with an empty list; otherwise new results are
             // appended to the ones shown.
             if (reset) { shown.Clear(); page = 1; }

@@ -241,7 +241,7 @@ namespace AmigaWinLauncher
                     }
                     case 10: VolSlide(x, up, dn); break;
                     case 14:
-                        if (up == 9 && dn > 0 && (tick % dn) == 0) x.Pos = 0;
+                        if (up == 9 && dn > 0 && (tick % dn) == 0) { x.Pos = 0; x.On = x.S != null && x.S.Len > 0; }
                         else if (up == 12 && tick == dn) { x.Vol = 0; x.OutVol = 0; }
                         break;
                 }

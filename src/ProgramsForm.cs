@@ -62,6 +62,7 @@ namespace AmigaWinLauncher {
                 var link = Btn(p2.Free ? "Aminet page" : "Where to get it", Ui.Blue, 130);
                 link.Location = new Point(inner - 280, 34);
                 var tip = new ToolTip(); tip.SetToolTip(link, p2.LinkText + "\n" + p2.Link);
+                link.Disposed += delegate { tip.Dispose(); };
                 link.Click += delegate { openUrl(p2.Link); };
                 card.Controls.Add(link);
                 if (p2.Free) {
@@ -101,8 +102,9 @@ namespace AmigaWinLauncher {
             // The filling panel is added first, so it is docked last and gets only the space left
             // by the note and the button bar.
             Controls.Add(catalogue); Controls.Add(note); Controls.Add(actions);
-            // Escape clicks Close, so it gives the same dialog result.
+            // Escape clicks Close, so it gives the same dialog result; so does the title bar's close.
             CancelButton = close;
+            FormClosing += delegate { if (Downloaded) DialogResult = DialogResult.OK; };
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace AmigaWinLauncher
             {
                 if (tree.From.Length == 0 || !Directory.Exists(tree.From)) continue;
                 // a files folder inside the game folder is already covered by the game folder's lap
-                if (tree.To != dest && filesDir.StartsWith(workDir, StringComparison.OrdinalIgnoreCase)) continue;
+                if (tree.To != dest && (filesDir + Path.DirectorySeparatorChar).StartsWith(workDir.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                 int found = 0;
                 foreach (var f in SafeFiles(tree.From))
                 {

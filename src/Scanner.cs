@@ -137,10 +137,10 @@ static class Scanner
         {
             // The marker is written only after every archive and nested archive has been unpacked.
             // If it is missing, an earlier run stopped partway, and the files folder is wiped and
-            // rebuilt.
+            // rebuilt; so it is when the files folder itself is gone.
             string markPath = Path.Combine(workDir, ".extracted");
             if (forceFresh && Directory.Exists(filesDir)) { Directory.Delete(filesDir, true); File.Delete(markPath); }
-            if (!File.Exists(markPath))
+            if (!File.Exists(markPath) || !Directory.Exists(filesDir))
             {
                 if (Directory.Exists(filesDir)) Directory.Delete(filesDir, true);
                 Directory.CreateDirectory(filesDir);
@@ -206,8 +206,15 @@ static class Scanner
         try
         {
             Lha.Extract(src, staging);
+            // A folder that an earlier archive already put there gets this archive's files added.
             foreach (string d in Directory.GetDirectories(staging))
-                Directory.Move(d, Path.Combine(dest, Path.GetFileName(d)));
+                if (!Directory.Exists(Path.Combine(dest, Path.GetFileName(d)))) Directory.Move(d, Path.Combine(dest, Path.GetFileName(d)));
+                else foreach (string f in Directory.GetFiles(d, "*", SearchOption.AllDirectories))
+                {
+                    string t = Path.Combine(dest, f.Substring(staging.Length + 1));
+                    Directory.CreateDirectory(Path.GetDirectoryName(t)!);
+                    Compat.MoveOverwrite(f, t);
+                }
             foreach (string f in Directory.GetFiles(staging))
                 Compat.MoveOverwrite(f, Path.Combine(dest, Path.GetFileName(f)));
             Directory.Delete(staging, true);

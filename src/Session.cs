@@ -45,12 +45,12 @@ namespace AmigaWinLauncher
             {
                 // Polls every 250 ms, 40 times at most (about 10 s), and stops once a pipe is
                 // found or WinUAE exits. From the 14th try, about 3.5 s in, any WinUAE pipe is
-                // accepted.
+                // accepted while no other WinUAE copy is running, so it can only be this one's.
                 for (int i = 0; i < 40 && s.pipe == null && !p.HasExited; i++)
                 {
                     await TaskEx.Delay(250);
                     s.pipe = Pipes().Except(before).FirstOrDefault()
-                          ?? (i > 12 ? Pipes().FirstOrDefault() : null);   // late enough: take any WinUAE pipe there is
+                          ?? (i > 12 && Process.GetProcessesByName(p.ProcessName).All(o => o.Id == p.Id) ? Pipes().FirstOrDefault() : null);   // late enough: take any WinUAE pipe there is
                 }
             });
 

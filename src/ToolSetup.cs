@@ -241,7 +241,8 @@ namespace AmigaWinLauncher {
 
         static void CopyIfNewer(string src, string dst) {
             if (!File.Exists(src)) return;
-            if (File.Exists(dst) && new FileInfo(dst).Length == new FileInfo(src).Length) return;
+            if (File.Exists(dst) && new FileInfo(dst).Length == new FileInfo(src).Length
+                && File.GetLastWriteTimeUtc(dst) >= File.GetLastWriteTimeUtc(src)) return;
             File.Copy(src, dst, true);
         }
     }

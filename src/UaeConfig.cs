@@ -354,7 +354,7 @@ namespace AmigaWinLauncher
             K("cpu_cycle_exact", exact ? "true" : "false");
             // Immediate blits from the database turn blitter cycle-exactness off, except in
             // Compatible mode.
-            K("blitter_cycle_exact", exact && !ht.BlitterImmediate ? "true" : "false");
+            K("blitter_cycle_exact", exact && (!ht.BlitterImmediate || o.Accuracy == Accuracy.Compatible) ? "true" : "false");
             K("immediate_blits", ht.BlitterImmediate && o.Accuracy != Accuracy.Compatible ? "true" : "false");
             if (jit) { K("cachesize", 8192); K("comp_trustbyte", "indirect"); }
             K("collision_level", "playfields");     // some games read sprite/playfield collisions
@@ -532,7 +532,7 @@ namespace AmigaWinLauncher
                     NamePad($"{k + 1}", other[k]);
                 }
             p.PadsText = $"player 1 = {PadName(padIndex)} (J{padIndex})"
-                + (p2.StartsWith("joy") && int.TryParse(p2.Substring(3), out int i3) ? $", player 2 = {PadName(i3)} (J{i3})" : ", mouse in port 1")
+                + (p2.StartsWith("joy") && int.TryParse(p2.Substring(3), out int i3) ? $", player 2 = {PadName(i3)} (J{i3})" : p2 == "mouse" ? ", mouse in port 1" : $", player 2 = keyboard ({p2}) in port 1")
                 + (p.Hints.Players >= 3 && other.Count > 1 ? ", players 3-4 = " + string.Join("/", other.Skip(1).Take(2).Select(i => "joy" + i)) : "");
             K("joyport1autofire", "none");
             K("input.mouse_speed", o.Mouse switch { MouseFeel.Slow => 15, MouseFeel.Medium => 40, MouseFeel.Fast => 60, MouseFeel.Windows => 100, _ => 25 });

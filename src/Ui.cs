@@ -153,11 +153,12 @@ namespace AmigaWinLauncher
         {
             Current = Desktop;
             var (dark, accent) = ReadDesktop();
+            // For example "dark" followed by the accent's ARGB value as a signed decimal. Taken
+            // before a forced mode, so DesktopChanged compares Windows with Windows.
+            desktopSeen = (dark ? "dark" : "light") + accent.ToArgb();
             // Only the mode is forced; the accent is still read from Windows.
             if (forceDark.HasValue) dark = forceDark.Value;
             DarkDesktop = dark;
-            // For example "dark" followed by the accent's ARGB value as a signed decimal.
-            desktopSeen = (dark ? "dark" : "light") + accent.ToArgb();
 
             // Blue and DarkBlue must be set before the accent is fitted below, since Readable
             // tests against them.

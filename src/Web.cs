@@ -40,7 +40,7 @@ namespace AmigaWinLauncher {
         req.Method = "HEAD"; req.Timeout = 8000; req.UserAgent = UserAgent;
         using (req.GetResponse()) { }
         secure = true;
-      } catch (WebException we) when (we.Response != null) { secure = true; /* any HTTP answer, error status included, proves the https stack works */ }
+      } catch (WebException we) when (we.Response != null) { we.Response.Dispose(); secure = true; /* any HTTP answer, error status included, proves the https stack works */ }
       catch { secure = false; }
       return secure.Value;
     }
@@ -124,13 +124,14 @@ namespace AmigaWinLauncher {
 
     // true only if something real was downloaded (non-empty and not a web 404 page)
     public static async Task<bool> TryDownloadAsync(string url, string file, CancellationToken ct = default(CancellationToken)) {
-      // OperationCanceledException is passed on; every other failure becomes false.
+      // OperationCanceledException is passed on, as is any failure once ct is cancelled (the aborted
+      // request's web error); every other failure becomes false.
       try {
         await DownloadAsync(url, file, null, ct).ConfigureAwait(false);
         // Files of 100 bytes or less are treated as error replies and deleted.
         if (new FileInfo(file).Length <= 100 || LooksLikeWebPage(file)) { try { File.Delete(file); } catch { } return false; }
         return true;
-      } catch (OperationCanceledException) { throw; } catch { return false; }
+      } catch (OperationCanceledException) { throw; } catch { ct.ThrowIfCancellationRequested(); return false; }
     }
   }
 }

@@ -369,11 +369,11 @@ namespace AmigaWinLauncher
 
         /// <summary>Check every WHDLoad game in the library against whdload.de and, when
         /// asked, replace each installer that has a newer version there.</summary>
-        public static async Task<(int updated, List<string> done)> UpdateAllAsync(AppSettings s, IList<LibraryEntry> library, bool apply, IProgress<string> progress)
+        public static async Task<(int total, List<string> done)> UpdateAllAsync(AppSettings s, IList<LibraryEntry> library, bool apply, IProgress<string> progress)
         {
             var all = library.Where(e => !e.Missing && e.Kind == EntryKind.WhdLoad).ToList();
             var done = new List<string>();
-            int updated = 0, seen = 0;
+            int total = 0, seen = 0;
 
             foreach (var e in all)
             {
@@ -386,7 +386,7 @@ namespace AmigaWinLauncher
                     WhdSlave slave;
                     try { slave = WhdSlave.Read(File.ReadAllBytes(path)); } catch { continue; }
                     if (slave == null) continue;
-                    updated++;
+                    total++;
                     try
                     {
                         var u = await CheckAsync(s, slave, path, quick: true);
@@ -403,7 +403,7 @@ namespace AmigaWinLauncher
                 // found is kept.
                 Remember(s, e, hit);
             }
-            return (updated, done);
+            return (total, done);
         }
 
         private static string VersionText(string info)

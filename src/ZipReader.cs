@@ -47,50 +47,53 @@ namespace AmigaWinLauncher {
         /// <summary>Reads the central directory off a file on disk; data stays on disk.</summary>
         private ZipReader(string path) {
             this.fs = System.IO.File.OpenRead(path);
-            // only the directory has to be read eagerly: the tail (EOCD) is enough for its offset
-            int tail = (int)Math.Min(fs.Length, 22 + 65535);
-            byte[] tl = new byte[tail];
-            fs.Seek(-tail, System.IO.SeekOrigin.End);
-            Read(tl, tail);
-            int eocd = -1;
-            // Starts 22 bytes before the end so a full record fits, and scans backwards so the
-            // match nearest the end wins.
-            for (int i = tail - 22; i >= 0; i--) {
-                if (tl[i] == 0x50 && tl[i + 1] == 0x4B && tl[i + 2] == 0x05 && tl[i + 3] == 0x06) { eocd = i; break; }
-            }
-            if (eocd < 0) throw new System.IO.InvalidDataException("Not a zip file");
+            // A file that is no zip, or is cut short, throws here; the stream is closed first.
+            try {
+                // only the directory has to be read eagerly: the tail (EOCD) is enough for its offset
+                int tail = (int)Math.Min(fs.Length, 22 + 65535);
+                byte[] tl = new byte[tail];
+                fs.Seek(-tail, System.IO.SeekOrigin.End);
+                Read(tl, tail);
+                int eocd = -1;
+                // Starts 22 bytes before the end so a full record fits, and scans backwards so the
+                // match nearest the end wins.
+                for (int i = tail - 22; i >= 0; i--) {
+                    if (tl[i] == 0x50 && tl[i + 1] == 0x4B && tl[i + 2] == 0x05 && tl[i + 3] == 0x06) { eocd = i; break; }
+                }
+                if (eocd < 0) throw new System.IO.InvalidDataException("Not a zip file");
 
-            // The entry count is at offset 10 and the directory offset at 16 of the end record;
-            // only 16- and 32-bit fields are read.
-            int count = BitConverter.ToUInt16(tl, eocd + 10);
-            long cdirOfs = BitConverter.ToUInt32(tl, eocd + 16);
-            fs.Seek(cdirOfs, System.IO.SeekOrigin.Begin);
-            var cdhead = new byte[46];
-            for (int i = 0; i < count; i++) {
-                Read(cdhead, 46);
-                // Reading stops at the first block that is not a central header, so Entries may
-                // hold fewer than count.
-                if (BitConverter.ToUInt32(cdhead, 0) != 0x02014B50) break;
-                ushort flags  = BitConverter.ToUInt16(cdhead, 8);
-                ushort method = BitConverter.ToUInt16(cdhead, 10);
-                long csize    = BitConverter.ToUInt32(cdhead, 20);
-                long usize    = BitConverter.ToUInt32(cdhead, 24);
-                int nameLen   = BitConverter.ToUInt16(cdhead, 28);
-                int extraLen  = BitConverter.ToUInt16(cdhead, 30);
-                int commentLen = BitConverter.ToUInt16(cdhead, 32);
-                long localOfs = BitConverter.ToUInt32(cdhead, 42);
+                // The entry count is at offset 10 and the directory offset at 16 of the end record;
+                // only 16- and 32-bit fields are read.
+                int count = BitConverter.ToUInt16(tl, eocd + 10);
+                long cdirOfs = BitConverter.ToUInt32(tl, eocd + 16);
+                fs.Seek(cdirOfs, System.IO.SeekOrigin.Begin);
+                var cdhead = new byte[46];
+                for (int i = 0; i < count; i++) {
+                    Read(cdhead, 46);
+                    // Reading stops at the first block that is not a central header, so Entries may
+                    // hold fewer than count.
+                    if (BitConverter.ToUInt32(cdhead, 0) != 0x02014B50) break;
+                    ushort flags  = BitConverter.ToUInt16(cdhead, 8);
+                    ushort method = BitConverter.ToUInt16(cdhead, 10);
+                    long csize    = BitConverter.ToUInt32(cdhead, 20);
+                    long usize    = BitConverter.ToUInt32(cdhead, 24);
+                    int nameLen   = BitConverter.ToUInt16(cdhead, 28);
+                    int extraLen  = BitConverter.ToUInt16(cdhead, 30);
+                    int commentLen = BitConverter.ToUInt16(cdhead, 32);
+                    long localOfs = BitConverter.ToUInt32(cdhead, 42);
 
-                var nameBytes = new byte[nameLen];
-                Read(nameBytes, nameLen);
-                fs.Seek(extraLen + commentLen, System.IO.SeekOrigin.Current);
+                    var nameBytes = new byte[nameLen];
+                    Read(nameBytes, nameLen);
+                    fs.Seek(extraLen + commentLen, System.IO.SeekOrigin.Current);
 
-                // Flag bit 11 marks UTF-8 names; all others are decoded as code page 437.
-                var enc = (flags & 0x800) != 0 ? Encoding.UTF8 : Encoding.GetEncoding(437);
-                Entries.Add(new Entry {
-                    FullName = enc.GetString(nameBytes).Replace('\\', '/'),
-                    Method = method, CompSize = csize, Length = usize, LocalOffset = localOfs, Owner = this
-                });
-            }
+                    // Flag bit 11 marks UTF-8 names; all others are decoded as code page 437.
+                    var enc = (flags & 0x800) != 0 ? Encoding.UTF8 : Encoding.GetEncoding(437);
+                    Entries.Add(new Entry {
+                        FullName = enc.GetString(nameBytes).Replace('\\', '/'),
+                        Method = method, CompSize = csize, Length = usize, LocalOffset = localOfs, Owner = this
+                    });
+                }
+            } catch { fs.Dispose(); throw; }
         }
 
         private void Read(byte[] b, int n) {

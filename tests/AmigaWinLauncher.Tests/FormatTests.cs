@@ -14,6 +14,25 @@ namespace AmigaWinLauncher.Tests
 
         static readonly System.Text.Encoding Latin1 = Compat.Latin1;
 
+        [Fact]
+        public void RetriggerRestartsAShortSampleThatHasFinished()
+        {
+            // One pattern: row 0 plays sample 1 (32 bytes, no loop) at period 428 with E93, a
+            // retrigger every third tick.
+            var m = new byte[1084 + 1024 + 32];
+            m[20 + 23] = 16; m[20 + 25] = 64; m[20 + 29] = 1;
+            m[950] = 1;
+            Latin1.GetBytes("M.K.").CopyTo(m, 1080);
+            m[1084] = 428 >> 8; m[1085] = 428 & 0xFF; m[1086] = 0x1E; m[1087] = 0x93;
+            for (int i = 0; i < 32; i++) m[1084 + 1024 + i] = 100;
+            var song = new ProTracker(m, 44100);
+            var buf = new short[882 * 4 * 2];
+            song.Render(buf, 882 * 4, 1f);
+            // A tick is 882 frames at 125 BPM; the note is over by frame 200, tick 3 plays it again.
+            Assert.All(buf.Skip(2 * 400).Take(2 * 2000), v => Assert.Equal(0, v));
+            Assert.Contains(buf.Skip(2 * 882 * 3).Take(2 * 100), v => v != 0);
+        }
+
         // Made with jlha (level 1 header, -lh5-): Game/ReadMe, 69 bytes.
         const string Lh5 = "H94tbGg1LTUAAABFAAAAhKCPXSABBlJlYWRNZSptAAUAAKCsCAACR2FtZf8AAAAaQlKNSpfcAfzOfwSEhLy3hBGDVIVyggV9Rki9aW4cCN98Zlh9lQAA";
 

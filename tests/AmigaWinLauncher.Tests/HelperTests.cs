@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
 using AmigaWinLauncher;
 using Xunit;
 
@@ -57,6 +60,30 @@ namespace AmigaWinLauncher.Tests
             Assert.Equal("new", File.ReadAllText(b));
             Assert.False(File.Exists(a));
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public async Task DownloadCancelledByTheCallerThrowsAndAFailedOneIsFalse()
+        {
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var cancelled = new CancellationTokenSource();
+            cancelled.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Web.TryDownloadAsync("http://files.example/game.lha", file, cancelled.Token));
+            Assert.False(await Web.TryDownloadAsync("http://files.example/game.lha", file));
+        }
+
+        [Fact]
+        public void DesktopLookWithAForcedModeSeesNoChangeWhileWindowsStaysTheSame()
+        {
+            string was = Ui.Current;
+            try
+            {
+                Ui.UseDesktop();
+                Ui.UseDesktop(!Ui.DarkDesktop);
+                Assert.False(Ui.DesktopChanged());
+            }
+            finally { Ui.Use(was); }
         }
     }
 }

@@ -150,6 +150,18 @@ namespace AmigaWinLauncher.Tests
         }
 
         [Fact]
+        public void CatalogueClosedFromItsTitleBarStillReportsTheChange()
+        {
+            static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+            using (var f = new ProgramsForm(CatalogGroup.Demos, new List<LibraryEntry>(), _ => { }, true, ("Every Amiga demo on Pouët…", () => true)))
+            {
+                // The extra action reports a change, then the window is closed as its title bar does.
+                f.Shown += delegate { All(f).OfType<Button>().First(b => b.Text.StartsWith("Every")).PerformClick(); f.Close(); };
+                Assert.Equal(DialogResult.OK, f.ShowDialog());
+            }
+        }
+
+        [Fact]
         public void BackupAfterAGameCopiesIntoTheBackupFolder()
         {
             string work = Path.Combine(dir, "lib", "Moon Miner"), backup = Path.Combine(dir, "backup");

@@ -1,5 +1,10 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using AmigaWinLauncher;
 using Xunit;
 
@@ -58,6 +63,58 @@ namespace AmigaWinLauncher.Tests
             Assert.Equal("Lotus Turbo Challenge II", Titles("1991"));
             Assert.Equal("", Titles("kick off"));
             Assert.Equal(3, GameSearch.Filter(games, "  ", e => "").Count);
+        }
+
+        // The launcher starting again: nothing cached and the cache file not read yet.
+        static void Restart()
+        {
+            const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Static;
+            ((IDictionary)typeof(GameMeta).GetField("Cache", F).GetValue(null)).Clear();
+            ((IDictionary)typeof(GameMeta).GetField("manuals", F).GetValue(null)).Clear();
+            typeof(GameMeta).GetField("loaded", F).SetValue(null, false);
+            typeof(GameMeta).GetField("preload", F).SetValue(null, null);
+            typeof(GameMeta).GetProperty("Ready").SetValue(null, false);
+        }
+
+        [Fact]
+        public void MetaOfAGameWhoseManualAloneWasCachedIsReadAfterARestart()
+        {
+            var s = new AppSettings { LibraryFolder = Path.Combine(Path.GetTempPath(), "meta-" + Guid.NewGuid().ToString("N")) };
+            Directory.CreateDirectory(ArtService.Folder(s, "Zool"));
+            File.WriteAllText(Path.Combine(ArtService.Folder(s, "Zool"), "meta.txt"), "tags=platform\r\nplayers=1\r\n");
+            try
+            {
+                Restart();
+                // The manual state is learned and saved before the meta was ever looked at.
+                GameMeta.ManualsChanged(s, "Zool");
+                GameMeta.SaveCache(s);
+                Restart();
+                GameMeta.PreloadAsync(s, new[] { "Zool" }).Wait();
+                Assert.Equal(new[] { "Platform" }, GameMeta.Genres(s, "Zool"));
+            }
+            finally { Restart(); Directory.Delete(s.LibraryFolder, true); }
+        }
+
+        [Fact]
+        public void RefreshKeepsTheDownloadMarkOfAReleaseFoundAgain()
+        {
+            // Nothing leaves this machine: every site is unreachable, the saved scene-disk
+            // catalogue (read a moment ago) offers the release again.
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+            var s = new AppSettings { LibraryFolder = Path.Combine(Path.GetTempPath(), "new-" + Guid.NewGuid().ToString("N")) };
+            string dir = Path.Combine(s.LibraryFolder, "_new");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "amigapd.json"), MiniJson.Serialize(new Dictionary<string, object> { ["Fetched"] = DateTime.Now,
+                ["Items"] = new[] { new AmigaPd.Disk { Name = "Rocket Run", Year = "2021", Page = "https://pd.example/rr", File = "https://pd.example/rr.adf" } } }));
+            File.WriteAllText(Path.Combine(dir, "releases.json"), MiniJson.Serialize(new Dictionary<string, object> { ["Fetched"] = DateTime.Now.AddDays(-1),
+                ["Items"] = new[] { new NewReleases.Item { Title = "Rocket Run", Source = "amigapd.com", Page = "https://pd.example/rr", Download = "https://pd.example/rr.adf",
+                    Date = "2021-01-01", Local = "Games/New Games/Rocket Run.adf" } } }));
+            try
+            {
+                Assert.Equal(1, NewReleases.RefreshAsync(s).Result);
+                Assert.Equal("Games/New Games/Rocket Run.adf", NewReleases.Load(s)[0].Local);
+            }
+            finally { Directory.Delete(s.LibraryFolder, true); }
         }
     }
 }

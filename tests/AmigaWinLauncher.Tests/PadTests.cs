@@ -34,6 +34,14 @@ namespace AmigaWinLauncher.Tests
         }
 
         [Fact]
+        public void BoundKeyNamesParseWhateverTheirCase()
+        {
+            // The table holds "CTRL"; lookup ignores case.
+            Assert.Equal(29, PadAction.Parse("Ctrl").Scan);
+            Assert.Null(PadAction.Parse(" "));
+        }
+
+        [Fact]
         public void NintendoLabelsGoByPosition()
         {
             Assert.Equal("B", PadProfile.Labels(PadStyle.Nintendo, "a"));
