@@ -40,7 +40,7 @@ namespace AmigaWinLauncher {
         req.Method = "HEAD"; req.Timeout = 8000; req.UserAgent = UserAgent;
         using (req.GetResponse()) { }
         secure = true;
-      } catch (WebException we) when (we.Response != null) { we.Response.Dispose(); secure = true; /* any HTTP answer, error status included, proves the https stack works */ }
+      } catch (WebException we) when (we.Response != null) { secure = true; /* any HTTP answer, error status included, proves the https stack works */ }
       catch { secure = false; }
       return secure.Value;
     }
