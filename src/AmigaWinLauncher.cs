@@ -12,14 +12,6 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
-using WiForms = System.Windows.Forms;
-using CsDiags = System.Diagnostics;
-using IOPath = System.IO.Path;
-using IOFile = System.IO.File;
-using SDraw = System.Drawing;
-using WiLinq = System.Linq;
-using TasksN = System.Threading.Tasks;
-
 namespace AmigaWinLauncher
 {
 /// <summary>
@@ -104,7 +96,7 @@ internal sealed class BpTheme
 
     // Where a theme's own screenshot is cached: <library>\_art\_themes\<key>.png.
     public static string TitleFile(AppSettings s, BpTheme t) =>
-        IOPath.Combine(s.LibraryFolder, "_art", "_themes", t.Key + ".png");
+        Path.Combine(s.LibraryFolder, "_art", "_themes", t.Key + ".png");
 
     /// <summary>
     /// Returns null for themes without TitleImage, without touching the disk.
@@ -123,10 +115,10 @@ internal sealed class BpTheme
         string file = TitleFile(s, t);
         // Any existing cached file counts as available, so artwork is fetched at most once per key
         // and library folder.
-        if (IOFile.Exists(file)) return true;
+        if (File.Exists(file)) return true;
         // A folder that cannot be created is reported as "no image" instead of throwing into the
         // caller.
-        try { Directory.CreateDirectory(IOPath.GetDirectoryName(file)); }
+        try { Directory.CreateDirectory(Path.GetDirectoryName(file)); }
         catch { return false; }
         // Whatever TryDownloadAsync reports is returned, so true means the file was written to the
         // cache path.
