@@ -284,7 +284,7 @@ namespace AmigaWinLauncher
             {
                 List<long> offsets = new List<long>();
 
-                void Se(string s)
+                void Put(string s)
                 {
                     // Latin-1 writes one byte per char, so fs.Position stays a true byte offset
                     // for the xref table.
@@ -292,14 +292,14 @@ namespace AmigaWinLauncher
                     fs.Write(b, 0, b.Length);
                 }
 
-                int Sf(string body)
+                int AddObject(string body)
                 {
                     offsets.Add(fs.Position);
-                    Se((offsets.Count).ToString() + " 0 obj\n" + body + "\nendobj\n");
+                    Put((offsets.Count).ToString() + " 0 obj\n" + body + "\nendobj\n");
                     return offsets.Count;
                 }
 
-                Se("%PDF-1.4\n%âãÏÓ\n");
+                Put("%PDF-1.4\n%âãÏÓ\n");
                 // Ids 1 and 2 are reserved up front so each page can name "2 0 R" as its parent
                 // before the Pages object exists.
                 offsets.Add(0); // 1 catalog
@@ -316,11 +316,11 @@ namespace AmigaWinLauncher
                     string cs = comps == 4 ? "/DeviceCMYK" : comps == 1 ? "/DeviceGray" : "/DeviceRGB";
                     offsets.Add(fs.Position);
                     int imgId = offsets.Count;
-                    Se("" + imgId + " 0 obj\n<< /Type /XObject /Subtype /Image " +
+                    Put("" + imgId + " 0 obj\n<< /Type /XObject /Subtype /Image " +
                        "/Width " + w + " /Height " + h + " /ColorSpace " + cs +
                        " /BitsPerComponent 8 /Filter /DCTDecode /Length " + j.Length + " >>\nstream\n");
                     fs.Write(j, 0, j.Length);
-                    Se("\nendstream\nendobj\n");
+                    Put("\nendstream\nendobj\n");
 
                     // Every page is 595 points wide and keeps the scan's aspect ratio: a 1200 x
                     // 1700 scan gives 595 x 842.92.
@@ -328,20 +328,19 @@ namespace AmigaWinLauncher
                     // Invariant culture keeps a "." decimal point in any locale. The content is
                     // ASCII, so its Length equals its byte count.
                     string content = "q " + pw + " 0 0 " + ph.ToString(CultureInfo.InvariantCulture) + " 0 0 cm /Im0 Do Q";
-                    int contentId = Sf("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
-                    pageIds.Add(Sf("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + pw + " " +
+                    int contentId = AddObject("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
+                    pageIds.Add(AddObject("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + pw + " " +
                                    ph.ToString(CultureInfo.InvariantCulture) + "] /Resources << /XObject << /Im0 " + imgId +
                                    " 0 R >> >> /Contents " + contentId + " 0 R >>"));
                 }
-                long xrefAt = fs.Position;
                 // Objects 1 and 2 are written last, once every page id is known; their real
                 // offsets fill the slots reserved at the start.
-                offsets[0] = xrefAt;
-                Se("1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
+                offsets[0] = fs.Position;
+                Put("1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
                 offsets[1] = fs.Position;
-                Se("2 0 obj\n<< /Type /Pages /Count " + pageIds.Count + " /Kids [" +
+                Put("2 0 obj\n<< /Type /Pages /Count " + pageIds.Count + " /Kids [" +
                    string.Join(" ", pageIds.Select(k => k + " 0 R").ToArray()) + "] >>\nendobj\n");
-                int infoId = Sf("<< /Title (" + Escape(title) + ") /Producer (AmigaWin Launcher) >>");
+                int infoId = AddObject("<< /Title (" + Escape(title) + ") /Producer (AmigaWin Launcher) >>");
                 long xrefPos = fs.Position;
                 StringBuilder sb = new StringBuilder();
                 // Entry 0 is the free-list head, so the table covers offsets.Count + 1 objects.
@@ -350,7 +349,7 @@ namespace AmigaWinLauncher
                 foreach (long o in offsets) sb.Append(o.ToString("0000000000") + " 00000 n \n");
                 sb.Append("trailer\n<< /Size " + (offsets.Count + 1) + " /Root 1 0 R /Info " + infoId +
                           " 0 R >>\nstartxref\n" + xrefPos + "\n%%EOF\n");
-                Se(sb.ToString());
+                Put(sb.ToString());
                 fs.Close();
                 // With no pages the temp file is removed and the caller gets an exception. The
                 // target PDF is only ever replaced by a finished file.
