@@ -117,20 +117,19 @@ namespace AmigaWinLauncher
                            : (h.Drives > 0 ? h.Drives : (dfMode || System.IO.File.Exists(AutoSwap.MultiDriveFlag(workDir)) ? 4 : 1));
                 for (int i = 0; i < Math.Min(drives, pool.Count); i++) p.Drives[i] = pool[i];
                 int used = p.Drives.Count(d => d != null);
-                var save2 = p.Disks.FirstOrDefault(d => d.IsSave);
+                var saveDisk = p.Disks.FirstOrDefault(d => d.IsSave);
                 // The save disk takes the next free drive, and only if one is left after the game
                 // disks.
-                if (save2 != null && used < drives && o.SaveDisk == SaveDisk.Auto) p.Drives[used++] = save2;
+                if (saveDisk != null && used < drives && o.SaveDisk == SaveDisk.Auto) p.Drives[used++] = saveDisk;
                 // At least one drive is always enabled, even with no disks.
                 p.DriveCount = Math.Max(1, used);
                 // Swapping is needed when a game disk has no drive, or when the save disk exists
                 // but did not fit. For example, 3 disks with 1 drive puts disk 1 in DF0 and turns
                 // swapping on.
                 p.AutoSwap = p.Disks.Count(d => !d.IsSave) > p.Drives.Count(d => d != null && !d.IsSave)
-                             || (save2 != null && Array.IndexOf(p.Drives, save2) < 0);
-                bool dfAcc = pool.All(d => d.Adf.Format == DiskFormat.AmigaDos);
+                             || (saveDisk != null && Array.IndexOf(p.Drives, saveDisk) < 0);
                 p.FloppySpeed = o.Speed == LoadSpeed.Authentic ? 100
-                                : o.Speed == LoadSpeed.Turbo ? 0 : (dfAcc ? 800 : 100);
+                                : o.Speed == LoadSpeed.Turbo ? 0 : (dfMode ? 800 : 100);
             }
             else p.FloppySpeed = 100;
 
@@ -143,13 +142,13 @@ namespace AmigaWinLauncher
             if (c.Slave != null)
             {
                 p.QuitKeyText = WhdSlave.KeyName(c.Slave.QuitKey);
-                var quitDir = AppSettings.IsWorkbenchWithWhdLoad(s.WorkbenchFolder)
+                var kickDir = AppSettings.IsWorkbenchWithWhdLoad(s.WorkbenchFolder)
                     ? Path.Combine(s.WorkbenchFolder, "Devs", "Kickstarts")
                     : Path.Combine(s.LibraryFolder, "_boot", "Devs", "Kickstarts");
                 // Warns only when the slave names a Kickstart image, the file is missing from the
                 // Kickstarts folder, and it cannot come from the user's ROMs through the tools
                 // setup.
-                if (c.Slave.Kick.Length > 0 && !System.IO.File.Exists(Path.Combine(quitDir, "kick" + c.Slave.Kick))
+                if (c.Slave.Kick.Length > 0 && !System.IO.File.Exists(Path.Combine(kickDir, "kick" + c.Slave.Kick))
                     && (!ToolSetup.WhdLoadReady(s) || AppSettings.IsWorkbenchWithWhdLoad(s.WorkbenchFolder) || !HasRomFor(c.Slave.Kick, s)))
                     p.Warnings.Add($"This game needs the Kickstart image \"kick{c.Slave.Kick}\" (from your own ROMs) — it may not start.");
             }
@@ -275,14 +274,14 @@ namespace AmigaWinLauncher
                     K("chipmem_size", 4); K("bogomem_size", 0); K("fastmem_size", 0);
                     K("cd32cd", "true"); K("cd32c2p", "true"); K("cd32nvram", "true");
                     K("flash_file", Path.Combine(workDir, "cd32.nvr"));
-                    Cc(); break;
+                    InsertCd(); break;
                 case Machine.CDTV:
                     K("chipset", "ecs_agnus"); K("chipset_compatible", "CDTV");
                     K("cpu_type", "68000"); K("cpu_model", "68000");
                     K("chipmem_size", 2); K("bogomem_size", 0); K("fastmem_size", 0);
                     K("cdtvcd", "true"); K("cdtvram", "true");
                     K("flash_file", Path.Combine(workDir, "cdtv.nvr"));
-                    Cc(); break;
+                    InsertCd(); break;
                 case Machine.A500Plus:
                 case Machine.A600:
                     K("chipset", "ecs"); K("chipset_compatible", p.Machine == Machine.A600 ? "A600" : "A500+");
@@ -312,11 +311,11 @@ namespace AmigaWinLauncher
                 || (ht.FastKb > 0 && p.Machine is not (Machine.CD32 or Machine.CDTV)))
             {
                 int want = p.Machine is Machine.A1200 or Machine.A1200Fast ? 8 : 0;
-                bool needs020 = c.Kind is GameKind.WhdLoad or GameKind.WhdLoadArchive;
+                bool whdLoad = c.Kind is GameKind.WhdLoad or GameKind.WhdLoadArchive;
                 // Rounds kilobytes up to whole megabytes and adds 2 MB for WHDLoad games. For
                 // example, FastKb 3000 for a WHDLoad game gives 3 + 2 = 5, which stays within the
                 // A1200's 8.
-                int gameMb = ht.FastKb > 0 ? (ht.FastKb + 1023) / 1024 + (needs020 ? 2 : 0) : 0;   // overhead for boot + WHDLoad
+                int gameMb = ht.FastKb > 0 ? (ht.FastKb + 1023) / 1024 + (whdLoad ? 2 : 0) : 0;   // overhead for boot + WHDLoad
                 // Above 8 MB the game gets Z3 RAM with 8 MB of headroom, rounded up to a power of
                 // two, and fast RAM stays at 8. For example, FastKb 12000 for a WHDLoad game gives
                 // 14, so z3mem is 32.
@@ -335,8 +334,7 @@ namespace AmigaWinLauncher
             }
             else z3Want = 0;
 
-            var accuracy = o.Accuracy;
-            bool exact = accuracy switch {
+            bool exact = o.Accuracy switch {
                 Accuracy.Compatible => true, Accuracy.Fast => false,
                 _ => ht.CpuExact ?? (p.Machine != Machine.A1200Fast) };
             bool turbo = o.Accuracy == Accuracy.Fast
@@ -450,7 +448,7 @@ namespace AmigaWinLauncher
             {
                 K("gfx_linemode", o.Look == Look.Scanlines ? "scanlines" : "double");
                 K("gfx_filter_bilinear", o.Look == Look.Smooth ? "true" : "false");
-                var (as_, keep) = o.Scaling switch
+                var (autoscale, aspect) = o.Scaling switch
                 {
                     Scaling.Integer => ("integer_auto", "4:3"),
                     Scaling.Stretch => ("auto", "0:0"),
@@ -458,8 +456,8 @@ namespace AmigaWinLauncher
                     _ => PixelPerfectFits(o.Screen == ScreenMode.Window ? win : new Size(scr.Width, scr.Height), p.Ntsc)
                         ? ("integer_auto", "4:3") : ("auto", "4:3"),
                 };
-                K("gfx_filter_autoscale", as_);
-                K("gfx_filter_aspect_ratio", keep);
+                K("gfx_filter_autoscale", autoscale);
+                K("gfx_filter_aspect_ratio", aspect);
                 K("gfx_filter_keep_aspect", "false");
             }
             K("sound_output", "exact");
@@ -549,7 +547,7 @@ namespace AmigaWinLauncher
             return uae;
 
             // CD image: empty at boot when the boot menu is shown, inserted afterwards.
-            void Cc()
+            void InsertCd()
             {
                 if (s.BootScreenCd && bootScreen)
                 {
@@ -590,21 +588,21 @@ namespace AmigaWinLauncher
             // run's quit line.
             if (System.IO.File.Exists(quitFlag)) System.IO.File.Delete(quitFlag);
             var sb = new StringBuilder();
-            void Lx(string l) => sb.Append(l).Append('\n');
-            Lx("; AmigaWin Launcher boot script - regenerated on every launch");
-            if (sharedBoot == null) WbAssigns(Lx);               // booting with the Workbench volume: assign its folders
-            Lx("Stack 20000");
-            string custom2 = "PRELOAD SPLASHDELAY=0" + (custom.Length > 0 ? " " + custom : "");
+            void Line(string l) => sb.Append(l).Append('\n');
+            Line("; AmigaWin Launcher boot script - regenerated on every launch");
+            if (sharedBoot == null) WbAssigns(Line);               // booting with the Workbench volume: assign its folders
+            Line("Stack 20000");
+            string whdArgs = "PRELOAD SPLASHDELAY=0" + (custom.Length > 0 ? " " + custom : "");
             // Archives are mounted read-only, so WHDLoad saves go to the writable boot volume.
-            if (c.Kind == GameKind.WhdLoadArchive) custom2 += " SAVEPATH=AWLBOOT:Saves/";   // archives are mounted read-only
+            if (c.Kind == GameKind.WhdLoadArchive) whdArgs += " SAVEPATH=AWLBOOT:Saves/";   // archives are mounted read-only
             string slave = c.Kind == GameKind.WhdLoad ? Path.GetFileName(c.Path) : c.GameDir;
             // Splits the slave path at the last '/'. For example, "Game/Game.slave" gives CD
             // "AWLGAME:Game" and then WHDLoad "Game.slave". A path without '/' runs from the
             // volume root.
-            if (slave.Length > 0) { var dir = Compat.Contains(slave, '/') ? slave.Substring(0, slave.LastIndexOf('/')) : ""; var leaf = slave.Substring(slave.LastIndexOf('/') + 1); Lx($"CD \"{GameVol}:{dir}\""); Lx($"C:WHDLoad \"{leaf}\" {custom2}"); }
-            else { Lx($"C:List >RAM:T/awlrun {GameVol}: PAT=#?.slave ALL FILES LFORMAT \"CD *\"%p*\"*NC:WHDLoad *\"%n*\" " + custom2 + "\""); Lx("C:Execute RAM:T/awlrun"); }
+            if (slave.Length > 0) { var dir = Compat.Contains(slave, '/') ? slave.Substring(0, slave.LastIndexOf('/')) : ""; var leaf = slave.Substring(slave.LastIndexOf('/') + 1); Line($"CD \"{GameVol}:{dir}\""); Line($"C:WHDLoad \"{leaf}\" {whdArgs}"); }
+            else { Line($"C:List >RAM:T/awlrun {GameVol}: PAT=#?.slave ALL FILES LFORMAT \"CD *\"%p*\"*NC:WHDLoad *\"%n*\" " + whdArgs + "\""); Line("C:Execute RAM:T/awlrun"); }
             // Quit: make the flag on the boot volume; the launcher force-quits WinUAE when it appears.
-            Lx($"Echo >{BootVol}:awl-quit \"quit\"");
+            Line($"Echo >{BootVol}:awl-quit \"quit\"");
             // The script uses LF line endings and Latin-1, unlike the CRLF UTF-8 settings file.
             System.IO.File.WriteAllText(Path.Combine(boot, "S", "Startup-Sequence"), sb.ToString(), Compat.Latin1);
             return boot;
