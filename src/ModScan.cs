@@ -185,16 +185,16 @@ namespace AmigaWinLauncher
                 if (sz < 64 || sz > d.Length - at) continue;
                 var slice = new byte[sz];
                 Array.Copy(d, at, slice, 0, sz);
-                if (OpenMptSong.Probe(slice, out var henc))
-                    into.Add(new FoundMod { Source = source, Offset = at, Title = henc.Length > 0 ? henc : name, Data = slice });
+                if (OpenMptSong.Probe(slice, out var medTitle))
+                    into.Add(new FoundMod { Source = source, Offset = at, Title = medTitle.Length > 0 ? medTitle : name, Data = slice });
             }
             // The whole-file probe is skipped when this source already gave a module at offset 0,
             // which would be the same bytes.
             if (into.Any(m => m.Source == source && m.Offset == 0)) return;
             bool fileish = Starts(d, "OKTASONG") || Starts(d, "DIGI Booster") || Starts(d, "SMOD")
                 || Starts(d, "FC14") || Starts(d, "Extended Module") || Starts(d, "IMPM") || MusicName.IsMatch(name);
-            if (fileish && d.Length >= 600 && d.Length < 6_000_000 && OpenMptSong.Probe(d, out var enc))
-                into.Add(new FoundMod { Source = source, Offset = 0, Title = enc.Length > 0 ? enc : name, Data = d });
+            if (fileish && d.Length >= 600 && d.Length < 6_000_000 && OpenMptSong.Probe(d, out var fileTitle))
+                into.Add(new FoundMod { Source = source, Offset = 0, Title = fileTitle.Length > 0 ? fileTitle : name, Data = d });
         }
 
         static bool Starts(byte[] d, string sig)

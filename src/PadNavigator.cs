@@ -53,27 +53,26 @@ namespace AmigaWinLauncher
 
         /// <summary>
         /// Mask, command, and whether holding the button repeats the command. Each direction mask
-        /// holds two bits, for example 0x410000 = 0x400000 | 0x10000, and either bit counts as
-        /// pressed.
+        /// holds two bits, the stick's and the d-pad's, and either bit counts as pressed.
         /// </summary>
-        static readonly ValueTuple<int, PadCommand, bool>[] Map =
+        static readonly (int Mask, PadCommand Command, bool Repeats)[] Map =
         {
-            new ValueTuple<int, PadCommand, bool>(0x410000, PadCommand.Up, true),
-            new ValueTuple<int, PadCommand, bool>(0x820000, PadCommand.Down, true),
-            new ValueTuple<int, PadCommand, bool>(0x1040000, PadCommand.Left, true),
-            new ValueTuple<int, PadCommand, bool>(0x2080000, PadCommand.Right, true),
-            new ValueTuple<int, PadCommand, bool>(0x100000, PadCommand.PageUp, true),
-            new ValueTuple<int, PadCommand, bool>(0x200000, PadCommand.PageDown, true),
-            new ValueTuple<int, PadCommand, bool>(16, PadCommand.PrevList, false),
-            new ValueTuple<int, PadCommand, bool>(32, PadCommand.NextList, false),
-            new ValueTuple<int, PadCommand, bool>(256, PadCommand.BigPicture, false),
-            new ValueTuple<int, PadCommand, bool>(512, PadCommand.Random, false),
-            new ValueTuple<int, PadCommand, bool>(1, PadCommand.Accept, false),
-            new ValueTuple<int, PadCommand, bool>(2, PadCommand.Back, false),
-            new ValueTuple<int, PadCommand, bool>(4, PadCommand.Continue, false),
-            new ValueTuple<int, PadCommand, bool>(8, PadCommand.Pictures, false),
-            new ValueTuple<int, PadCommand, bool>(64, PadCommand.Music, false),
-            new ValueTuple<int, PadCommand, bool>(128, PadCommand.Start, false),
+            (PadWatcher.SUp | PadWatcher.DUp, PadCommand.Up, true),
+            (PadWatcher.SDown | PadWatcher.DDown, PadCommand.Down, true),
+            (PadWatcher.SLeft | PadWatcher.DLeft, PadCommand.Left, true),
+            (PadWatcher.SRight | PadWatcher.DRight, PadCommand.Right, true),
+            (PadWatcher.LT, PadCommand.PageUp, true),
+            (PadWatcher.RT, PadCommand.PageDown, true),
+            (PadWatcher.LB, PadCommand.PrevList, false),
+            (PadWatcher.RB, PadCommand.NextList, false),
+            (PadWatcher.L3, PadCommand.BigPicture, false),
+            (PadWatcher.R3, PadCommand.Random, false),
+            (PadWatcher.A, PadCommand.Accept, false),
+            (PadWatcher.B, PadCommand.Back, false),
+            (PadWatcher.X, PadCommand.Continue, false),
+            (PadWatcher.Y, PadCommand.Pictures, false),
+            (PadWatcher.Back, PadCommand.Music, false),
+            (PadWatcher.Start, PadCommand.Start, false),
         };
 
         void Run()
@@ -84,7 +83,7 @@ namespace AmigaWinLauncher
             long[] downSince = new long[Map.Length];
             long[] lastFired = new long[Map.Length];
             Stopwatch clock = Stopwatch.StartNew();
-            bool freshEnough = false;
+            bool oursLastPoll = false;
 
             while (!stop)
             {
@@ -112,9 +111,9 @@ namespace AmigaWinLauncher
                 foreach (int i in connected)
                 {
                     if (i == pad) continue;
-                    // Bits in 0x3C00000 are ignored here, so only a reading outside them makes
+                    // The left stick's bits are ignored here, so only a reading outside them makes
                     // another pad take over.
-                    if ((PadWatcher.Read(i) & ~0x3C00000) > 0)
+                    if ((PadWatcher.Read(i) & ~(PadWatcher.SUp | PadWatcher.SDown | PadWatcher.SLeft | PadWatcher.SRight)) > 0)
                     { pad = i; PadProfiles.Used(i); break; }
                 }
 
@@ -128,12 +127,12 @@ namespace AmigaWinLauncher
                 long now = clock.ElapsedMilliseconds;
                 for (int i = 0; i < Map.Length; i++)
                 {
-                    bool down = (buttons & Map[i].Item1) != 0;
+                    bool down = (buttons & Map[i].Mask) != 0;
                     if (!down) { downSince[i] = 0; continue; }
                     // On the first poll after the launcher comes to the front, every held button
                     // is marked -1. It stays ignored until released, because release resets it to
                     // 0.
-                    if (!freshEnough && ours)
+                    if (!oursLastPoll && ours)
                     {
                         // a presser carried into the launcher does not count, its own press must happen afterwards
                         downSince[i] = -1;
@@ -143,16 +142,16 @@ namespace AmigaWinLauncher
                     if (downSince[i] == 0)
                     {
                         downSince[i] = now; lastFired[i] = now;
-                        if (ours && Command != null) Command(Map[i].Item2);
+                        if (ours && Command != null) Command(Map[i].Command);
                     }
-                    else if (Map[i].Item3 && now - downSince[i] > 400 && now - lastFired[i] > 90)
+                    else if (Map[i].Repeats && now - downSince[i] > 400 && now - lastFired[i] > 90)
                     {
                         lastFired[i] = now;
-                        if (ours && Command != null) Command(Map[i].Item2);
+                        if (ours && Command != null) Command(Map[i].Command);
                     }
                 }
                 // Presses start counting only after one poll with the launcher in front.
-                freshEnough = ours;
+                oursLastPoll = ours;
             }
         }
     }
