@@ -23,8 +23,8 @@ namespace AmigaWinLauncher
         /// Lookup ignores case. Extended marks keys sent with the extended-key prefix, so "Cursor
         /// Up" and "Numpad 8" share scan code 72 but remain different keys.
         /// </summary>
-        static readonly System.Collections.Generic.Dictionary<string, ValueTuple<ushort, bool>> Keys =
-            new System.Collections.Generic.Dictionary<string, ValueTuple<ushort, bool>>(StringComparer.OrdinalIgnoreCase)
+        static readonly System.Collections.Generic.Dictionary<string, (ushort Scan, bool Extended)> Keys =
+            new System.Collections.Generic.Dictionary<string, (ushort Scan, bool Extended)>(StringComparer.OrdinalIgnoreCase)
         {
             { "Space", ScanCode(57, false) },
             { "Return", ScanCode(28, false) }, { "Enter", ScanCode(28, false) },
@@ -64,7 +64,7 @@ namespace AmigaWinLauncher
             { "M", ScanCode(50, false) }
         };
 
-        static ValueTuple<ushort, bool> ScanCode(ushort s, bool e) { return new ValueTuple<ushort, bool>(s, e); }
+        static (ushort Scan, bool Extended) ScanCode(ushort s, bool e) { return (s, e); }
 
         /// <summary>
         /// Returns null for blank or unrecognised text. Name always keeps the trimmed input as
@@ -74,10 +74,10 @@ namespace AmigaWinLauncher
         {
             text = text.Trim();
             if (text.Length == 0) return null;
-            ValueTuple<ushort, bool> scan;
+            (ushort Scan, bool Extended) scan;
             // Plain keys are checked before the named events and the joystick pattern.
             if (Keys.TryGetValue(text, out scan))
-                return new PadAction { Scan = scan.Item1, Extended = scan.Item2, Name = text };
+                return new PadAction { Scan = scan.Scan, Extended = scan.Extended, Name = text };
             if (text.Equals("Help", StringComparison.OrdinalIgnoreCase))
                 return new PadAction { Event = "KEY_HELP", Name = text };
             if (text.Equals("On-screen keyboard", StringComparison.OrdinalIgnoreCase))

@@ -79,40 +79,40 @@ namespace AmigaWinLauncher {
         }
 
         // The answers offered, in the order they are shown: Nothing first.
-        public static List<ValueTuple<string, string>> Actions() {
-            List<ValueTuple<string, string>> a = new List<ValueTuple<string, string>>();
-            a.Add(new ValueTuple<string, string>(Nothing, "Nothing"));
-            a.Add(new ValueTuple<string, string>("Joy2 Up", "Joystick up (jump)"));
-            a.Add(new ValueTuple<string, string>("Joy2 Down", "Joystick down"));
-            a.Add(new ValueTuple<string, string>("Joy2 Left", "Joystick left"));
-            a.Add(new ValueTuple<string, string>("Joy2 Right", "Joystick right"));
-            a.Add(new ValueTuple<string, string>("Joy2 Fire", "Fire"));
-            a.Add(new ValueTuple<string, string>("Joy2 2nd Button", "2nd fire button"));
-            a.Add(new ValueTuple<string, string>("Joy2 3rd Button", "3rd fire button"));
-            a.Add(new ValueTuple<string, string>(Osk, "On-screen keyboard"));
-            a.Add(new ValueTuple<string, string>("Space", "Space"));
-            a.Add(new ValueTuple<string, string>("Return", "Return"));
-            a.Add(new ValueTuple<string, string>("ESC", "Esc"));
-            a.Add(new ValueTuple<string, string>("P", "P  (pause in many games)"));
-            a.Add(new ValueTuple<string, string>("Help", "Help"));
-            a.Add(new ValueTuple<string, string>("Del", "Del"));
-            a.Add(new ValueTuple<string, string>("Tab", "Tab"));
-            a.Add(new ValueTuple<string, string>("Backspace", "Backspace"));
-            a.Add(new ValueTuple<string, string>("Left Shift", "Left Shift"));
-            a.Add(new ValueTuple<string, string>("Left Alt", "Left Alt"));
-            a.Add(new ValueTuple<string, string>("CTRL", "Ctrl"));
-            a.Add(new ValueTuple<string, string>("Left Amiga", "Left Amiga"));
-            a.Add(new ValueTuple<string, string>("Cursor Up", "Cursor up"));
-            a.Add(new ValueTuple<string, string>("Cursor Down", "Cursor down"));
-            a.Add(new ValueTuple<string, string>("Cursor Left", "Cursor left"));
-            a.Add(new ValueTuple<string, string>("Cursor Right", "Cursor right"));
-            a.Add(new ValueTuple<string, string>("Numpad Plus", "Numpad +"));
-            a.Add(new ValueTuple<string, string>("Numpad Minus", "Numpad -"));
-            a.Add(new ValueTuple<string, string>("Numpad Enter", "Numpad Enter"));
-            for (int f = 1; f <= 10; f++) a.Add(new ValueTuple<string, string>("F" + f, "F" + f));
+        public static List<(string Value, string Text)> Actions() {
+            List<(string Value, string Text)> a = new List<(string Value, string Text)>();
+            a.Add((Nothing, "Nothing"));
+            a.Add(("Joy2 Up", "Joystick up (jump)"));
+            a.Add(("Joy2 Down", "Joystick down"));
+            a.Add(("Joy2 Left", "Joystick left"));
+            a.Add(("Joy2 Right", "Joystick right"));
+            a.Add(("Joy2 Fire", "Fire"));
+            a.Add(("Joy2 2nd Button", "2nd fire button"));
+            a.Add(("Joy2 3rd Button", "3rd fire button"));
+            a.Add((Osk, "On-screen keyboard"));
+            a.Add(("Space", "Space"));
+            a.Add(("Return", "Return"));
+            a.Add(("ESC", "Esc"));
+            a.Add(("P", "P  (pause in many games)"));
+            a.Add(("Help", "Help"));
+            a.Add(("Del", "Del"));
+            a.Add(("Tab", "Tab"));
+            a.Add(("Backspace", "Backspace"));
+            a.Add(("Left Shift", "Left Shift"));
+            a.Add(("Left Alt", "Left Alt"));
+            a.Add(("CTRL", "Ctrl"));
+            a.Add(("Left Amiga", "Left Amiga"));
+            a.Add(("Cursor Up", "Cursor up"));
+            a.Add(("Cursor Down", "Cursor down"));
+            a.Add(("Cursor Left", "Cursor left"));
+            a.Add(("Cursor Right", "Cursor right"));
+            a.Add(("Numpad Plus", "Numpad +"));
+            a.Add(("Numpad Minus", "Numpad -"));
+            a.Add(("Numpad Enter", "Numpad Enter"));
+            for (int f = 1; f <= 10; f++) a.Add(("F" + f, "F" + f));
             // d % 10 turns 10 into 0, so the digits are listed in keyboard order, 1 to 9 then 0.
-            for (int d = 1; d <= 10; d++) a.Add(new ValueTuple<string, string>((d % 10).ToString(), "Key " + (d % 10)));
-            for (char c = 'A'; c <= 'Z'; c++) a.Add(new ValueTuple<string, string>(c.ToString(), "Key " + c));
+            for (int d = 1; d <= 10; d++) a.Add(((d % 10).ToString(), "Key " + (d % 10)));
+            for (char c = 'A'; c <= 'Z'; c++) a.Add((c.ToString(), "Key " + c));
             return a;
         }
 
@@ -121,8 +121,8 @@ namespace AmigaWinLauncher {
         /// rather than as "Key P". Values not in the list are returned unchanged.
         /// </summary>
         public static string Describe(string value) {
-            ValueTuple<string, string>[] all = Actions().ToArray();
-            for (int i = 0; i < all.Length; i++) if (all[i].Item1.Equals(value, StringComparison.OrdinalIgnoreCase)) return all[i].Item2;
+            (string Value, string Text)[] all = Actions().ToArray();
+            for (int i = 0; i < all.Length; i++) if (all[i].Value.Equals(value, StringComparison.OrdinalIgnoreCase)) return all[i].Text;
             return value;
         }
 
@@ -162,27 +162,27 @@ namespace AmigaWinLauncher {
         /// </summary>
         public static string Summary(Dictionary<string, string> layout) {
             return string.Join(", ", Buttons
-                .Where(b => layout.ContainsKey(b.Item1))
-                .Select(b => b.Item2 + " = " + Describe(layout[b.Item1]))
+                .Where(b => layout.ContainsKey(b.Key))
+                .Select(b => b.Caption + " = " + Describe(layout[b.Key]))
                 .ToArray());
         }
 
-        public static readonly ValueTuple<string, string>[] Buttons = {
-            new ValueTuple<string, string>("b", "B"),
-            new ValueTuple<string, string>("x", "X"),
-            new ValueTuple<string, string>("y", "Y"),
-            new ValueTuple<string, string>("leftshoulder", "LB"),
-            new ValueTuple<string, string>("rightshoulder", "RB"),
-            new ValueTuple<string, string>("lefttrigger", "LT"),
-            new ValueTuple<string, string>("righttrigger", "RT"),
-            new ValueTuple<string, string>("start", "Start"),
-            new ValueTuple<string, string>("back", "Back"),
-            new ValueTuple<string, string>("leftstick", "Left stick click"),
-            new ValueTuple<string, string>("rightstick", "Right stick click"),
-            new ValueTuple<string, string>("dpup", "D-pad up (extra)"),
-            new ValueTuple<string, string>("dpdown", "D-pad down (extra)"),
-            new ValueTuple<string, string>("dpleft", "D-pad left (extra)"),
-            new ValueTuple<string, string>("dpright", "D-pad right (extra)"),
+        public static readonly (string Key, string Caption)[] Buttons = {
+            ("b", "B"),
+            ("x", "X"),
+            ("y", "Y"),
+            ("leftshoulder", "LB"),
+            ("rightshoulder", "RB"),
+            ("lefttrigger", "LT"),
+            ("righttrigger", "RT"),
+            ("start", "Start"),
+            ("back", "Back"),
+            ("leftstick", "Left stick click"),
+            ("rightstick", "Right stick click"),
+            ("dpup", "D-pad up (extra)"),
+            ("dpdown", "D-pad down (extra)"),
+            ("dpleft", "D-pad left (extra)"),
+            ("dpright", "D-pad right (extra)"),
         };
     }
 }

@@ -47,10 +47,10 @@ namespace AmigaWinLauncher
                 string now = overrides.TryGetValue(key, out var o) ? o : baseLayout.TryGetValue(key, out var b) ? b : PadLayout.Nothing;
                 var list = actions.ToList();
                 // A value the list does not offer (from a game's setup) stays choosable as it is.
-                if (!list.Any(a => a.Item1.Equals(now, StringComparison.OrdinalIgnoreCase))) list.Add((now, now));
+                if (!list.Any(a => a.Value.Equals(now, StringComparison.OrdinalIgnoreCase))) list.Add((now, now));
                 var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill, BackColor = Theme.Panel, ForeColor = Theme.Text1 };
-                box.Items.AddRange(list.Select(a => (object)a.Item2).ToArray());
-                box.SelectedIndex = list.FindIndex(a => a.Item1.Equals(now, StringComparison.OrdinalIgnoreCase));
+                box.Items.AddRange(list.Select(a => (object)a.Text).ToArray());
+                box.SelectedIndex = list.FindIndex(a => a.Value.Equals(now, StringComparison.OrdinalIgnoreCase));
                 box.Enabled = !(shortcuts && key == "back");
                 boxes[key] = box; choices[key] = list;
                 int row = grid.RowCount++;

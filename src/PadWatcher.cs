@@ -44,8 +44,8 @@ namespace AmigaWinLauncher {
             this.shortcuts = shortcuts;
             // Layout keys naming no known button (bit 0) and values PadAction.Parse rejects (null)
             // are dropped silently.
-            map = layout.Select(kv => (ButtonBit(kv.Key), PadAction.Parse(kv.Value)))
-                .Where(x => x.Item1 != 0 && x.Item2 != null).Select(x => (x.Item1, x.Item2)).ToList();
+            map = layout.Select(kv => (bit: ButtonBit(kv.Key), action: PadAction.Parse(kv.Value)))
+                .Where(x => x.bit != 0 && x.action != null).ToList();
             // The D-pad is sent as the second joystick's directions; a direction the
             // layout already binds keeps its own binding.
             if (sendDpad) foreach (var (bit, name) in new[] { (DUp, "UP"), (DDown, "DOWN"), (DLeft, "LEFT"), (DRight, "RIGHT") })
