@@ -18,7 +18,7 @@ namespace AmigaWinLauncher {
         // more: an extra button for the window's owner; when its action returns
         // true the library counts as changed.
         public ProgramsForm(CatalogGroup group, IEnumerable<LibraryEntry> library,
-                Action<string> openUrl, bool haveWorkbench, ValueTuple<string, Func<bool>>? more = null) {
+                Action<string> openUrl, bool haveWorkbench, (string Caption, Func<bool> Run)? more = null) {
             Text = group == CatalogGroup.Demos ? "Amiga demos"
                  : group == CatalogGroup.PdGames ? "Public-domain and freeware games" : "Amiga programs";
             BackColor = Ui.Blue; ForeColor = Ui.White; Font = UiFont.Text(9.75f);
@@ -93,9 +93,9 @@ namespace AmigaWinLauncher {
             actions.Controls.Add(close);
             if (more.HasValue) {
                 var extraAction = more.Value;
-                var extra = Btn(extraAction.Item1, Ui.Blue, 330);
+                var extra = Btn(extraAction.Caption, Ui.Blue, 330);
                 // The action's own result decides whether it counts as a change to the library.
-                extra.Click += delegate { if (extraAction.Item2()) Downloaded = true; };
+                extra.Click += delegate { if (extraAction.Run()) Downloaded = true; };
                 actions.Controls.Add(extra);
             }
 
