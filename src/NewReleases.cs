@@ -146,16 +146,16 @@ namespace AmigaWinLauncher {
         /// name or text.</summary>
         private static IEnumerable<Item> Itch(string xml, bool strict) {
             foreach (var block in Items(xml)) {
-                string name = block.Item2("plainTitle"), desc = Regex.Replace(block.Item2("description"), "<[^>]+>", " ").Trim();
+                string name = block.Child("plainTitle"), desc = Regex.Replace(block.Child("description"), "<[^>]+>", " ").Trim();
                 // Emulators and ports are dropped by name. Only items from the plain "amiga" tag
                 // must also name an Amiga word.
                 if (Regex.IsMatch(name, @"\b(uae\w*|emulator|ps3|psp|vita|android|morphos|os4|aros)\b", RegexOptions.IgnoreCase)
                     || (strict && !Regex.IsMatch(name + " " + desc, @"\b(amiga|a500|a1200|a600|aga|ocs|ecs|adf|whdload|68000|68020)\b", RegexOptions.IgnoreCase)))
                     continue;
-                string price = block.Item2("price");
+                string price = block.Child("price");
                 yield return new Item {
-                    Title = name, Source = "itch.io", Page = block.Item2("link"), Image = block.Item2("imageurl"),
-                    Date = Day(block.Item2("pubDate")),
+                    Title = name, Source = "itch.io", Page = block.Child("link"), Image = block.Child("imageurl"),
+                    Date = Day(block.Child("pubDate")),
                     Price = price == "" ? "" : price.StartsWith("$0.00") || price == "0" ? "Free" : price,
                     About = desc
                 };
@@ -166,7 +166,7 @@ namespace AmigaWinLauncher {
         /// patches, hints and data, and builds for other systems are left out.</summary>
         private static IEnumerable<Item> Aminet(string xml) {
             foreach (var block in Items(xml)) {
-                string name = block.Item2("title");
+                string name = block.Child("title");
                 // Aminet titles look like "FooBar_2.lha (game/shoot)": group 1 is the archive name
                 // and group 2 the directory.
                 var m = Regex.Match(name, @"^(\S+)\s+\((game/[a-z0-9]+)\)$");
@@ -175,8 +175,8 @@ namespace AmigaWinLauncher {
                 yield return new Item {
                     // the archive's name, with "_" and joined words turned into spaces
                     Title = Regex.Replace(Path.GetFileNameWithoutExtension(m.Groups[1].Value).Replace('_', ' '), @"(?<=[a-z])(?=[A-Z0-9])|(?<=[A-Z])(?=[A-Z][a-z])", " "), Source = "Aminet",
-                    Page = block.Item2("link"), Download = "https://aminet.net/" + m.Groups[2].Value + "/" + m.Groups[1].Value,
-                    Price = "Free", Date = Day(block.Item2("pubDate")), About = block.Item2("description")
+                    Page = block.Child("link"), Download = "https://aminet.net/" + m.Groups[2].Value + "/" + m.Groups[1].Value,
+                    Price = "Free", Date = Day(block.Child("pubDate")), About = block.Child("description")
                 };
             }
         }
@@ -186,17 +186,17 @@ namespace AmigaWinLauncher {
         private static async Task<List<Item>> IndieRetroNews(string xml, List<Item> known) {
             var found = new List<Item>();
             foreach (var block in Items(xml)) {
-                string title = block.Item2("title");
+                string title = block.Child("title");
                 if (!Regex.IsMatch(title, "amiga", RegexOptions.IgnoreCase)) continue;
-                string article = block.Item2("link");
+                string article = block.Child("link");
                 // The title is cut at the first spaced "-", ":" or "–", so "Foo - out now on
                 // Amiga" becomes "Foo". Anything of two characters or less falls back to the whole
                 // title.
                 string name = Regex.Replace(title, @"\s+[-:–]\s+.*$", "").Trim();
                 if (name.Length <= 2) name = title;
-                // media:thumbnail carries its URL in an attribute, which Item2 cannot read, so the
+                // media:thumbnail carries its URL in an attribute, which Child cannot read, so the
                 // raw block is searched.
-                string image = Regex.Match(block.Item1, @"<media:thumbnail[^>]*url=""([^""]+)""").Groups[1].Value;
+                string image = Regex.Match(block.Block, @"<media:thumbnail[^>]*url=""([^""]+)""").Groups[1].Value;
                 var ki = known.Find(k => k.News == article);
                 // A kept item gives its source back: file items keep it in Download (Page is the
                 // article), and other items keep it in Page.
@@ -209,7 +209,7 @@ namespace AmigaWinLauncher {
                     Title = name, Source = host.EndsWith("itch.io") ? "itch.io" : host,
                     News = article, Page = file ? article : source, Download = file ? source : "",
                     Image = image,
-                    Date = Day(block.Item2("pubDate")), About = title, Price = file ? "Free" : ""
+                    Date = Day(block.Child("pubDate")), About = title, Price = file ? "Free" : ""
                 });
             }
             return found;
@@ -252,19 +252,19 @@ namespace AmigaWinLauncher {
         private static async Task<List<Item>> Pouet(string xml) {
             var found = new List<Item>();
             foreach (var block in Items(xml)) {
-                string id = Regex.Match(block.Item2("link"), @"which=(\d+)").Groups[1].Value;
+                string id = Regex.Match(block.Child("link"), @"which=(\d+)").Groups[1].Value;
                 if (id.Length == 0) continue;
                 string record = "";
                 string json = await Web.GetStringAsync("https://api.pouet.net/v1/prod/?id=" + id);
                 // The JSON escapes "/" as "\/", so it is unescaped before the extension test.
                 if (json != null) record = Regex.Match(json, "\"download\"\\s*:\\s*\"([^\"]+)\"").Groups[1].Value.Replace("\\/", "/");
                 found.Add(new Item {
-                    Title = block.Item2("pouet:title") + " (" + block.Item2("pouet:group") + ")",
-                    Source = "Pouët", Page = block.Item2("link"), Demo = true,
+                    Title = block.Child("pouet:title") + " (" + block.Child("pouet:group") + ")",
+                    Source = "Pouët", Page = block.Child("link"), Demo = true,
                     Download = Regex.IsMatch(record, @"\.(zip|lha|lzh|adf|dms|adz)$", RegexOptions.IgnoreCase) ? record : "",
-                    Image = Regex.Match(block.Item1, "<enclosure url=\"([^\"]+)\"").Groups[1].Value,
-                    Price = "Free", Date = Day(block.Item2("pubDate")),
-                    About = block.Item2("pouet:type") + ", " + block.Item2("pouet:platform") + (block.Item2("pouet:party").Length > 0 ? ", " + block.Item2("pouet:party") : "")
+                    Image = Regex.Match(block.Block, "<enclosure url=\"([^\"]+)\"").Groups[1].Value,
+                    Price = "Free", Date = Day(block.Child("pubDate")),
+                    About = block.Child("pouet:type") + ", " + block.Child("pouet:platform") + (block.Child("pouet:party").Length > 0 ? ", " + block.Child("pouet:party") : "")
                 });
             }
             return found;
@@ -318,8 +318,8 @@ namespace AmigaWinLauncher {
         }
 
         /// <summary>The item blocks of an RSS document, each read by child-tag name.</summary>
-        private static IEnumerable<(string Block, Func<string, string> Item2)> Items(string xml) {
-            // The regex is non-greedy, so each <item> ends at its first </item>. Item2 reads the
+        private static IEnumerable<(string Block, Func<string, string> Child)> Items(string xml) {
+            // The regex is non-greedy, so each <item> ends at its first </item>. Child reads the
             // first child with the given tag name, or "" when there is none.
             foreach (Match item in Regex.Matches(xml, "<item>(.*?)</item>", RegexOptions.Singleline)) {
                 string block = item.Groups[1].Value;

@@ -11,15 +11,15 @@ namespace AmigaWinLauncher
             if (f.Length < 16) return null;
             // The last 4 bytes hold a 24-bit unpacked length, then the number of bits to skip at
             // the start of the stream.
-            int eff = f.Length - 4;
-            int klen = (f[eff] << 16) | (f[eff+1] << 8) | f[eff+2];
-            int kskip = f[eff+3];
-            if (klen <= 0 || klen > 16 * 1024 * 1024) return null;
+            int trailer = f.Length - 4;
+            int unpacked = (f[trailer] << 16) | (f[trailer+1] << 8) | f[trailer+2];
+            int skipBits = f[trailer+3];
+            if (unpacked <= 0 || unpacked > 16 * 1024 * 1024) return null;
             var offBits = new[] { (int)f[4], (int)f[5], (int)f[6], (int)f[7] };
             // Each of the four offset widths at bytes 4 to 7 must be 9 to 15 bits.
             if (Array.Exists(offBits, b => b < 9 || b > 15)) return null;
-            var o = new byte[klen];
-            int src = eff, start = 8, dst = klen, done = 0;
+            var o = new byte[unpacked];
+            int src = trailer, start = 8, dst = unpacked, done = 0;
             uint bitBuf = 0;
             int bitsLeft = 0;
             bool Bits(int n, out int v)
@@ -39,8 +39,8 @@ namespace AmigaWinLauncher
             }
             try
             {
-                if (!Bits(kskip, out _)) return null;
-                while (done < klen)
+                if (!Bits(skipBits, out _)) return null;
+                while (done < unpacked)
                 {
                     if (!Bits(1, out int tg)) return null;
                     if (tg == 0)
@@ -56,26 +56,26 @@ namespace AmigaWinLauncher
                             done++;
                         }
                         // A literal run is always followed by a match unless the output is full.
-                        if (done == klen) break;
+                        if (done == unpacked) break;
                     }
                     if (!Bits(2, out tg)) return null;
                     int nbits = offBits[tg];
                     // The 2-bit code picks offset width and base length 2 to 5. Code 3 may use a
                     // 7-bit offset and extends length by 3-bit counts while they read 7.
-                    int mo = tg + 2;
+                    int matchLen = tg + 2;
                     int off;
                     if (tg == 3)
                     {
                         if (!Bits(1, out tg)) return null;
                         if (tg == 0) nbits = 7;
                         if (!Bits(nbits, out off)) return null;
-                        do { if (!Bits(3, out tg)) return null; mo += tg; } while (tg == 7);
+                        do { if (!Bits(3, out tg)) return null; matchLen += tg; } while (tg == 7);
                     }
                     else if (!Bits(nbits, out off)) return null;
                     // Output fills from the end, so the source byte at dst + off must already be
                     // written.
-                    if (dst + off >= klen) return null; // offset must stay inside the output
-                    for (; mo-- > 0; dst--, done++)
+                    if (dst + off >= unpacked) return null; // offset must stay inside the output
+                    for (; matchLen-- > 0; dst--, done++)
                     {
                         if (dst == 0) return null;
                         o[dst - 1] = o[dst + off];

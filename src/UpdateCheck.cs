@@ -44,15 +44,15 @@ namespace AmigaWinLauncher
                 return IsNewer(s.LatestVersion);
             try
             {
-                Version folder = await NewestAsync();
+                Version newest = await NewestAsync();
                 // An unreachable page leaves the time of the last check unchanged, so the next
                 // start tries again.
-                if (folder == null) return IsNewer(s.LatestVersion);
+                if (newest == null) return IsNewer(s.LatestVersion);
                 s.LastUpdateCheck = DateTime.Now;
                 // Only a version newer than this build is stored. The empty string makes IsNewer
                 // false, so the notice clears once this build catches up.
-                s.LatestVersion = folder > Trim(This) ? Show(folder) : "";
-                Log.Write("update check: newest on itch.io " + Show(folder) + ", this is " + Show(This));
+                s.LatestVersion = newest > Trim(This) ? Show(newest) : "";
+                Log.Write("update check: newest on itch.io " + Show(newest) + ", this is " + Show(This));
             }
             catch (Exception e) { Log.Write("update check failed: " + e.Message); }
             return IsNewer(s.LatestVersion);
