@@ -22,7 +22,7 @@ namespace AmigaWinLauncher
             {
                 for (int i = 0; i < Math.Min(joyGetNumDevs(), 16); i++)
                 {
-                    var j = new JOYINFOEX { dwSize = Marshal.SizeOf(typeof(JOYINFOEX)), dwFlags = 255 };
+                    var j = new JOYINFOEX { dwSize = Marshal.SizeOf(typeof(JOYINFOEX)), dwFlags = PadWatcher.JOY_RETURNALL };
                     // A slot counts only when the query returns zero.
                     if (joyGetPosEx(i, ref j) == 0) n++;
                 }

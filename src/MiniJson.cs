@@ -83,7 +83,7 @@ namespace AmigaWinLauncher
                     sb.Append(']');
                     return;
             }
-            if (value is IFormattable f && value.GetType().IsPrimitive || value is decimal)
+            if (value is IFormattable && value.GetType().IsPrimitive || value is decimal)
             {
                 sb.Append(((IFormattable)value).ToString(value is double || value is float ? "R" : null, CultureInfo.InvariantCulture));
                 return;

@@ -11,7 +11,7 @@ namespace AmigaWinLauncher
         /// Rate drives both the waveOut format and every renderer, so the two always agree. Stereo
         /// 16-bit at 44100 is 176400 bytes a second.
         /// </summary>
-        const int Rate = 44100;
+        internal const int Rate = 44100;
         /// <summary>
         /// 4096 frames last about 93 ms at 44100. With four buffers queued, about 370 ms of sound
         /// is ahead of the card, and that is how late a pause or volume change is heard.

@@ -79,7 +79,7 @@ namespace AmigaWinLauncher
         public void Render(short[] buf, int frames, float gain) {
             int read = 0;
             if (mod != IntPtr.Zero && !Ended) {
-                read = (int)(uint)openmpt_module_read_interleaved_stereo(mod, 44100, (UIntPtr)frames, buf);
+                read = (int)(uint)openmpt_module_read_interleaved_stereo(mod, ModPlayer.Rate, (UIntPtr)frames, buf);
                 // Any read shorter than requested, including zero frames, ends the song.
                 if (read < frames) Ended = true;
             }

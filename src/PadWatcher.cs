@@ -183,7 +183,7 @@ namespace AmigaWinLauncher {
         }
 
         const uint INPUT_KEYBOARD = 1, KEYEVENTF_KEYUP = 0x2, KEYEVENTF_SCANCODE = 0x8, KEYEVENTF_EXTENDEDKEY = 0x1;
-        const int JOY_RETURNALL = 0xFF;
+        internal const int JOY_RETURNALL = 0xFF;
 
         [DllImport("winmm.dll")] static extern int joyGetNumDevs();
         [DllImport("winmm.dll")] static extern int joyGetPosEx(int id, ref JOYINFOEX info);

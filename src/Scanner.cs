@@ -388,12 +388,12 @@ static class Scanner
                 for (int n = 1; n <= total; n++)
                 {
                     if (best.TryGetValue(n, out var d)) { disks.Add((n, d.f, d.p)); continue; }
-                    var lead2 = variant.First().p;
+                    var firstOfSet = variant.First().p;
                     // A disk missing from this set is borrowed from any numbered file of the same
                     // title. A file with the same Prefix wins, then the lower Penalty. When no
                     // file has that number, alt is default, alt.f is null and the disk is left
                     // out.
-                    var alt = numbered.Where(i => i.p.DiskNo == n).OrderByDescending(i => i.p.Prefix == lead2.Prefix).ThenBy(i => i.p.Penalty).FirstOrDefault();
+                    var alt = numbered.Where(i => i.p.DiskNo == n).OrderByDescending(i => i.p.Prefix == firstOfSet.Prefix).ThenBy(i => i.p.Penalty).FirstOrDefault();
                     if (alt.f != null) disks.Add((n, alt.f, alt.p));
                 }
                 // Unnumbered files of the title are appended to every set and numbered after its
