@@ -74,9 +74,9 @@ namespace AmigaWinLauncher
                 {
                     t.Stop();
                     ss.Send("CFG floppy0"); TestLog("before: reads=" + sw.ReadsSeen + " log=" + sw.LogFile + " df0="
-                        + ss.Log.Replace('\n', ' '));
+                        + ss.LastReply.Replace('\n', ' '));
                     sw.ForceSearch();
-                    ss.Send("CFG floppy0"); TestLog("after force: df0=" + ss.Log.Replace('\n', ' '));
+                    ss.Send("CFG floppy0"); TestLog("after force: df0=" + ss.LastReply.Replace('\n', ' '));
                 };
                 t.Start();
             }

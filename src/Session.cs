@@ -11,7 +11,7 @@ namespace AmigaWinLauncher
     /// <summary>One emulated computer: a running WinUAE process.</summary>
     internal sealed class Session : IDisposable
     {
-        public string Log { get; private set; } = "";
+        public string LastReply { get; private set; } = "";
         private readonly Process proc;
         private readonly LaunchPlan plan;
         private readonly object sendLock = new object();
@@ -133,15 +133,15 @@ namespace AmigaWinLauncher
                     }) { IsBackground = true };
                     reader.Start();
                     // A timeout or failed read counts as delivered, so callers do not fall back.
-                    if (!reader.Join(1500) || n < 0) { Log = "no reply"; return true; }   // assume it heard us
+                    if (!reader.Join(1500) || n < 0) { LastReply = "no reply"; return true; }   // assume it heard us
                     int off = n >= 3 && buf[0] == 0xEF ? 3 : 0;   // skip a UTF-8 BOM, if the server wrote one
                     var reply = Encoding.UTF8.GetString(buf, off, n - off).TrimEnd('\0');
-                    Log = reply;
+                    LastReply = reply;
                     // Only a reply beginning with 501 counts as refused.
                     return !reply.StartsWith("501");
                 }
             }
-            catch (Exception ex) { Log = ex.Message; return false; }
+            catch (Exception ex) { LastReply = ex.Message; return false; }
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace AmigaWinLauncher
             // The plan records the new disk even when the send fails.
             plan.Drives[0] = disk;
             return SetDrive(0, disk) ? "DF0:  " + disk.Label
-                                     : "DF0:  " + disk.Label + "  (swap failed: " + Log + ")";
+                                     : "DF0:  " + disk.Label + "  (swap failed: " + LastReply + ")";
         }
 
         public string NextDisk(int dir)
@@ -189,7 +189,7 @@ namespace AmigaWinLauncher
             if (QuitAt == null) QuitAt = DateTime.Now;
             var sw = System.Diagnostics.Stopwatch.StartNew();
             bool sent = Send("IPC_QUIT");
-            AmigaWinLauncher.Log.Write($"quit: IPC_QUIT {(sent ? "sent" : "not sent")} in {sw.ElapsedMilliseconds} ms ({Log})" + (sent ? "" : " - closing the window instead"));
+            Log.Write($"quit: IPC_QUIT {(sent ? "sent" : "not sent")} in {sw.ElapsedMilliseconds} ms ({LastReply})" + (sent ? "" : " - closing the window instead"));
             if (!sent)
             {
                 try { proc.CloseMainWindow(); } catch { }
@@ -199,7 +199,7 @@ namespace AmigaWinLauncher
             _ = TaskEx.Run(async () =>
             {
                 await TaskEx.Delay(10000);
-                try { if (!proc.HasExited) { AmigaWinLauncher.Log.Write("quit: WinUAE was still running 10 s after the quit - stopped"); proc.Kill(); } } catch { }
+                try { if (!proc.HasExited) { Log.Write("quit: WinUAE was still running 10 s after the quit - stopped"); proc.Kill(); } } catch { }
             });
         }
 
