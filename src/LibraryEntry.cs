@@ -90,11 +90,11 @@ namespace AmigaWinLauncher
             p.IsSave = Regex.IsMatch(fileName ?? "", @"\bsave[\s_\-]*(disk)?\b", RegexOptions.IgnoreCase);
 
             var parens = Regex.Matches(name, @"\(([^)]*)\)").Cast<Match>().Select(m => m.Groups[1].Value.Trim()).ToList();
-            int year = parens.FindIndex(t => Regex.IsMatch(t, @"^(19|20)[\dx]{2}"));
-            if (year >= 0)
+            int yearAt = parens.FindIndex(t => Regex.IsMatch(t, @"^(19|20)[\dx]{2}"));
+            if (yearAt >= 0)
             {
-                if (Regex.IsMatch(parens[year], @"^(19|20)\d\d")) p.Year = parens[year].Substring(0, 4);
-                if (year + 1 < parens.Count) p.Publisher = parens[year + 1];
+                if (Regex.IsMatch(parens[yearAt], @"^(19|20)\d\d")) p.Year = parens[yearAt].Substring(0, 4);
+                if (yearAt + 1 < parens.Count) p.Publisher = parens[yearAt + 1];
             }
             var tags = parens.Concat(Regex.Matches(name, @"\[([^\]]*)\]").Cast<Match>().Select(m => m.Groups[1].Value.Trim()))
                              .SelectMany(t => t.Split(',', ' ')).ToList();

@@ -39,8 +39,8 @@ namespace AmigaWinLauncher
                 int dot = name.IndexOf('.');
                 // Only the text before the first dot counts as a prefix. A name starting with a
                 // dot has none.
-                var inner = dot > 0 ? name.Substring(0, dot) : "";
-                if (known.Contains(ext) || known.Contains(inner)) found.Add(f);
+                var prefix = dot > 0 ? name.Substring(0, dot) : "";
+                if (known.Contains(ext) || known.Contains(prefix)) found.Add(f);
             }
             found.Sort(StringComparer.OrdinalIgnoreCase);
             return found;

@@ -141,14 +141,14 @@ namespace AmigaWinLauncher
                 // "Foo_v1.0" and file "Foo.slave". A folder match wins, and the slave name is the
                 // fallback.
                 dir = dir.Substring(dir.LastIndexOf('/') + 1);
-                Tuple<string, Dictionary<string, string>, Dictionary<string, string>> hw = null;
+                Tuple<string, Dictionary<string, string>, Dictionary<string, string>> row = null;
                 lock (gate)
                 {
                     Tuple<string, Dictionary<string, string>, Dictionary<string, string>> d;
-                    if (dir.Length > 0 && bySubpath.TryGetValue(dir, out d)) hw = d;
-                    else if (bySlave.TryGetValue(file, out d)) hw = d;
+                    if (dir.Length > 0 && bySubpath.TryGetValue(dir, out d)) row = d;
+                    else if (bySlave.TryGetValue(file, out d)) row = d;
                 }
-                if (hw != null) h.FromWhdDb(hw.Item2, hw.Item3);
+                if (row != null) h.FromWhdDb(row.Item2, row.Item3);
             }
             string ovFile = OpenRetroFile(workDir);
             if (File.Exists(ovFile))

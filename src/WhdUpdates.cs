@@ -241,11 +241,10 @@ namespace AmigaWinLauncher
             // before any slave.
             foreach (var block in Regex.Split(text, @"(?=<b>[^<]+\.slave</b>)", RegexOptions.IgnoreCase).Skip(1))
             {
-                string b = block;
                 // Reads the cell that follows a label cell with this text, or gives empty when the
                 // label is absent.
-                string Cell(string key) { return Regex.Match(b, ">" + key + "</td><td[^>]*>(.*?)</td>", RegexOptions.IgnoreCase | RegexOptions.Singleline).Groups[1].Value; }
-                var sl = Regex.Match(b, @"^<b>([^<]+\.slave)</b>", RegexOptions.IgnoreCase).Groups[1].Value;
+                string Cell(string key) { return Regex.Match(block, ">" + key + "</td><td[^>]*>(.*?)</td>", RegexOptions.IgnoreCase | RegexOptions.Singleline).Groups[1].Value; }
+                var sl = Regex.Match(block, @"^<b>([^<]+\.slave)</b>", RegexOptions.IgnoreCase).Groups[1].Value;
                 if (sl.Length > 0) list.Add((sl, PlainText(Cell("info name")), PlainText(Cell("info install"))));
             }
             return list;
