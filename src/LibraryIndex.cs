@@ -33,8 +33,7 @@ sealed class LibraryIndex
         {
             var text = File.ReadAllText(FilePath(s));
             // A missing or unreadable file, or a null result, gives an empty index.
-            var json = MiniJson.Deserialize<LibraryIndex>(text) ?? new();
-            idx = json;
+            idx = MiniJson.Deserialize<LibraryIndex>(text) ?? new();
         }
         catch { idx = new LibraryIndex(); }
         // Drive letters may have moved since last time - re-find any file that's gone missing.
@@ -209,16 +208,16 @@ sealed class LibraryIndex
         EntryKind kind;
         if (CdImage.IsCdFile(f))
         {
-            var ccsys = CdImage.SystemOf(f);
+            var cdSystem = CdImage.SystemOf(f);
             // A CD image with no recognised system is not listed.
-            if (ccsys.Length == 0) return;
-            var cpn = ParsedName.Parse(Path.GetFileName(f));
+            if (cdSystem.Length == 0) return;
+            var cdName = ParsedName.Parse(Path.GetFileName(f));
             // A leading number such as "01 - " is dropped so numbered CD images share their title.
-            var ctitle = System.Text.RegularExpressions.Regex.Replace(cpn.Title, @"^\d+\s*-\s*", "");
-            var e = Get(map, "cd", ctitle, EntryKind.CD);
+            var cdTitle = System.Text.RegularExpressions.Regex.Replace(cdName.Title, @"^\d+\s*-\s*", "");
+            var e = Get(map, "cd", cdTitle, EntryKind.CD);
             if (!e.Sources.Contains(f, StringComparer.OrdinalIgnoreCase)) e.Sources.Add(f);
-            if (e.Year == "") e.Year = cpn.Year;
-            e.Aga |= ccsys == "CD32";
+            if (e.Year == "") e.Year = cdName.Year;
+            e.Aga |= cdSystem == "CD32";
             return;
         }
         if (Disk.Contains(ext)) kind = EntryKind.Floppy;
@@ -253,15 +252,15 @@ sealed class LibraryIndex
 
         // The group prefix keeps bare floppies, hard-disk images and archives of one title in
         // separate entries, even when the archive peek says Floppy.
-        var e2 = Get(map, Disk.Contains(ext) ? "adf" : Hard.Contains(ext) ? "hdf" : "arc", title, kind);
-        if (e2.Sources.Contains(f, StringComparer.OrdinalIgnoreCase)) return;
-        e2.Sources.Add(f);
-        if (e2.Year == "") e2.Year = year;
-        if (e2.Publisher == "") e2.Publisher = pn.Publisher;
-        e2.Aga |= aga;
+        var entry = Get(map, Disk.Contains(ext) ? "adf" : Hard.Contains(ext) ? "hdf" : "arc", title, kind);
+        if (entry.Sources.Contains(f, StringComparer.OrdinalIgnoreCase)) return;
+        entry.Sources.Add(f);
+        if (entry.Year == "") entry.Year = year;
+        if (entry.Publisher == "") entry.Publisher = pn.Publisher;
+        entry.Aga |= aga;
         // A set grows to its highest disk count across all files, so finding disk 3 first still
         // reports a 3-disk set.
-        if (kind == EntryKind.Floppy) e2.Disks = Math.Max(e2.Disks, disks);    // a disk-set must total its disks
+        if (kind == EntryKind.Floppy) entry.Disks = Math.Max(entry.Disks, disks);    // a disk-set must total its disks
     }
 
     /// <summary>Checks a floppy image's size or header against what its extension claims.</summary>
@@ -347,26 +346,26 @@ sealed class LibraryIndex
             var entries = Lha.Read(bytes);
             if (entries.Count == 0) return "";
             int disks = entries.Count(e => Disk.Contains(Path.GetExtension(e.Name).ToLowerInvariant()));
-            string ptitle = "", pyear = "";
-            bool paga = false;
+            string title = "", year = "";
+            bool aga = false;
             // The game's own .slave names it - and a .slave is three-odd kilobytes, so reading
             // one is cheap where opening every disk would not be.
-            var slave2 = entries.FirstOrDefault(e => e.Name.EndsWith(".slave", StringComparison.OrdinalIgnoreCase) && e.OrigSize < 200_000);
-            if (slave2 != null)
+            var slave = entries.FirstOrDefault(e => e.Name.EndsWith(".slave", StringComparison.OrdinalIgnoreCase) && e.OrigSize < 200_000);
+            if (slave != null)
             {
                 try
                 {
-                    var w = WhdSlave.Read(Lha.Decode(bytes, slave2));
-                    if (w != null) { ptitle = CleanSlaveName(w.Name); pyear = System.Text.RegularExpressions.Regex.Match(w.Copy, @"(19|20)\d\d").Value; paga = w.ReqAga; }
+                    var w = WhdSlave.Read(Lha.Decode(bytes, slave));
+                    if (w != null) { title = CleanSlaveName(w.Name); year = System.Text.RegularExpressions.Regex.Match(w.Copy, @"(19|20)\d\d").Value; aga = w.ReqAga; }
                 }
                 catch { }
             }
-            bool whdl = entries.Any(e => e.Name.EndsWith(".info", StringComparison.OrdinalIgnoreCase));
+            bool hasInfo = entries.Any(e => e.Name.EndsWith(".info", StringComparison.OrdinalIgnoreCase));
             // A slave makes it WhdLoad; otherwise disks make it Floppy; an archive with only .info
             // files is listed as Archive.
-            EntryKind? k = slave2 != null ? EntryKind.WhdLoad : disks > 0 ? EntryKind.Floppy : whdl ? EntryKind.Archive : (EntryKind?)null;
+            EntryKind? k = slave != null ? EntryKind.WhdLoad : disks > 0 ? EntryKind.Floppy : hasInfo ? EntryKind.Archive : (EntryKind?)null;
             if (k == null) return "";
-            return $"{k}|{disks}|{(paga ? 1 : 0)}|{ptitle.Replace("|", " ")}|{pyear}";
+            return $"{k}|{disks}|{(aga ? 1 : 0)}|{title.Replace("|", " ")}|{year}";
         }
         catch { return "Archive|0|0||"; }
     }
@@ -416,10 +415,10 @@ sealed class LibraryIndex
                 {
                     gotSlave = true;
                     using var s = en.Open(); using var m = new MemoryStream(); s.CopyTo(m);
-                    var dat = WhdSlave.Read(m.ToArray());
+                    var slave = WhdSlave.Read(m.ToArray());
                     // A slave replaces any title, year and AGA flag taken from disk names, since
                     // it is assigned rather than merged.
-                    if (dat != null) { title = CleanSlaveName(dat.Name); year = System.Text.RegularExpressions.Regex.Match(dat.Copy, @"(19|20)\d\d").Value; aga = dat.ReqAga; }
+                    if (slave != null) { title = CleanSlaveName(slave.Name); year = System.Text.RegularExpressions.Regex.Match(slave.Copy, @"(19|20)\d\d").Value; aga = slave.ReqAga; }
                 }
             }
             // A catalogue needs under 400 entries with at least one .info per eight entries: 7
