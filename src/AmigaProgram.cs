@@ -32,7 +32,7 @@ namespace AmigaWinLauncher {
         /// link is taken from the first one. The search word is the name before any bracket, in
         /// lower case, so "Arte (Sanity)" looks for "arte".
         /// </summary>
-        static AmigaProgram Free_(CatalogGroup g, string name, string what, params string[] files) {
+        static AmigaProgram FromAminet(CatalogGroup g, string name, string what, params string[] files) {
             var a = new AmigaProgram();
             a.Group = g;
             a.Name = name; a.What = what;
@@ -49,12 +49,12 @@ namespace AmigaWinLauncher {
             new AmigaProgram { Name = "AmigaOS 3.2", What = "The newest classic AmigaOS (Workbench 3.2), still sold.",
                 Finds = new [] { "amigaos" }, Link = "https://www.hyperion-entertainment.com/", LinkText = "Hyperion Entertainment" },
             // Free - downloaded from Aminet
-            Free_(CatalogGroup.Programs, "ProTracker 3.15", "The classic music tracker (MOD files). Freeware.", "/mus/edit/ProTracker-3.15.lha"),
-            Free_(CatalogGroup.Programs, "OctaMED SoundStudio 1.03c", "Eight-channel tracker and sequencer. Released as freeware.", "/mus/edit/OctamedSS1.03c.lha"),
-            Free_(CatalogGroup.Programs, "DigiBooster 1.7", "Eight-channel tracker. Freeware.", "/mus/edit/DigiBooster1_7.lha"),
-            Free_(CatalogGroup.Programs, "AMOS Professional", "The BASIC that many Amiga games were written in. Made free by its makers.", "/dev/amos/AMOSProfessional.lha"),
-            Free_(CatalogGroup.Programs, "AmiBlitz 3", "Blitz Basic 2, continued as open source.", "/dev/blitz/AmiBlitz3.11.lha"),
-            Free_(CatalogGroup.Programs, "Directory Opus 5", "The famous file manager, open source since 2012.", "/util/dopus/Dopus5_91_os3.lha"),
+            FromAminet(CatalogGroup.Programs, "ProTracker 3.15", "The classic music tracker (MOD files). Freeware.", "/mus/edit/ProTracker-3.15.lha"),
+            FromAminet(CatalogGroup.Programs, "OctaMED SoundStudio 1.03c", "Eight-channel tracker and sequencer. Released as freeware.", "/mus/edit/OctamedSS1.03c.lha"),
+            FromAminet(CatalogGroup.Programs, "DigiBooster 1.7", "Eight-channel tracker. Freeware.", "/mus/edit/DigiBooster1_7.lha"),
+            FromAminet(CatalogGroup.Programs, "AMOS Professional", "The BASIC that many Amiga games were written in. Made free by its makers.", "/dev/amos/AMOSProfessional.lha"),
+            FromAminet(CatalogGroup.Programs, "AmiBlitz 3", "Blitz Basic 2, continued as open source.", "/dev/blitz/AmiBlitz3.11.lha"),
+            FromAminet(CatalogGroup.Programs, "Directory Opus 5", "The famous file manager, open source since 2012.", "/util/dopus/Dopus5_91_os3.lha"),
             // Not downloadable - the offer is where to get them legally
             new AmigaProgram { Name = "Personal Paint", What = "Paint program by Cloanto.",
                 Finds = new [] { "personal paint" }, Link = "https://www.amigaforever.com/", LinkText = "Cloanto (comes with Amiga Forever)" },
@@ -66,21 +66,21 @@ namespace AmigaWinLauncher {
                 Finds = new [] { "imagine 3d", "lightwave", "brilliance", "scala", "wordworth", "final writer" },
                 Link = "https://www.ebay.com/sch/i.html?_nkw=amiga+software", LinkText = "Second-hand originals (eBay)" },
             // Demos - everything offered here is freely shareable
-            Free_(CatalogGroup.Demos, "State of the Art (Spaceballs)", "1992. The demo that put dancing silhouettes on every Amiga.", "/demo/mega/StateOfTheArt.dms"),
-            Free_(CatalogGroup.Demos, "Enigma (Phenomena)", "1991. Vector bobs, glenz and one of the best-loved demo tunes.", "/demo/disk/Enigma.dms"),
-            Free_(CatalogGroup.Demos, "Hardwired (The Silents and Crionics)", "1991. A two-disk classic.", "/demo/mega/hardwired1.dms", "/demo/mega/hardwired_d2.dms"),
-            Free_(CatalogGroup.Demos, "Mental Hangover (Scoopex)", "1990. Sprites, scrollers and copper at full speed.", "/demo/disk/Mentalhangover.dms"),
-            Free_(CatalogGroup.Demos, "Arte (Sanity)", "1993. Winner at The Party 1993, two disks.", "/demo/mega/Sanity.Arte-a.dms", "/demo/mega/Sanity.Arte-b.dms"),
-            Free_(CatalogGroup.Demos, "The Wall (Kefrens)", "1991. Kefrens' famous megademo part.", "/demo/mega/KefrensTheWall.dms"),
-            Free_(CatalogGroup.Demos, "Tech Tech (Sodan and Magic)", "1987. One of the very first big Amiga demos.", "/demo/mega/TechTech.lha"),
-            Free_(CatalogGroup.Demos, "Coma (Parallax)", "1994. Moody and technical, from the ECS era's end.", "/demo/funet/Coma.lha"),
-            Free_(CatalogGroup.Demos, "Gloom Deluxe (game demo)", "The playable demo of the Amiga's Doom-style shooter.", "/game/demo/Gloom_Deluxe.dms"),
+            FromAminet(CatalogGroup.Demos, "State of the Art (Spaceballs)", "1992. The demo that put dancing silhouettes on every Amiga.", "/demo/mega/StateOfTheArt.dms"),
+            FromAminet(CatalogGroup.Demos, "Enigma (Phenomena)", "1991. Vector bobs, glenz and one of the best-loved demo tunes.", "/demo/disk/Enigma.dms"),
+            FromAminet(CatalogGroup.Demos, "Hardwired (The Silents and Crionics)", "1991. A two-disk classic.", "/demo/mega/hardwired1.dms", "/demo/mega/hardwired_d2.dms"),
+            FromAminet(CatalogGroup.Demos, "Mental Hangover (Scoopex)", "1990. Sprites, scrollers and copper at full speed.", "/demo/disk/Mentalhangover.dms"),
+            FromAminet(CatalogGroup.Demos, "Arte (Sanity)", "1993. Winner at The Party 1993, two disks.", "/demo/mega/Sanity.Arte-a.dms", "/demo/mega/Sanity.Arte-b.dms"),
+            FromAminet(CatalogGroup.Demos, "The Wall (Kefrens)", "1991. Kefrens' famous megademo part.", "/demo/mega/KefrensTheWall.dms"),
+            FromAminet(CatalogGroup.Demos, "Tech Tech (Sodan and Magic)", "1987. One of the very first big Amiga demos.", "/demo/mega/TechTech.lha"),
+            FromAminet(CatalogGroup.Demos, "Coma (Parallax)", "1994. Moody and technical, from the ECS era's end.", "/demo/funet/Coma.lha"),
+            FromAminet(CatalogGroup.Demos, "Gloom Deluxe (game demo)", "The playable demo of the Amiga's Doom-style shooter.", "/game/demo/Gloom_Deluxe.dms"),
             // Public-domain and freeware games
-            Free_(CatalogGroup.PdGames, "MegaBall AGA", "The great Breakout game by Ed Mackey. Freeware.", "/game/misc/MegaBallAGA.lha"),
-            Free_(CatalogGroup.PdGames, "Deluxe Galaga 2.6", "Galaga, better than the arcade. By Edgar Vigdal.", "/game/shoot/DGalaga26C.lha"),
-            Free_(CatalogGroup.PdGames, "Black Dawn", "A freeware first-person role-playing game.", "/game/role/BlackDawn.lha"),
-            Free_(CatalogGroup.PdGames, "Blitz Bombers", "Bomberman for up to four players. Freeware.", "/game/2play/BlitzBombers.lha"),
-            Free_(CatalogGroup.PdGames, "Mangled Fenders", "Top-down racing, freeware.", "/game/misc/MangledFenders.lha"),
+            FromAminet(CatalogGroup.PdGames, "MegaBall AGA", "The great Breakout game by Ed Mackey. Freeware.", "/game/misc/MegaBallAGA.lha"),
+            FromAminet(CatalogGroup.PdGames, "Deluxe Galaga 2.6", "Galaga, better than the arcade. By Edgar Vigdal.", "/game/shoot/DGalaga26C.lha"),
+            FromAminet(CatalogGroup.PdGames, "Black Dawn", "A freeware first-person role-playing game.", "/game/role/BlackDawn.lha"),
+            FromAminet(CatalogGroup.PdGames, "Blitz Bombers", "Bomberman for up to four players. Freeware.", "/game/2play/BlitzBombers.lha"),
+            FromAminet(CatalogGroup.PdGames, "Mangled Fenders", "Top-down racing, freeware.", "/game/misc/MangledFenders.lha"),
         };
 
         /// <summary>

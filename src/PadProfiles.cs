@@ -33,7 +33,7 @@ namespace AmigaWinLauncher
         /// A vendor id may appear in several rows. A pad matches by vendor plus one of the row's
         /// product ids.
         /// </summary>
-        static readonly (ushort Vid, ushort[] Pids, string Name, PadStyle Style, string M)[] Known = {
+        static readonly (ushort Vid, ushort[] Pids, string Name, PadStyle Style, string Map)[] Known = {
             (0x054C, new ushort[] { 0x05C4, 0x09CC, 0x0BA0 }, "PlayStation 4 DualShock 4",  PadStyle.PlayStation, SonyMap),
             (0x054C, new ushort[] { 0x0CE6, 0x0DF2     }, "PlayStation 5 DualSense",     PadStyle.PlayStation, SonyMap),
             (0x054C, new ushort[] { 0x0268             }, "PlayStation 3 controller",    PadStyle.PlayStation, "a:b14,b:b13,x:b15,y:b12,leftshoulder:b10,rightshoulder:b11,lefttrigger:b8,righttrigger:b9,back:b0,start:b3,leftstick:b1,rightstick:b2,dpup:b4,dpright:b5,dpdown:b6,dpleft:b7"),
@@ -142,7 +142,7 @@ namespace AmigaWinLauncher
             // The first matching row in table order wins.
             foreach (var k in Known)
                 if (k.Vid == vid && k.Pids.Contains(pid))
-                    return PadProfile.FromMapping(k.M, display.Length > 0 ? display : k.Name, vid, pid, k.Style, "built in");
+                    return PadProfile.FromMapping(k.Map, display.Length > 0 ? display : k.Name, vid, pid, k.Style, "built in");
 
             return PadProfile.FromMapping(GenericMap, display.Length > 0 ? display : "Gamepad", vid, pid, StyleFor(vid, false, display), "guessed");
         }

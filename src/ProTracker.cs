@@ -126,10 +126,10 @@ namespace AmigaWinLauncher
         }
 
         void Row() {
-            int pat0 = order[pos % 128];
+            int pattern = order[pos % 128];
             for (int c = 0; c < nch; c++) {
                 Chan x = ch[c];
-                int o = ((pat0 * 64 + row) * nch + c) * 4;
+                int o = ((pattern * 64 + row) * nch + c) * 4;
                 if (o + 3 >= pat.Length) continue;
                 // The sample number is split between the high nibbles of bytes 0 and 2.
                 int sn = (pat[o] & 0xF0) | (pat[o + 2] >> 4);
