@@ -146,20 +146,19 @@ namespace AmigaWinLauncher
 		{
 			// Cancelled before any early return so an older fetch never shows its docs.
 			docCts?.Cancel();
-			var doc0 = DocService.Cached(settings, le.Title); ShowDocs(le, doc0, null);
+			var cached = DocService.Cached(settings, le.Title); ShowDocs(le, cached, null);
 			if (settings.DownloadDocs && !le.Missing && Reviews.Cached(settings, le.Title) == null)
 			{
-				var who = le;
 				// The continuation runs off the UI thread, hence BeginInvoke; it refreshes only if
 				// the review arrived and the game is still selected.
-				Reviews.FetchAsync(settings, le.Title).ContinueWith(t2 =>
-					BeginInvoke((Action)(() => { if (ReferenceEquals(entry, who) && Reviews.Cached(settings, who.Title) != null) ShowDocs(who, DocService.Cached(settings, who.Title)); })));
+				Reviews.FetchAsync(settings, le.Title).ContinueWith(_ =>
+					BeginInvoke((Action)(() => { if (ReferenceEquals(entry, le) && Reviews.Cached(settings, le.Title) != null) ShowDocs(le, DocService.Cached(settings, le.Title)); })));
 			}
 			if (!settings.DownloadDocs || info?.Found != true || info.Slug.Length == 0) return;
-			if (doc0 != null && doc0.Slug == info.Slug) return;
+			if (cached != null && cached.Slug == info.Slug) return;
 			var cts = docCts = new CancellationTokenSource();
 			// Progress from a fetch that docCts no longer points to is ignored.
-			var prog = new Progress<string>(p => { if (ReferenceEquals(docCts, cts) && ReferenceEquals(entry, le)) ShowDocs(le, doc0, p + " …"); });
+			var prog = new Progress<string>(p => { if (ReferenceEquals(docCts, cts) && ReferenceEquals(entry, le)) ShowDocs(le, cached, p + " …"); });
 			DocInfo d = null;
 			try { d = await DocService.FetchAsync(settings, le.Title, info.Slug, prog, cts.Token); }
 			catch (OperationCanceledException) { return; }
@@ -184,7 +183,7 @@ namespace AmigaWinLauncher
 			try { await SetupDb.EnsureAsync(settings); }
 			catch { }   // one of the sources may simply be unreachable - use what is on disk
 			// The await can resume after the form has closed.
-			if (!IsDisposed && game != null && session?.Running != true) Refresh_();
+			if (!IsDisposed && game != null && session?.Running != true) RefreshPlan();
 		}
 		async void TryOpenRetroCacheAsync()
 		{
@@ -196,7 +195,7 @@ namespace AmigaWinLauncher
 			bool got;
 			try { got = await SetupDb.FetchOpenRetroAsync(ci.Slug, cand, current.WorkDir, CancellationToken.None); }
 			catch { return; }
-			if (got && ReferenceEquals(entry, le) && ReferenceEquals(game, cand) && session?.Running != true) Refresh_();
+			if (got && ReferenceEquals(entry, le) && ReferenceEquals(game, cand) && session?.Running != true) RefreshPlan();
 		}
 	}
 }

@@ -53,7 +53,7 @@ namespace AmigaWinLauncher
                 if (f.ShowDialog(DialogOwner) != DialogResult.OK) return;
                 settings.Save();
                 roms = RomScanner.Scan(settings.RomFolder);
-                Refresh_();
+                RefreshPlan();
                 StartDownloadWatch();
                 if (string.Join("|", settings.LibraryRoots) != oldRoots)
                     await Rescan();

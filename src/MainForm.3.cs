@@ -201,8 +201,8 @@ namespace AmigaWinLauncher {
         void ShowLookMenu() {
             var menu = new ContextMenuStrip();
             foreach (var look in Ui.All) {
-                string key = look.Item1;
-                var item = new ToolStripMenuItem(look.Item2) { Checked = Ui.Current == key };
+                string key = look.Key;
+                var item = new ToolStripMenuItem(look.Name) { Checked = Ui.Current == key };
                 item.Click += (_, __) => SwitchLook(key);
                 menu.Items.Add(item);
             }

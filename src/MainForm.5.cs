@@ -394,7 +394,7 @@ internal sealed partial class MainForm : Form
         var auto = 0;
         var latest = DateTime.MinValue;
         // Slots 1 to 5 are the autosaves. The newest existing one wins.
-        for (var i = 1; i <= 5; i++)
+        for (var i = 1; i <= SaveSlots.Count; i++)
             if (SaveSlots.Has(current.WorkDir, i) && SaveSlots.When(current.WorkDir, i) > latest)
             { latest = SaveSlots.When(current.WorkDir, i); auto = i; }
 
@@ -432,7 +432,7 @@ internal sealed partial class MainForm : Form
             opts.PadMap = dialog.Result;
             if (current != null)
                 try { File.WriteAllText(Path.Combine(current.WorkDir, "options.json"), MiniJson.Serialize(opts)); } catch { }
-            Refresh_();
+            RefreshPlan();
         };
 
         // The post-increment returns the old count, which is the index of the new row.

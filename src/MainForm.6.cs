@@ -52,7 +52,7 @@ namespace AmigaWinLauncher
             try { File.WriteAllText(Path.Combine(current.WorkDir, "options.json"), MiniJson.Serialize(opts)); }
             catch { }
             BuildOptions(game);
-            Refresh_();
+            RefreshPlan();
             SetStatus("Next try: " + next + ". Press START.", Go);
         }
 
@@ -481,7 +481,7 @@ namespace AmigaWinLauncher
                 // write back into the options.
                 if (loadingUi || box.SelectedIndex < 0) return;
                 set(items[box.SelectedIndex].Item1);
-                Refresh_();
+                RefreshPlan();
             };
             // The post-increment hands back the old count, which is the new row's index.
             int row = optionGrid.RowCount++;
@@ -573,9 +573,8 @@ namespace AmigaWinLauncher
         void ShowSitesMenu()
         {
             var menu = new ContextMenuStrip { ShowImageMargin = false, Font = UiFont.Text(10.5f, GraphicsUnit.Point) };
-            foreach (var l in settings.Links)
+            foreach (var link in settings.Links)
             {
-                var link = l;
                 menu.Items.Add(link.Name ?? "", null, (s, e) => OpenSite(link.Url)).ToolTipText = link.Url;
             }
             if (settings.Links.Count > 0) menu.Items.Add(new ToolStripSeparator());
@@ -712,7 +711,7 @@ namespace AmigaWinLauncher
             ShowRating();
             if (mainWin != null) mainWin.Title = c.Title;
             BuildOptions(c);
-            Refresh_();
+            RefreshPlan();
             RefreshSlots();
         }
     }

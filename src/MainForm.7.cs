@@ -167,7 +167,7 @@ namespace AmigaWinLauncher
             _ => "Amiga 1200 fast",
         };
 
-        private void Refresh_()
+        private void RefreshPlan()
         {
             // Nothing is drawn until both a game and its import are set.
             if (game == null || current == null) return;

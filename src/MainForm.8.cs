@@ -102,7 +102,7 @@ namespace AmigaWinLauncher
             if (autoShots != null) autoShots.Dispose();
             autoShots = AutoShots.For(settings, entry?.Title ?? game.Title);
             frontSeconds = 0;
-            if (autoShots != null) Log.Write("automatic screenshots on: " + game.Title + " has fewer than " + 4 + " pictures");
+            if (autoShots != null) Log.Write("automatic screenshots on: " + game.Title + " has fewer than " + AutoShots.Wanted + " pictures");
             shotTimer.Start();
             // MinValue makes the first capture happen on the first tick WinUAE is in front.
             lastCapture = DateTime.MinValue;
@@ -122,9 +122,8 @@ namespace AmigaWinLauncher
             var s = session;
             if (s == null || !s.Running || game == null) return;
             var name = entry != null ? entry.Title : game.Title;
-            var before = clipRecorder;
             // One clip at a time; a finished recorder is replaced by a new one.
-            if (before != null && !before.Done) { toast.Flash("Already recording the preview clip...", "●"); return; }
+            if (clipRecorder != null && !clipRecorder.Done) { toast.Flash("Already recording the preview clip...", "●"); return; }
             if (clipRecorder != null) clipRecorder.Dispose();
             toast.Flash(string.Format("Recording a {0}-second preview clip for Big Picture...", 10), "●", 2500);
             clipRecorder = new ClipRecorder(settings, name,
@@ -362,7 +361,7 @@ namespace AmigaWinLauncher
                 WindowState = FormWindowState.Normal;
                 ForceForeground();
             }
-            Refresh_();
+            RefreshPlan();
             SetStatus("Game closed. Press START to play again, or drop another game.", Text2);
             // Math.Max turns a track index of -1 into the first track.
             if (settings.MusicOn && !userStopped && playlist.Count > 0) PlayTrack(Math.Max(0, trackIndex), 1);
@@ -382,7 +381,7 @@ namespace AmigaWinLauncher
             // the prompt.
             if (inShell || new FileInfo(f).Length < 1024) { File.Delete(f); return; } // at the prompt, there is nothing to save
             // Default slot: the last one used, else the first empty slot from 1 to 5, else slot 1.
-            var def = opts.LastSlot > 0 ? opts.LastSlot : (Compat.FirstOrDefault(Enumerable.Range(1, 5), i => !SaveSlots.Has(current.WorkDir, i), 1));
+            var def = opts.LastSlot > 0 ? opts.LastSlot : (Compat.FirstOrDefault(Enumerable.Range(1, SaveSlots.Count), i => !SaveSlots.Has(current.WorkDir, i), 1));
             using (var dlg = new SaveDialog(game.Title, current.WorkDir, lastShot, def))
             {
                 if (dlg.ShowDialog(DialogOwner) == DialogResult.OK)
@@ -485,7 +484,7 @@ namespace AmigaWinLauncher
         {
             // A cancelled setup is remembered; settings are saved and ROMs rescanned either way.
             using (var s = new SetupForm(settings, roms)) { if (s.ShowDialog(DialogOwner) != DialogResult.OK) settings.SetupDismissed = true;
-            settings.Save(); roms = RomScanner.Scan(settings.RomFolder); Refresh_(); UpdateNowPlaying(); }
+            settings.Save(); roms = RomScanner.Scan(settings.RomFolder); RefreshPlan(); UpdateNowPlaying(); }
         }
 
         private static readonly string QuickTest = Environment.GetEnvironmentVariable("AWL_TEST_QUICK");
@@ -512,12 +511,12 @@ namespace AmigaWinLauncher
 
         private bool BrowseAmigaPd()
         {
-            using (var f = new AmigaPdForm(settings, new Action<string>(OpenUrl))) return f.ShowDialog(DialogOwner) == DialogResult.OK;
+            using (var f = new AmigaPdForm(settings, OpenUrl)) return f.ShowDialog(DialogOwner) == DialogResult.OK;
         }
 
         private bool BrowsePouet()
         {
-            using (var f = new PouetForm(new Action<string>(OpenUrl))) return f.ShowDialog(DialogOwner) == DialogResult.OK;
+            using (var f = new PouetForm(OpenUrl)) return f.ShowDialog(DialogOwner) == DialogResult.OK;
         }
 
         private LibraryIndex ScanLibrary() { return LibraryIndex.Scan(settings, null); }

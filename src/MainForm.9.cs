@@ -37,7 +37,7 @@ namespace AmigaWinLauncher
                 if (e.KeyCode == Keys.F1) { ShowAbout(0); e.Handled = true; return; }
                 if (e.Control && e.KeyCode == Keys.R) { PlayRandom(null); e.SuppressKeyPress = true; return; }
                 // Ctrl+D is consumed only when an entry is selected.
-                if (e.Control && e.KeyCode == Keys.D) { LibraryEntry d0 = gameList.SelectedItem as LibraryEntry; if (d0 != null) { ToggleFavourite(d0); e.SuppressKeyPress = true; return; } }
+                if (e.Control && e.KeyCode == Keys.D) { LibraryEntry selected = gameList.SelectedItem as LibraryEntry; if (selected != null) { ToggleFavourite(selected); e.SuppressKeyPress = true; return; } }
                 if (e.KeyCode == Keys.Escape && searchBox.Text.Length > 0) { searchBox.Text = ""; e.Handled = true; return; }
                 // Letters typed outside the search box are sent to it. KeyCode names are upper
                 // case, so Shift keeps them as they are. SuppressKeyPress stops the focused
