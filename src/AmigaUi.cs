@@ -27,7 +27,7 @@ namespace AmigaWinLauncher
         // The Workbench arrow belongs to the chrome, not only the launcher window: anything
         // that turns Classic on (the Settings window as much as the launcher) gets it, and
         // switching off puts every window back to the system cursor.
-        public static Cursor Pointer { get { return AmigaWinLauncher.Ui.Flat ? Cursors.Default : AmigaPointer; } }
+        public static Cursor Pointer { get { return Ui.Flat ? Cursors.Default : AmigaPointer; } }
 
         /// <summary>
         /// Built on first use and kept for the life of the process; every later read returns the

@@ -96,7 +96,7 @@ namespace AmigaWinLauncher
             else Theme.DrawPlaceholder(g, thumb, entry.Title, 16f);
 
             // Text column starts 10px right of the thumbnail: X + 10 + 42 + 10 = X + 62.
-            int indText = thumb.Right + 10;
+            int textLeft = thumb.Right + 10;
             int right = e.Bounds.Right - 6;
 
             // Trailing markers: favourite star, then the update arrow.
@@ -122,7 +122,7 @@ namespace AmigaWinLauncher
 
             // Text width between thumbnail and markers; e.g. Bounds.X 0, Right 400, favourite with
             // update: 394-20-26-62 = 286.
-            int indText2 = right - indText;
+            int textWidth = right - textLeft;
 
             using (Font title = UiFont.Strong(10.5f, GraphicsUnit.Point))
             {
@@ -130,10 +130,10 @@ namespace AmigaWinLauncher
                 string t = entry.Rank > 0 ? string.Format("{0}.  {1}", entry.Rank, entry.Title) : entry.Title;
                 Color tc = sel ? Ui.SelInk : (entry.Missing ? Theme.Text2 : Theme.Text1);
                 TextRenderer.DrawText(g, t, title,
-                    new Rectangle(indText, e.Bounds.Y + 9, indText2, 22), tc,
+                    new Rectangle(textLeft, e.Bounds.Y + 9, textWidth, 22), tc,
                     TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
                 TextRenderer.DrawText(g, entry.SubLine, Font,
-                    new Rectangle(indText, e.Bounds.Y + 33, indText2, 20),
+                    new Rectangle(textLeft, e.Bounds.Y + 33, textWidth, 20),
                     sel ? Ui.SelInk2 : Theme.Text2,
                     TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
             }

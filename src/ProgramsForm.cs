@@ -49,23 +49,21 @@ namespace AmigaWinLauncher {
             // The library is enumerated once here, rather than once per card in Found.
             var lib = library.ToList();
             foreach (var p in Array.FindAll(AmigaProgram.All, delegate(AmigaProgram q) { return q.Group == group; })) {
-                // Each card's click handlers capture their own program.
-                var p2 = p;
-                var have = p2.Found(lib);
+                var have = p.Found(lib);
                 var card = new Panel { Width = inner, Height = 74, Margin = new Padding(0, 4, 0, 4), BackColor = Ui.DarkBlue };
-                card.Controls.Add(new Label { Text = p2.Name, Font = UiFont.Strong(11), ForeColor = Ui.Orange, AutoSize = true, Location = new Point(12, 8), UseMnemonic = false });
+                card.Controls.Add(new Label { Text = p.Name, Font = UiFont.Strong(11), ForeColor = Ui.Orange, AutoSize = true, Location = new Point(12, 8), UseMnemonic = false });
                 // Only demos and PD games get the "(Workbench)" mark. Programs always need
                 // Workbench, and the note above already says so.
-                card.Controls.Add(new Label { Text = p2.What + (p2.Free && p2.NeedsWorkbench && group != CatalogGroup.Programs ? "  (Workbench)" : ""), ForeColor = Ui.White, AutoSize = false, Location = new Point(12, 32), Size = new Size(inner - 300, 38), UseMnemonic = false });
-                var state = new Label { Text = have ? "✓ In your library" : p2.Free ? "Free - not downloaded" : "Not on this PC", ForeColor = have ? Color.FromArgb(120, 230, 120) : Ui.Grey, AutoSize = true, Location = new Point(inner - 280, 10) };
+                card.Controls.Add(new Label { Text = p.What + (p.Free && p.NeedsWorkbench && group != CatalogGroup.Programs ? "  (Workbench)" : ""), ForeColor = Ui.White, AutoSize = false, Location = new Point(12, 32), Size = new Size(inner - 300, 38), UseMnemonic = false });
+                var state = new Label { Text = have ? "✓ In your library" : p.Free ? "Free - not downloaded" : "Not on this PC", ForeColor = have ? Color.FromArgb(120, 230, 120) : Ui.Grey, AutoSize = true, Location = new Point(inner - 280, 10) };
                 card.Controls.Add(state);
-                var link = Btn(p2.Free ? "Aminet page" : "Where to get it", Ui.Blue, 130);
+                var link = Btn(p.Free ? "Aminet page" : "Where to get it", Ui.Blue, 130);
                 link.Location = new Point(inner - 280, 34);
-                var tip = new ToolTip(); tip.SetToolTip(link, p2.LinkText + "\n" + p2.Link);
+                var tip = new ToolTip(); tip.SetToolTip(link, p.LinkText + "\n" + p.Link);
                 link.Disposed += delegate { tip.Dispose(); };
-                link.Click += delegate { openUrl(p2.Link); };
+                link.Click += delegate { openUrl(p.Link); };
                 card.Controls.Add(link);
-                if (p2.Free) {
+                if (p.Free) {
                     var get = Btn(have ? "Download again" : "Download", Ui.Orange, 130);
                     get.Location = new Point(inner - 142, 34);
                     // The button stays disabled while a download runs, so it cannot start twice.
@@ -75,7 +73,7 @@ namespace AmigaWinLauncher {
                         get.Enabled = false;
                         state.Text = "Downloading from Aminet...";
                         try {
-                            var path = await p2.DownloadAsync();
+                            var path = await p.DownloadAsync();
                             state.Text = "✓ Downloaded: " + System.IO.Path.GetFileName(path);
                             state.ForeColor = Color.FromArgb(120, 230, 120);
                             Downloaded = true;

@@ -50,9 +50,9 @@ namespace AmigaWinLauncher
             BackColor = Ui.Blue; ForeColor = Ui.White; Font = UiFont.Text(9.75f); Cursor = AmigaUi.Pointer;
             ClientSize = new Size(820, 600); FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false; StartPosition = FormStartPosition.CenterParent;
-            var p1 = NewPage("Folders"); var p3 = NewPage("Games && pad"); var p2 = NewPage("Look && Big Picture"); var p4 = NewPage("Online && backups");
+            var foldersPage = NewPage("Folders"); var gamesPage = NewPage("Games && pad"); var lookPage = NewPage("Look && Big Picture"); var onlinePage = NewPage("Online && backups");
 
-            var t = p1;
+            var t = foldersPage;
             Row(t, "WinUAE program", uae, s.WinUaePath, true, "winuae64.exe;winuae.exe;winuae*.exe");
             Row(t, "Kickstart ROM folder", rom, s.RomFolder, false, null);
             Row(t, "Workbench + WHDLoad", wb, s.WorkbenchFolder, false, null);
@@ -61,7 +61,7 @@ namespace AmigaWinLauncher
 
             // Post-increment returns the old count as this row's index and grows the table by one.
             // Each row also needs its own RowStyle.
-            int romInfoRow = p1.RowCount++;
+            int romInfoRow = foldersPage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             romInfo.AutoSize = true; romInfo.MaximumSize = new Size(700, 0); romInfo.ForeColor = Ui.Grey;
             romInfo.Margin = new Padding(3, 12, 3, 3);
@@ -72,7 +72,7 @@ namespace AmigaWinLauncher
             // every edit.
             ShowRoms();
 
-            int rootsRow = p1.RowCount++;
+            int rootsRow = foldersPage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             t.Controls.Add(new Label { Text = "Library folders", AutoSize = true, Margin = new Padding(3, 14, 3, 3), ForeColor = Ui.Grey }, 0, rootsRow);
             roots.Items.AddRange(s.LibraryRoots.ToArray());
@@ -89,7 +89,7 @@ namespace AmigaWinLauncher
             rem.Click += (_, __) => { if (roots.SelectedItem != null) roots.Items.Remove(roots.SelectedItem); };
             rp.Controls.AddRange(new Control[] { add, rem });
             t.Controls.Add(rp, 2, rootsRow);
-            int watchRow = p1.RowCount++;
+            int watchRow = foldersPage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             watch.Text = "Add games I download automatically"; watch.Checked = s.WatchDownloads; watch.AutoSize = true;
             watch.Margin = new Padding(3, 12, 3, 3);
@@ -101,23 +101,23 @@ namespace AmigaWinLauncher
             // Presetting SelectedPath opens the browser at the folder already typed.
             dlBtn.Click += (_, __) => { var d = new FolderBrowserDialog { SelectedPath = watchDir.Text }; using (d) if (d.ShowDialog(this) == DialogResult.OK) watchDir.Text = d.SelectedPath; };
             t.Controls.Add(dlBtn, 2, watchRow);
-            t = p4;
-            int artRow = p4.RowCount++;
+            t = onlinePage;
+            int artRow = onlinePage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             art.Text = "Download box art and screenshots from OpenRetro.org (openretro.org game database)"; art.Checked = s.DownloadArt; art.AutoSize = true; art.Margin = new Padding(3, 10, 3, 3);
             t.Controls.Add(art, 1, artRow);
             t.SetColumnSpan(art, 2);
-            CheckBoxes(p4, (docs, "Download game manuals, code wheels and hint books (OpenRetro.org)", s.DownloadDocs), (whdUpdates, "WHDLoad games: look on whdload.de for a newer install of the game (an orange \"Update available\" button under the game, ⬆ in the list; only the install is downloaded, never game data)", s.CheckWhdUpdates));
-            CheckBoxes(p3, (music, "Play the game's own music while it is selected", s.MusicOn),
+            CheckBoxes(onlinePage, (docs, "Download game manuals, code wheels and hint books (OpenRetro.org)", s.DownloadDocs), (whdUpdates, "WHDLoad games: look on whdload.de for a newer install of the game (an orange \"Update available\" button under the game, ⬆ in the list; only the install is downloaded, never game data)", s.CheckWhdUpdates));
+            CheckBoxes(gamesPage, (music, "Play the game's own music while it is selected", s.MusicOn),
                        (padKeys, "Gamepad shortcuts while playing: hold Back+B = back to the launcher, Back+LB = quick save, Back+RB = quick load, Back+X = screenshot", s.PadShortcuts),
                        (autoShots, "Games with fewer than 4 pictures: take screenshots by themselves while playing (title screen and the game)", s.AutoScreenshots), (autoPress, "After an automatic disk change, press fire (and Return / Space) for the game", s.AutoPressAfterSwap), (bootFloppy, "Floppy games: show the Amiga's \"insert disk\" screen for a few seconds before the disk goes in", s.BootScreenFloppy), (bootCd, "CD32 and CDTV games: play the console's own start-up animation before the disc goes in", s.BootScreenCd), (pauseBg, "Pause the game (and its sound) while its window is not in front or is minimized", s.PauseWhenInactive),
                        (showKeys, "Show the controls (how to get back to the launcher, quick save) when a game starts", s.ShowControls));
-            CheckBoxes(p2, (bigPic, "Start in Big Picture Mode (full screen, for the gamepad and the TV - F11 or a stick click switches)", s.StartBigPicture),
+            CheckBoxes(lookPage, (bigPic, "Start in Big Picture Mode (full screen, for the gamepad and the TV - F11 or a stick click switches)", s.StartBigPicture),
                        (bpShots, "Big Picture: show the selected game's screenshots", s.BigPictureShots), (bpVideo, "Big Picture: play preview clips (Back+Y / Ctrl+Shift+R in a game records one) and your own videos (Videos folder)", s.BigPictureVideo), (attractIdle, "Big Picture: start the attract mode (a demo of your games) after 3 minutes without input", s.AttractWhenIdle), (bpFx, "Big Picture: Amiga effects (copper bars, stars, Boing Ball, scroller) - switch off on slow PCs", s.BigPictureEffects));
-            // The row index comes from p2 directly, so it does not matter that t still refers to
-            // p4 here.
-            int thRow = p2.RowCount++;
-            t = p2;
+            // The row index comes from lookPage directly, so it does not matter that t still refers to
+            // onlinePage here.
+            int thRow = lookPage.RowCount++;
+            t = lookPage;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             t.Controls.Add(new Label { Text = "Big Picture theme", AutoSize = true, Margin = new Padding(3, 12, 3, 3), ForeColor = Ui.Grey }, 0, thRow);
             themeBox.DropDownStyle = ComboBoxStyle.DropDownList; themeBox.Width = 330; themeBox.Margin = new Padding(3, 8, 3, 3);
@@ -128,7 +128,7 @@ namespace AmigaWinLauncher
             // the first entry.
             themeBox.SelectedIndex = Math.Max(0, Array.IndexOf(BpTheme.All, BpTheme.Get(s.BigPictureTheme)));
             t.Controls.Add(themeBox, 1, thRow);
-            int lookRow = p2.RowCount++;
+            int lookRow = lookPage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             t.Controls.Add(new Label { Text = "Launcher look", AutoSize = true, Margin = new Padding(3, 12, 3, 3), ForeColor = Ui.Grey }, 0, lookRow);
             lookBox.DropDownStyle = ComboBoxStyle.DropDownList; lookBox.Width = 330; lookBox.Margin = new Padding(3, 8, 3, 3);
@@ -136,8 +136,8 @@ namespace AmigaWinLauncher
             // An unknown saved look key gives -1 from FindIndex, so the first look is selected.
             lookBox.SelectedIndex = Math.Max(0, Array.FindIndex(Ui.All, l => l.Key == s.LauncherLook));
             t.Controls.Add(lookBox, 1, lookRow);
-            t = p4;
-            int bkRow = p4.RowCount++;
+            t = onlinePage;
+            int bkRow = onlinePage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             t.Controls.Add(new Label { Text = "Back up saves to", AutoSize = true, Margin = new Padding(3, 12, 3, 3), ForeColor = Ui.Grey }, 0, bkRow);
             backupDir.Text = s.BackupFolder; backupDir.Dock = DockStyle.Fill; backupDir.BackColor = Ui.DarkBlue; backupDir.ForeColor = Ui.White;
@@ -147,7 +147,7 @@ namespace AmigaWinLauncher
             var bkBrowse = Btn("Browse…", Ui.Blue); bkBrowse.Width = 84;
             bkBrowse.Click += (_, __) => { var d = new FolderBrowserDialog { SelectedPath = backupDir.Text, Description = "Folder for the backups of your saves - for example your Google Drive or OneDrive folder" }; using (d) if (d.ShowDialog(this) == DialogResult.OK) backupDir.Text = d.SelectedPath; };
             t.Controls.Add(bkBrowse, 2, bkRow);
-            int bkInfoRow = p4.RowCount++;
+            int bkInfoRow = onlinePage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             var backupInfo = new Label { AutoSize = true, MaximumSize = new Size(470, 0), ForeColor = Ui.Grey, Margin = new Padding(3, 6, 3, 3),
                 Text = "Copied after every game, only what changed; nothing in the backup is deleted. " +
@@ -166,7 +166,7 @@ namespace AmigaWinLauncher
                 UseWaitCursor = false; bkNow.Enabled = true;
                 // n == 1 gives "1 file"; any other count, including 0, uses "files".
                 backupInfo.Text = "Backed up: " + n + " " + (n == 1 ? "file" : "files") + " copied to " + Path.Combine(to, "AmigaWin Launcher saves") + "."; }; t.Controls.Add(bkNow, 2, bkInfoRow);
-            int updRow = p4.RowCount++;
+            int updRow = onlinePage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             updates.Text = "Look on itch.io once a day for a newer version of the launcher (shows a link; nothing is installed by itself)";
             updates.Checked = s.CheckUpdates; updates.AutoSize = false; updates.Width = 590;
@@ -176,7 +176,7 @@ namespace AmigaWinLauncher
             updates.TextAlign = System.Drawing.ContentAlignment.TopLeft; updates.CheckAlign = System.Drawing.ContentAlignment.TopLeft; updates.Margin = new Padding(3, 8, 3, 3);
             t.Controls.Add(updates, 1, updRow);
             t.SetColumnSpan(updates, 2);
-            int whdRow = p4.RowCount++;
+            int whdRow = onlinePage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             t.Controls.Add(new Label { Text = "WHDLoad installs", AutoSize = true, Margin = new Padding(3, 12, 3, 3), ForeColor = Ui.Grey }, 0, whdRow);
             whdAuto.Text = "Keep them up to date automatically (from whdload.de: when a game is shown, and all of them once a week; the old slave is kept as .old)";
@@ -187,7 +187,7 @@ namespace AmigaWinLauncher
             t.Controls.Add(whdAuto, 1, whdRow);
             var whdAll = Btn("Update all", Ui.Blue); whdAll.Width = 84;
             t.Controls.Add(whdAll, 2, whdRow);
-            int whdInfoRow = p4.RowCount++;
+            int whdInfoRow = onlinePage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             var whdInfo = new Label { AutoSize = true, MaximumSize = new Size(470, 0), ForeColor = Ui.Grey, Margin = new Padding(3, 4, 3, 3), Text = "Old installs can stop working with newer WHDLoad versions (e.g. \"error during resload_Patch\"). Only the installs are downloaded, never game data." };
             t.Controls.Add(whdInfo, 1, whdInfoRow);
@@ -202,8 +202,8 @@ namespace AmigaWinLauncher
                 // Re-enabled after both success and failure, because the catch handles every
                 // exception.
                 UseWaitCursor = false; whdAll.Enabled = true; };
-            t = p3;
-            int padHdr = p3.RowCount++;
+            t = gamesPage;
+            int padHdr = gamesPage.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             t.Controls.Add(new Label { Text = "Gamepad", AutoSize = true, Margin = new Padding(3, 14, 3, 3), ForeColor = Ui.Grey }, 0, padHdr);
             padInfo = new Label { AutoSize = true, MaximumSize = new Size(560, 0), Margin = new Padding(3, 14, 3, 3) };

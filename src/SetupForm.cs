@@ -220,7 +220,7 @@ sealed class SetupForm : Form
             uaeBox.Items.Add(new Item(b, b.Version == rec.Version ? b.Label + " - recommended" : b.Label));
         // FindIndex returns -1 when the recommended build is not in the compatible list, so
         // Math.Max falls back to the first entry.
-        uaeBox.SelectedIndex = Math.Max(0, ((List<Item>)uaeBox.Items.Cast<Item>().ToList()).FindIndex(
+        uaeBox.SelectedIndex = Math.Max(0, uaeBox.Items.Cast<Item>().ToList().FindIndex(
             i => i.Build.Version == rec.Version));
     }
 
@@ -246,11 +246,11 @@ sealed class SetupForm : Form
         // The manual text is filled at once, but the mode text and the Download button wait until
         // CheckConnection has set checkedNet.
         if (!checkedNet) return; // wait until the connection check is done
-        bool xExplorer = Win.Ver < WinVer.XP;
+        bool beforeXp = Win.Ver < WinVer.XP;
         modeText.ForeColor = Online ? Ui.White : Ui.Orange;
         modeText.Text = Online
             ? "Ready to download. Tick what you want and press Download & install - or use the buttons below for files you already have."
-            : (xExplorer ? WindowsInfo.Name(Win.Ver) + " cannot use today's secure download sites, so the launcher will not download anything itself. "
+            : (beforeXp ? WindowsInfo.Name(Win.Ver) + " cannot use today's secure download sites, so the launcher will not download anything itself. "
                          : "No secure internet connection right now, so nothing is downloaded automatically. ")
               + "Please get these files yourself (on any computer), then pick them with the buttons below:";
         go.Enabled = Online;

@@ -47,12 +47,12 @@ namespace AmigaWinLauncher
             // Multi-line text uses the smaller font.
             label.Font = text.Contains('\n') ? small : big;
             label.Text = icon.Length > 0 ? icon + "  " + text : text;
-            var wa = Screen.PrimaryScreen.Bounds;
+            var screen = Screen.PrimaryScreen.Bounds;
             if (!Visible) Show();
             // Layout must run first, so Width already fits the new text before the note is centred
             // 40 px below the top edge of the primary screen.
             PerformLayout();
-            Location = new Point(wa.Left + (wa.Width - Width) / 2, wa.Top + 40);
+            Location = new Point(screen.Left + (screen.Width - Width) / 2, screen.Top + 40);
             // Restarting gives every note its full time, even when it replaces one still showing.
             timer.Stop();
             timer.Start();
