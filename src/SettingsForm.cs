@@ -114,8 +114,8 @@ namespace AmigaWinLauncher
                        (showKeys, "Show the controls (how to get back to the launcher, quick save) when a game starts", s.ShowControls));
             CheckBoxes(lookPage, (bigPic, "Start in Big Picture Mode (full screen, for the gamepad and the TV - F11 or a stick click switches)", s.StartBigPicture),
                        (bpShots, "Big Picture: show the selected game's screenshots", s.BigPictureShots), (bpVideo, "Big Picture: play preview clips (Back+Y / Ctrl+Shift+R in a game records one) and your own videos (Videos folder)", s.BigPictureVideo), (attractIdle, "Big Picture: start the attract mode (a demo of your games) after 3 minutes without input", s.AttractWhenIdle), (bpFx, "Big Picture: Amiga effects (copper bars, stars, Boing Ball, scroller) - switch off on slow PCs", s.BigPictureEffects));
-            // The row index comes from lookPage directly, so it does not matter that t still refers to
-            // onlinePage here.
+            // The row index comes from lookPage directly, so it does not matter that t still
+            // refers to onlinePage here.
             int thRow = lookPage.RowCount++;
             t = lookPage;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
